@@ -12,6 +12,7 @@ using Autodesk.Revit.UI;
 using Form = System.Windows.Forms.Form;
 using Control = System.Windows.Forms.Control;
 using Color = System.Drawing.Color;
+using Rectangle = System.Drawing.Rectangle;
 using Panel = System.Windows.Forms.Panel;
 using ComboBox = System.Windows.Forms.ComboBox;
 using TextBox = System.Windows.Forms.TextBox;
@@ -22,41 +23,6 @@ namespace VALVINO
 {
     public partial class MainForm : Form
     {
-        private Document _doc;
-
-        private CheckedListBox clbFamilies;
-        private bool allowCheckedListToggle;
-        private CheckedListBox clbReviewFamilies;
-
-        // ===== TAB4 =====
-        private DataGridView gridSheets;
-        private ListBox lstViews;
-        private ListBox lstSheetViews;
-        private Panel pnlSheetPreview;
-        private Label lblTitleBlockFamily;
-        private DataGridView gridTitleBlockParams;
-        private Button btnLoadSheetCsv;
-        private Button btnCreateSheets;
-        private Button btnCreateEmptySheet;
-        private Button btnExportPdf;
-        private Button btnApplyCsvSheetData;
-        private Button btnClearSheetCsv;
-        private Button btnAddViewToSheet;
-        private Button btnRemoveViewFromSheet;
-        private Button btnSaveSheetSetup;
-        private Button btnLoadTitleBlockParams;
-        private Button btnApplyTitleBlockParams;
-        private const int DWMWA_TEXT_COLOR = 36;
-        private string selectedTitleBlockFamilyName;
-        private Dictionary<CheckedListBox, int> checkedListLastIndex = new Dictionary<CheckedListBox, int>();
-        private TextBox txtStandardsSource;
-        private CheckedListBox clbStandardsOptions;
-        private string savedStandardsSourcePath = "";
-        private List<string> savedStandardsOptions = new List<string>();
-        private HashSet<string> cachedUsedModelFamilyNames;
-        private Dictionary<string, string> cachedModelFamilyCategoryLabels;
-        private ComboBox cmbTitleBlockFamilies;
-        private ComboBox cmbViewScale;
         private string ImportProjectStandardsFromClosedModel(string sourcePath, List<string> selected)
         {
             Document sourceDoc = null;

@@ -136,7 +136,7 @@ private bool TryAppendFastPreviewRect(SheetLayoutData layout, ViewListItem item)
             PreviewRect probe = new PreviewRect { X = x, Y = y, W = rectW, H = rectH };
 
             if (!IsPreviewRectOutsideSafeArea(probe, bounds, titleBlockZone) &&
-                !rects.Any(r => RectsOverlap(r, probe)))
+                !rects.Any(r => PreviewRectsIntersect(r, probe)))
             {
                 PreviewRect rect = new PreviewRect
                 {
@@ -301,7 +301,7 @@ private PreviewRect CreatePreviewRectForUnplacedView(SheetLayoutData layout, Vie
             {
                 PreviewRect probe = new PreviewRect { X = x, Y = y, W = rectW, H = rectH };
                 if (!IsPreviewRectOutsideSafeArea(probe, bounds, titleBlockZone) &&
-                    !existingRects.Any(r => RectsOverlap(r, probe)))
+                    !existingRects.Any(r => PreviewRectsIntersect(r, probe)))
                 {
                     found = true;
                     break;

@@ -482,7 +482,7 @@ namespace VALVINO
                 if (view == null)
                     continue;
 
-                ViewPlacementData manual =
+                SheetViewPlacement manual =
                     layout.ManualPlacements[rect.ViewUniqueId];
 
                 double centerX = manual.CenterX;

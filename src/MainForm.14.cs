@@ -296,7 +296,7 @@ namespace VALVINO
             {
                 for (int j = i + 1; j < rects.Count; j++)
                 {
-                    if (RectsOverlap(rects[i], rects[j]))
+                    if (PreviewRectsIntersect(rects[i], rects[j]))
                     {
                         rects[i].OutOfBounds = true;
                         rects[j].OutOfBounds = true;
