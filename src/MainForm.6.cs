@@ -579,6 +579,16 @@ namespace VALVINO
 
         private void ApplySavedReviewFamilies()
         {
+            // When both files exist, the CSV requirements win over IDS.
+            if (!string.IsNullOrWhiteSpace(assignedParameterCsvPath) && File.Exists(assignedParameterCsvPath))
+            {
+                LoadReviewParameterRequirementsFromCsv(assignedParameterCsvPath);
+            }
+            else if (!string.IsNullOrWhiteSpace(assignedParameterIdsPath) && File.Exists(assignedParameterIdsPath))
+            {
+                LoadReviewParameterRequirementsFromIds(assignedParameterIdsPath);
+            }
+
             if (clbReviewFamilies == null || savedReviewFamilies.Count == 0)
             {
                 return;
@@ -589,16 +599,6 @@ namespace VALVINO
                 string item = clbReviewFamilies.Items[i].ToString();
                 // A family that is not in the saved list gets unchecked.
                 clbReviewFamilies.SetItemChecked(i, savedReviewFamilies.Contains(item));
-            }
-
-            // When both files exist, the CSV requirements win over IDS.
-            if (!string.IsNullOrWhiteSpace(assignedParameterCsvPath) && File.Exists(assignedParameterCsvPath))
-            {
-                LoadReviewParameterRequirementsFromCsv(assignedParameterCsvPath);
-            }
-            else if (!string.IsNullOrWhiteSpace(assignedParameterIdsPath) && File.Exists(assignedParameterIdsPath))
-            {
-                LoadReviewParameterRequirementsFromIds(assignedParameterIdsPath);
             }
         }
 

@@ -426,12 +426,13 @@ namespace VALVINO
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             // The compile choices and the grid selection are gathered first, because the saves
-            // below persist that state. The sheet layouts are written to the model last.
-            SaveCompileParameterChoices();
+            // below persist that state. The sheet layouts are written to the model last. The
+            // Compile and Review lists hold the saved choices only once their tab has been set up
+            // in this window, so they are read back only then.
+            if (compileInitialized) SaveCompileParameterChoices();
             SyncSheetSelectionFromGrid();
 
-            // Persistenza temporanea in RAM: viene meno alla chiusura di Revit.
-            if (clbReviewFamilies != null)
+            if (reviewInitialized && clbReviewFamilies != null)
                 savedReviewFamilies = clbReviewFamilies.CheckedItems.Cast<string>().ToList();
             SaveStandardsExtractorUiState();
             SaveSheetLayoutsToModel();

@@ -25,11 +25,13 @@ public sealed class Harness : IDisposable
     public readonly List<string> Dialogs = new();
     /// <summary>How the next dialogs are answered.</summary>
     public DialogResult Answer = DialogResult.OK;
-    /// <summary>Paths that the next file dialogs choose, in order.</summary>
+    /// <summary>Paths that the next file or folder dialogs choose, in order.</summary>
     public readonly Queue<string> Files = new();
+    /// <summary>Run on the next dialog of the add-in's own (not a message box) before it is answered.</summary>
+    public Action<Form>? OnDialog;
     readonly Timer timer = new() { Interval = 50 };
 
-    public Harness(string model = "progetto.xml", int tab = 0)
+    public Harness(string model = "progetto.rvt", int tab = 0)
     {
         Directory.CreateDirectory(Dir);
         foreach (string f in Directory.GetFiles(Models)) File.Copy(f, Path.Combine(Dir, Path.GetFileName(f)));
@@ -106,8 +108,16 @@ public sealed class Harness : IDisposable
                 else f.DialogResult = DialogResult.Cancel;
                 continue;
             }
-            string text = f.GetType().GetField("msgbox_text", Private)?.GetValue(f) as string ?? f.Text;
-            Dialogs.Add(text);
+            if (f.GetType().GetField("owner", Private)?.GetValue(f) is FolderBrowserDialog fb)
+            {
+                if (Files.Count > 0) { fb.SelectedPath = Files.Dequeue(); f.DialogResult = DialogResult.OK; }
+                else f.DialogResult = DialogResult.Cancel;
+                continue;
+            }
+            string? box = f.GetType().GetField("msgbox_text", Private)?.GetValue(f) as string;
+            Action<Form>? hook = OnDialog;
+            if (box == null && hook != null) { OnDialog = null; hook(f); }
+            Dialogs.Add(box ?? f.Text);
             f.DialogResult = Answer;
         }
     }

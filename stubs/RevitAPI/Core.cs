@@ -79,6 +79,7 @@ namespace Autodesk.Revit.DB
         public string Description { get; internal set; } = "";
         public bool Visible { get; internal set; } = true;
         public DefinitionGroup OwnerGroup { get; internal set; }
+        internal bool HideWhenNoValue;
     }
 
     public partial class Parameter
@@ -140,6 +141,13 @@ namespace Autodesk.Revit.DB
         public bool Set(string value) => Storage == StorageType.String ? Write(value ?? "") : throw new InvalidOperationException("The parameter is not a text parameter.");
         public bool Set(double value) => Storage == StorageType.Double ? Write(value) : Storage == StorageType.Integer ? Write((int)Math.Round(value)) : throw new InvalidOperationException("The parameter is not numeric.");
         public bool Set(int value) => Storage == StorageType.Integer ? Write(value) : Storage == StorageType.Double ? Write((double)value) : throw new InvalidOperationException("The parameter is not numeric.");
+        /// <summary>Empties the value; only a shared parameter hidden when it has no value can be emptied.</summary>
+        public bool ClearValue()
+        {
+            if (ReadOnlyFlag || !(Definition is ExternalDefinition e) || !e.HideWhenNoValue)
+                throw new InvalidOperationException("The parameter is read-only, not shared, or not hidden when it has no value.");
+            return Write(null);
+        }
         public bool Set(ElementId value) => Storage == StorageType.ElementId ? Write(value) : throw new InvalidOperationException("The parameter is not an id.");
         public bool SetValueString(string text)
         {

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
         OST_Doors = -2000023, OST_Windows = -2000014, OST_Furniture = -2000080, OST_Casework = -2001000,
         OST_GenericModel = -2000151, OST_Columns = -2000100, OST_StructuralColumns = -2001330,
         OST_StructuralFraming = -2001320, OST_StructuralFoundation = -2001300, OST_Stairs = -2000120,
-        OST_Railings = -2000126, OST_RailingSystem = -2000127, OST_Ramps = -2000180, OST_CurtainWallPanels = -2000170,
+        OST_Railings = -2000126, OST_RailingSystem = -2000175, OST_Ramps = -2000180, OST_CurtainWallPanels = -2000170,
         OST_EdgeSlab = -2000033, OST_Topography = -2001340, OST_Toposolid = -2001354,
         OST_TitleBlocks = -2000280, OST_Sheets = -2003100, OST_Viewports = -2000510, OST_Views = -2000279,
         OST_ScheduleGraphics = -2000570, OST_Dimensions = -2000260, OST_Materials = -2000700,

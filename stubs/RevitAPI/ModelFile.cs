@@ -105,12 +105,13 @@ namespace Autodesk.Revit.DB
             yield return new XAttribute("spec", d.Spec);
             if (d is InternalDefinition i && i.BuiltInParameter != BuiltInParameter.INVALID) yield return new XAttribute("builtin", i.BuiltInParameter);
             if (d is ExternalDefinition ex) yield return new XAttribute("guid", ex.GUID);
+            if (d is ExternalDefinition { HideWhenNoValue: true }) yield return new XAttribute("hideWhenNoValue", "1");
         }
 
         static Definition DefinitionFromXml(XElement x)
         {
             string guid = (string)x.Attribute("guid");
-            Definition d = guid != null ? new ExternalDefinition { GUID = Guid.Parse(guid) }
+            Definition d = guid != null ? new ExternalDefinition { GUID = Guid.Parse(guid), HideWhenNoValue = (string)x.Attribute("hideWhenNoValue") == "1" }
                 : new InternalDefinition { BuiltInParameter = Parse<BuiltInParameter>((string)x.Attribute("builtin") ?? "INVALID") };
             d.Name = (string)x.Attribute("name");
             d.Spec = (string)x.Attribute("spec") ?? "TEXT";

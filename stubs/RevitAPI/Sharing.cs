@@ -85,7 +85,8 @@ namespace Autodesk.Revit.DB
                         Spec = f[3].ToUpperInvariant(),
                         OwnerGroup = group,
                         Visible = f.Length < 7 || f[6] != "0",
-                        Description = f.Length > 7 ? f[7] : ""
+                        Description = f.Length > 7 ? f[7] : "",
+                        HideWhenNoValue = f.Length > 9 && f[9] == "1"
                     });
                 }
             }
