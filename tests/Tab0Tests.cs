@@ -30,6 +30,6 @@ public class Tab0Tests
         h.Answer = DialogResult.Yes;
         h.Click("BtnResetAssignments_Click");
         Assert.Null(h.All<Wall>().First().LookupParameter("Codice WBS"));
-        Assert.True(h.Doc.ParameterBindings.IsEmpty);
+        Assert.False(h.Doc.ParameterBindings.ForwardIterator().MoveNext());
     }
 }

@@ -44,8 +44,9 @@ public class Tab2Tests
     }
 
     static ViewSheet Sheet(Harness h, string name) => h.All<ViewSheet>().Single(s => s.Name == name);
-    static List<Viewport> Viewports(Harness h, ViewSheet s) => h.All<Viewport>().Where(v => v.SheetId == s.Id).ToList();
-    static FamilyInstance TitleBlock(Harness h, ViewSheet s) => h.All<FamilyInstance>().Single(f => f.OwnerViewId == s.Id);
+    static List<T> On<T>(Harness h, ViewSheet s) => new FilteredElementCollector(h.Doc, s.Id).OfClass(typeof(T)).Cast<T>().ToList();
+    static List<Viewport> Viewports(Harness h, ViewSheet s) => On<Viewport>(h, s);
+    static FamilyInstance TitleBlock(Harness h, ViewSheet s) => On<FamilyInstance>(h, s).Single();
 
     static object Rect(Harness h, string sheet, string view) =>
         ((IEnumerable)h.Get<IDictionary>("previewRects")[sheet]!).Cast<object>().Single(r => F<string>(r, "Label") == view);
@@ -203,9 +204,11 @@ public class Tab2Tests
         Assert.Equal("A3", TitleBlock(h, abaco).Symbol.Name);
         Viewport vp = Assert.Single(Viewports(h, plan));
         Assert.Equal("Piano terra", h.Doc.GetElement(vp.ViewId).Name);
-        Assert.True(vp.GetBoxCenter().IsAlmostEqualTo(at));
+        Outline box = vp.GetBoxOutline();
+        Assert.Equal(at.X, (box.MinimumPoint.X + box.MaximumPoint.X) / 2, 6);
+        Assert.Equal(at.Y, (box.MinimumPoint.Y + box.MaximumPoint.Y) / 2, 6);
         Assert.Equal("Sezione A", h.Doc.GetElement(Assert.Single(Viewports(h, abaco)).ViewId).Name);
-        Assert.Single(h.All<ScheduleSheetInstance>(), s => s.OwnerViewId == abaco.Id);
+        Assert.Single(On<ScheduleSheetInstance>(h, abaco));
 
         h.Click("BtnCreateSheets_Click");
         Assert.StartsWith("Le tavole selezionate esistono gia", h.Dialogs.Last());

@@ -52,10 +52,6 @@ namespace Autodesk.Revit.DB
             return this;
         }
 
-        public IList<Element> ToElements() => items.ToList();
-        public ICollection<ElementId> ToElementIds() => items.Select(e => e.Id).ToList();
-        public Element FirstElement() => items.FirstOrDefault();
-        public int GetElementCount() => items.Count();
         public IEnumerator<Element> GetEnumerator() => items.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

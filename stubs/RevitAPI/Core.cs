@@ -9,7 +9,7 @@ using System.Xml.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public partial class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    public partial class ElementId : IEquatable<ElementId>
     {
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
         public ElementId(long value) { Value = value; }
@@ -17,11 +17,9 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInCategory category) { Value = (long)category; }
         public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
         public long Value { get; }
-        public int IntegerValue => (int)Value;
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
         public override int GetHashCode() => Value.GetHashCode();
-        public int CompareTo(ElementId other) => Value.CompareTo(other.Value);
         public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
@@ -41,16 +39,13 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; }
         public bool IsTagCategory => BuiltInCategory.ToString().EndsWith("Tags", StringComparison.Ordinal);
-        public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
         public static Category GetCategory(Document document, BuiltInCategory category) => document.Settings.Categories.get_Item(category);
     }
 
     public partial class Categories : IEnumerable
     {
         internal readonly List<Category> List = new List<Category>();
-        public int Size => List.Count;
         public Category get_Item(BuiltInCategory category) => List.FirstOrDefault(c => c.BuiltInCategory == category);
-        public Category get_Item(string name) => List.FirstOrDefault(c => c.Name == name);
         public IEnumerator GetEnumerator() => List.GetEnumerator();
     }
 
@@ -76,9 +71,6 @@ namespace Autodesk.Revit.DB
     public partial class ExternalDefinition : Definition
     {
         public Guid GUID { get; internal set; }
-        public string Description { get; internal set; } = "";
-        public bool Visible { get; internal set; } = true;
-        public DefinitionGroup OwnerGroup { get; internal set; }
         internal bool HideWhenNoValue;
     }
 
@@ -149,30 +141,14 @@ namespace Autodesk.Revit.DB
             return Write(null);
         }
         public bool Set(ElementId value) => Storage == StorageType.ElementId ? Write(value) : throw new InvalidOperationException("The parameter is not an id.");
-        public bool SetValueString(string text)
-        {
-            if (Storage != StorageType.Double && Storage != StorageType.Integer) return false;
-            if (!double.TryParse((text ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) return false;
-            if (Definition.Spec == "LENGTH") v /= 0.3048;
-            return Set(v);
-        }
     }
 
     public partial class ParameterSet : IEnumerable
     {
         internal readonly List<Parameter> List;
         internal ParameterSet(List<Parameter> list) { List = list; }
-        public int Size => List.Count;
-        public bool IsEmpty => List.Count == 0;
         public IEnumerator GetEnumerator() => List.GetEnumerator();
     }
 
-    public partial class ElementSet : IEnumerable
-    {
-        readonly List<Element> list = new List<Element>();
-        public int Size => list.Count;
-        public bool IsEmpty => list.Count == 0;
-        public bool Insert(Element element) { if (list.Contains(element)) return false; list.Add(element); return true; }
-        public IEnumerator GetEnumerator() => list.GetEnumerator();
-    }
+    public partial class ElementSet { }
 }

@@ -52,7 +52,7 @@ namespace Autodesk.Revit.DB
         {
             var g = new GeometryElement();
             if (Box != null)
-                g.Objects.Add(new Solid(new Face[] { new PlanarFace(this, XYZ.BasisZ), new PlanarFace(this, XYZ.BasisZ.Negate()) }));
+                g.Objects.Add(new Solid(new Face[] { new PlanarFace(this, XYZ.BasisZ), new PlanarFace(this, XYZ.BasisZ * -1) }));
             return g;
         }
     }

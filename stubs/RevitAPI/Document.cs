@@ -24,15 +24,11 @@ namespace Autodesk.Revit.DB
         public Application Application { get; }
         public string PathName { get; internal set; }
         public string Title { get; internal set; } = "";
-        public bool IsFamilyDocument => false;
         public bool IsReadOnly => false;
-        public bool IsModifiable => ActiveTransaction != null;
-        public bool IsValidObject => !Closed;
         internal bool Closed;
         public Settings Settings { get; } = new Settings();
         public BindingMap ParameterBindings { get; } = new BindingMap();
         public ProjectInfo ProjectInformation => Elements.Values.OfType<ProjectInfo>().FirstOrDefault();
-        public View ActiveView => Elements.Values.OfType<View>().FirstOrDefault(v => !(v is ViewSheet) && !v.IsTemplate);
 
         internal void CheckModifiable()
         {
@@ -77,7 +73,7 @@ namespace Autodesk.Revit.DB
                 if (!Elements.Remove(e.Id.Value)) continue;
                 deleted.Add(e.Id);
                 foreach (Element d in Elements.Values.Where(x => x.OwnerView == e.Id || x.TypeId == e.Id
-                    || (x is Viewport vp && (vp.SheetId == e.Id || vp.ViewId == e.Id))
+                    || (x is Viewport vp && (vp.OwnerView == e.Id || vp.ViewId == e.Id))
                     || (x is FamilySymbol fs && fs.FamilyId == e.Id)).ToList())
                     queue.Enqueue(d);
             }
@@ -156,10 +152,6 @@ namespace Autodesk.Revit.DB
             snapshot = null;
             return status = TransactionStatus.RolledBack;
         }
-
-        public TransactionStatus GetStatus() => status;
-        public bool HasStarted() => status == TransactionStatus.Started;
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
 
         public void Dispose()
         {

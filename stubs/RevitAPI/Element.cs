@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public Document Document { get; internal set; }
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public string UniqueId { get; internal set; } = "";
-        public bool IsValidObject => Document != null && Document.Elements.ContainsKey(Id.Value);
         public virtual string Name
         {
             get => name;
@@ -31,7 +30,6 @@ namespace Autodesk.Revit.DB
         }
         internal void SetNameRaw(string value) => name = value ?? "";
         public Category Category => Document?.Settings.Categories.get_Item(CategoryId);
-        public ElementId OwnerViewId => OwnerView;
         public ElementId GetTypeId() => TypeId;
         public Location Location => Loc;
         public BoundingBoxXYZ get_BoundingBox(View view) => Box == null ? null : new BoundingBoxXYZ { Min = Box.Min, Max = Box.Max };
@@ -57,7 +55,6 @@ namespace Autodesk.Revit.DB
             AllParameters().FirstOrDefault(p => p.Definition is InternalDefinition d && d.BuiltInParameter == parameterId);
         public Parameter get_Parameter(Guid guid) => AllParameters().FirstOrDefault(p => p.Definition is ExternalDefinition d && d.GUID == guid);
         public ParameterSet Parameters => new ParameterSet(AllParameters().ToList());
-        public IList<Parameter> GetOrderedParameters() => AllParameters().ToList();
 
         /// <summary>Adds an own parameter (used when a model is read and when elements are made).</summary>
         internal Parameter AddParameter(string name, BuiltInParameter bip, string spec, object value, bool readOnly)
@@ -77,18 +74,9 @@ namespace Autodesk.Revit.DB
             Document?.CheckModifiable();
             Entities[entity.Schema.GUID] = entity.Copy();
         }
-        public bool DeleteEntity(Schema schema)
-        {
-            Document?.CheckModifiable();
-            return Entities.Remove(schema.GUID);
-        }
-        public IList<Guid> GetEntitySchemaGuids() => Entities.Keys.ToList();
     }
 
-    public partial class ElementType : Element
-    {
-        public string FamilyName => Get("family");
-    }
+    public partial class ElementType : Element { }
 
     public partial class ProjectInfo : Element { }
 }

@@ -10,8 +10,6 @@ namespace Autodesk.Revit.DB
     public partial class Family : Element
     {
         public Category FamilyCategory => Category;
-        public ISet<ElementId> GetFamilySymbolIds() =>
-            new HashSet<ElementId>(Document.Elements.Values.OfType<FamilySymbol>().Where(s => s.FamilyId == Id).Select(s => s.Id));
     }
 
     public partial class FamilySymbol : ElementType
@@ -25,11 +23,9 @@ namespace Autodesk.Revit.DB
     public partial class FamilyInstance : Element
     {
         public FamilySymbol Symbol => Document.GetElement(TypeId) as FamilySymbol;
-        public Element Host => Document.GetElement(new ElementId(long.Parse(Get("hostId", "-1"))));
     }
 
     public partial class HostObject : Element { }
-    public partial class HostObjAttributes : ElementType { }
 
     public partial class Wall : HostObject
     {
@@ -37,7 +33,7 @@ namespace Autodesk.Revit.DB
         public double Width => WallType?.Width ?? GetDouble("width");
     }
 
-    public partial class WallType : HostObjAttributes
+    public partial class WallType : ElementType
     {
         public double Width => GetDouble("width");
         public WallKind Kind => (WallKind)Enum.Parse(typeof(WallKind), Get("kind", "Basic"));
@@ -50,11 +46,11 @@ namespace Autodesk.Revit.DB
         public FloorType FloorType => Document.GetElement(TypeId) as FloorType;
     }
 
-    public partial class FloorType : HostObjAttributes { }
+    public partial class FloorType : ElementType { }
     public partial class RoofBase : HostObject { }
-    public partial class RoofType : HostObjAttributes { }
+    public partial class RoofType : ElementType { }
     public partial class Ceiling : HostObject { }
-    public partial class CeilingType : HostObjAttributes { }
+    public partial class CeilingType : ElementType { }
 
     public partial class Material : Element { }
     public partial class FillPatternElement : Element { }
@@ -64,10 +60,5 @@ namespace Autodesk.Revit.DB
     public partial class DimensionType : ElementType { }
     public partial class ParameterFilterElement : Element { }
 
-    public enum ViewFamily { Invalid, FloorPlan, CeilingPlan, Elevation, Section, Sheet, Schedule, ThreeDimensional, Legend, Drafting }
-
-    public partial class ViewFamilyType : ElementType
-    {
-        public ViewFamily ViewFamily => (ViewFamily)Enum.Parse(typeof(ViewFamily), Get("viewFamily", "Invalid"));
-    }
+    public partial class ViewFamilyType : ElementType { }
 }

@@ -7,24 +7,16 @@ namespace Autodesk.Revit.DB
     public partial class XYZ
     {
         public static readonly XYZ Zero = new XYZ(0, 0, 0);
-        public static readonly XYZ BasisX = new XYZ(1, 0, 0);
-        public static readonly XYZ BasisY = new XYZ(0, 1, 0);
-        public static readonly XYZ BasisZ = new XYZ(0, 0, 1);
+        internal static readonly XYZ BasisZ = new XYZ(0, 0, 1);
         public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
+        internal double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public XYZ Normalize() { double l = GetLength(); return l == 0 ? this : new XYZ(X / l, Y / l, Z / l); }
-        public double DistanceTo(XYZ p) => (this - p).GetLength();
-        public double DotProduct(XYZ p) => X * p.X + Y * p.Y + Z * p.Z;
-        public XYZ CrossProduct(XYZ p) => new XYZ(Y * p.Z - Z * p.Y, Z * p.X - X * p.Z, X * p.Y - Y * p.X);
+        internal double DistanceTo(XYZ p) => (this - p).GetLength();
         public XYZ Add(XYZ p) => this + p;
-        public XYZ Subtract(XYZ p) => this - p;
-        public XYZ Multiply(double v) => this * v;
-        public XYZ Negate() => this * -1;
-        public bool IsAlmostEqualTo(XYZ p) => DistanceTo(p) < 1e-9;
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator *(XYZ a, double v) => new XYZ(a.X * v, a.Y * v, a.Z * v);
@@ -78,8 +70,6 @@ namespace Autodesk.Revit.DB
         }
         public override XYZ GetEndPoint(int index) => index == 0 ? start : end;
         public override double Length => start.DistanceTo(end);
-        public XYZ Direction => (end - start).Normalize();
-        public XYZ Origin => start;
     }
 
     public abstract partial class Location { }
@@ -87,7 +77,6 @@ namespace Autodesk.Revit.DB
     public partial class LocationPoint : Location
     {
         public XYZ Point { get; set; }
-        public double Rotation { get; set; }
     }
 
     public partial class LocationCurve : Location

@@ -77,7 +77,7 @@ namespace Autodesk.Revit.DB
             foreach (Parameter p in e.Params) x.Add(ParameterToXml(p, false));
             if (e is FamilySymbol fs) foreach (Parameter p in fs.InstanceParameterTemplates) x.Add(ParameterToXml(p, true));
             if (e.Loc is LocationPoint lp)
-                x.Add(new XElement("Point", new XAttribute("at", FormatXyz(lp.Point)), new XAttribute("rotation", lp.Rotation)));
+                x.Add(new XElement("Point", new XAttribute("at", FormatXyz(lp.Point))));
             if (e.Loc is LocationCurve lc)
                 x.Add(new XElement("Line", new XAttribute("start", FormatXyz(lc.Curve.GetEndPoint(0))), new XAttribute("end", FormatXyz(lc.Curve.GetEndPoint(1)))));
             if (e.Box != null)
@@ -145,7 +145,7 @@ namespace Autodesk.Revit.DB
                 else e.Params.Add(param);
             }
             XElement point = x.Element("Point"), line = x.Element("Line"), box = x.Element("Box");
-            e.Loc = point != null ? new LocationPoint { Point = ParseXyz((string)point.Attribute("at")), Rotation = (double?)point.Attribute("rotation") ?? 0 }
+            e.Loc = point != null ? new LocationPoint { Point = ParseXyz((string)point.Attribute("at")) }
                 : line != null ? new LocationCurve { Curve = Line.CreateBound(ParseXyz((string)line.Attribute("start")), ParseXyz((string)line.Attribute("end"))) }
                 : (Location)null;
             e.Box = box == null ? null : new BoundingBoxXYZ { Min = ParseXyz((string)box.Attribute("min")), Max = ParseXyz((string)box.Attribute("max")) };

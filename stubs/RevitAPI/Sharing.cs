@@ -39,7 +39,6 @@ namespace Autodesk.Revit.Creation
     {
         public CategorySet NewCategorySet() => new CategorySet();
         public InstanceBinding NewInstanceBinding(CategorySet categorySet) => new InstanceBinding(categorySet);
-        public TypeBinding NewTypeBinding(CategorySet categorySet) => new TypeBinding(categorySet);
     }
 }
 
@@ -83,9 +82,6 @@ namespace Autodesk.Revit.DB
                         GUID = Guid.Parse(f[1]),
                         Name = f[2],
                         Spec = f[3].ToUpperInvariant(),
-                        OwnerGroup = group,
-                        Visible = f.Length < 7 || f[6] != "0",
-                        Description = f.Length > 7 ? f[7] : "",
                         HideWhenNoValue = f.Length > 9 && f[9] == "1"
                     });
                 }
@@ -97,8 +93,6 @@ namespace Autodesk.Revit.DB
     public partial class DefinitionGroups : IEnumerable<DefinitionGroup>
     {
         internal readonly List<DefinitionGroup> List = new List<DefinitionGroup>();
-        public int Size => List.Count;
-        public DefinitionGroup get_Item(string name) => List.FirstOrDefault(g => g.Name == name);
         public IEnumerator<DefinitionGroup> GetEnumerator() => List.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -113,8 +107,6 @@ namespace Autodesk.Revit.DB
     public partial class Definitions : IEnumerable<Definition>
     {
         internal readonly List<Definition> List = new List<Definition>();
-        public int Size => List.Count;
-        public Definition get_Item(string name) => List.FirstOrDefault(d => d.Name == name);
         public IEnumerator<Definition> GetEnumerator() => List.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -122,8 +114,7 @@ namespace Autodesk.Revit.DB
     public partial class CategorySet : IEnumerable
     {
         internal readonly List<Category> List = new List<Category>();
-        public int Size => List.Count;
-        public bool IsEmpty => List.Count == 0;
+        internal bool IsEmpty => List.Count == 0;
         public bool Insert(Category category)
         {
             if (Contains(category)) return false;
@@ -153,7 +144,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Definitions bound to categories, kept in the order they were inserted.</summary>
-    public partial class BindingMap : IEnumerable
+    public partial class BindingMap
     {
         internal readonly List<KeyValuePair<Definition, Binding>> Entries = new List<KeyValuePair<Definition, Binding>>();
 
@@ -161,18 +152,14 @@ namespace Autodesk.Revit.DB
         static bool Same(Definition a, Definition b) =>
             a is ExternalDefinition ea && b is ExternalDefinition eb ? ea.GUID == eb.GUID : a.Name == b.Name;
 
-        public int Size => Entries.Count;
-        public bool IsEmpty => Entries.Count == 0;
         public Binding this[Definition key] => IndexOf(key) is int i && i >= 0 ? Entries[i].Value : null;
-        public bool Contains(Definition key) => IndexOf(key) >= 0;
+        bool Contains(Definition key) => IndexOf(key) >= 0;
 
         public bool Insert(Definition key, Binding item, ForgeTypeId groupTypeId)
         {
             if (Contains(key)) return false;
             return ReInsert(key, item, groupTypeId);
         }
-
-        public bool Insert(Definition key, Binding item) => Insert(key, item, GroupTypeId.Data);
 
         public bool ReInsert(Definition key, Binding item, ForgeTypeId groupTypeId)
         {
@@ -183,8 +170,6 @@ namespace Autodesk.Revit.DB
             if (i >= 0) Entries[i] = entry; else Entries.Add(entry);
             return true;
         }
-
-        public bool ReInsert(Definition key, Binding item) => ReInsert(key, item, GroupTypeId.Data);
 
         public bool Remove(Definition key)
         {
@@ -198,7 +183,6 @@ namespace Autodesk.Revit.DB
         internal Action Modifying;
 
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(Entries.ToList());
-        public IEnumerator GetEnumerator() => Entries.Select(e => e.Value).ToList().GetEnumerator();
 
         /// <summary>The bound definitions that apply to an element: instance bindings on instances,
         /// type bindings on types, of the element's category.</summary>
@@ -221,6 +205,5 @@ namespace Autodesk.Revit.DB
         public void Reset() => index = -1;
         public bool MoveNext() => ++index < entries.Count;
         public Definition Key => entries[index].Key;
-        public object Current => entries[index].Value;
     }
 }

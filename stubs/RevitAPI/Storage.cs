@@ -6,8 +6,6 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
-
     public partial class Schema
     {
         internal static readonly Dictionary<Guid, Schema> Registry = new Dictionary<Guid, Schema>();
@@ -17,7 +15,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         public string SchemaName { get; }
         public static Schema Lookup(Guid guid) => Registry.TryGetValue(guid, out Schema s) ? s : null;
         public Field GetField(string fieldName) => Fields.FirstOrDefault(f => f.FieldName == fieldName);
-        public IList<Field> ListFields() => Fields.ToList();
     }
 
     public partial class Field
@@ -36,8 +33,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         readonly List<Field> fields = new List<Field>();
         public SchemaBuilder(Guid guid) { this.guid = guid; }
         public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
-        public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
         {
             fields.Add(new Field(fieldName, fieldType));

@@ -21,11 +21,6 @@ namespace Autodesk.Revit.DB
     {
         public ViewType ViewType => (ViewType)Enum.Parse(typeof(ViewType), Get("viewType", "Undefined"));
         public bool IsTemplate => Get("template", "0") == "1";
-        public bool CropBoxActive
-        {
-            get => Get("cropActive", "1") == "1";
-            set { Document.CheckModifiable(); SetData("cropActive", value ? "1" : "0"); }
-        }
 
         public int Scale
         {
@@ -71,7 +66,7 @@ namespace Autodesk.Revit.DB
         internal bool Shows(Element e)
         {
             BoundingBoxXYZ crop = CropBox;
-            if (crop == null || !CropBoxActive) return true;
+            if (crop == null || Get("cropActive", "1") != "1") return true;
             return e.Box.Min.X <= crop.Max.X && e.Box.Max.X >= crop.Min.X && e.Box.Min.Y <= crop.Max.Y && e.Box.Max.Y >= crop.Min.Y;
         }
     }
@@ -132,8 +127,8 @@ namespace Autodesk.Revit.DB
             return sheet;
         }
 
-        public ISet<ElementId> GetAllPlacedViews() =>
-            new HashSet<ElementId>(Document.Elements.Values.OfType<Viewport>().Where(v => v.SheetId == Id).Select(v => v.ViewId));
+        internal ISet<ElementId> GetAllPlacedViews() =>
+            new HashSet<ElementId>(Document.Elements.Values.OfType<Viewport>().Where(v => v.OwnerView == Id).Select(v => v.ViewId));
     }
 
     public partial class FamilySymbol
@@ -145,7 +140,6 @@ namespace Autodesk.Revit.DB
 
     public partial class Viewport : Element
     {
-        public ElementId SheetId => OwnerView;
         public ElementId ViewId => new ElementId(long.Parse(Get("viewId", "-1"), CultureInfo.InvariantCulture));
 
         public static bool CanAddViewToSheet(Document document, ElementId viewSheetId, ElementId viewId)
@@ -168,7 +162,7 @@ namespace Autodesk.Revit.DB
 
         View View => Document.GetElement(ViewId) as View;
 
-        public XYZ GetBoxCenter() => ModelFile.ParseXyz(Get("center", "0,0,0"));
+        internal XYZ GetBoxCenter() => ModelFile.ParseXyz(Get("center", "0,0,0"));
 
         public void SetBoxCenter(XYZ newCenterPoint)
         {
