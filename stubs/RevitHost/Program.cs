@@ -112,7 +112,7 @@ public static class Program
             else if (!args[i].StartsWith("--")) model = args[i];
             else
             {
-                Console.Error.WriteLine("usage: RevitHost.exe [--addin PATH.addin] [--command CLASSNAME] [MODEL.xml]");
+                Console.Error.WriteLine("usage: RevitHost.exe [--addin PATH.addin] [--command CLASSNAME] [MODEL.rvt]");
                 return 2;
             }
         }
