@@ -38,16 +38,19 @@ namespace Autodesk.Revit.DB
         internal double GetDouble(string key) => double.Parse(Get(key, "0"), CultureInfo.InvariantCulture);
         internal void SetData(string key, object value) => Data[key] = Convert.ToString(value, CultureInfo.InvariantCulture);
 
-        /// <summary>Own parameters, then the shared parameters bound to this element's category.</summary>
+        /// <summary>Own parameters, then the shared parameters bound to this element's category;
+        /// a parameter whose binding was removed goes with its value.</summary>
         internal IEnumerable<Parameter> AllParameters()
         {
             if (Document != null)
             {
-                foreach (Definition def in Document.ParameterBindings.DefinitionsBoundTo(this))
+                List<Definition> bound = Document.ParameterBindings.DefinitionsBoundTo(this).ToList();
+                Params.RemoveAll(p => p.FromBinding && !bound.Any(d => d.Name == p.Definition.Name));
+                foreach (Definition def in bound)
                     if (!Params.Any(p => p.Definition.Name == def.Name))
                         Params.Add(new Parameter(this, def, def.StorageType, null, false) { FromBinding = true });
             }
-            return Params.Where(p => !p.FromBinding || Document.ParameterBindings.DefinitionsBoundTo(this).Any(d => d.Name == p.Definition.Name)).ToList();
+            return Params.ToList();
         }
 
         public Parameter LookupParameter(string name) => AllParameters().FirstOrDefault(p => p.Definition.Name == name);

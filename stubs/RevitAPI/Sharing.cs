@@ -22,8 +22,8 @@ namespace Autodesk.Revit.ApplicationServices
             return doc;
         }
 
-        /// <summary>Reads the file named by SharedParametersFilename; null when it is not set or
-        /// missing.</summary>
+        /// <summary>Reads the file named by SharedParametersFilename; null when it is not set,
+        /// missing or not in the shared-parameter format.</summary>
         public DefinitionFile OpenSharedParameterFile()
         {
             if (string.IsNullOrWhiteSpace(SharedParametersFilename) || !File.Exists(SharedParametersFilename))
@@ -66,7 +66,8 @@ namespace Autodesk.Revit.DB
         {
             var file = new DefinitionFile { Filename = path };
             var groupsById = new Dictionary<string, DefinitionGroup>();
-            foreach (string line in File.ReadAllLines(path))
+            string[] lines = File.ReadAllLines(path);
+            foreach (string line in lines)
             {
                 string[] f = line.Split('\t');
                 if (f[0] == "GROUP" && f.Length >= 3)
@@ -86,7 +87,7 @@ namespace Autodesk.Revit.DB
                     });
                 }
             }
-            return file;
+            return lines.Any(l => l.StartsWith("*PARAM\t", StringComparison.Ordinal)) ? file : null;
         }
     }
 
