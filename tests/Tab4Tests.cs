@@ -12,7 +12,7 @@ namespace VALVINO.Tests;
 public class Tab4Tests
 {
     /// <summary>Opens the window on the Review tab with the given families checked and wall
-    /// 1001 given an explicit IFC class and a comment.</summary>
+    /// 1001 given a comment.</summary>
     static Harness Open(params string[] families)
     {
         var h = new Harness(tab: 4);
@@ -20,7 +20,6 @@ public class Tab4Tests
         {
             t.Start();
             Element wall = h.Doc.GetElement(new ElementId(1001L));
-            wall.LookupParameter("Tipo predefinito IFC").Set("IfcWall");
             wall.LookupParameter("Commenti").Set("Portante");
             t.Commit();
         }
@@ -38,22 +37,22 @@ public class Tab4Tests
     [Fact]
     public void RequirementsLoadFromCsvAndIdsAndAreCleared()
     {
-        using var h = Open("Muri");
+        using var h = Open("Muri", "Porta singola");
         h.Files.Enqueue(h.PathOf("requisiti.csv"));
         h.Click("BtnLoadReviewCsv_Click");
-        Assert.Equal(new[] { "Famiglia", "Tipo", "Categoria", "ID", "Classe IFC", "Commenti", "Stato" }, Columns(h));
+        Assert.Equal(new[] { "Famiglia", "Tipo", "Categoria", "ID", "Classe IFC", "Codice WBS", "Commenti", "Larghezza", "Stato" }, Columns(h));
         Assert.Equal("CSV modello dati caricato per la Review.", h.Dialogs.Last());
 
         h.Answer = DialogResult.No;
         h.Files.Enqueue(h.PathOf("requisiti.ids"));
         h.Click("BtnLoadReviewIds_Click");
-        Assert.Equal(7, Grid(h).Columns.Count);
+        Assert.Equal(9, Grid(h).Columns.Count);
         h.Answer = DialogResult.Yes;
         h.Files.Enqueue(h.PathOf("requisiti.ids"));
         h.Click("BtnLoadReviewIds_Click");
         Assert.Equal(new[] { "Famiglia", "Tipo", "Categoria", "ID", "Classe IFC", "Codice WBS", "Commenti", "Stato" }, Columns(h));
         Assert.Equal("NON ASSEGNATO", Cell(h, "1001", "Codice WBS"));
-        Assert.Equal("", Cell(h, "1002", "Codice WBS"));
+        Assert.Equal("", Cell(h, "1201", "Codice WBS"));
 
         h.Reopen(4);
         Generate(h);
@@ -81,7 +80,7 @@ public class Tab4Tests
             Grid(h).Rows.Cast<DataGridViewRow>().Select(r => (string)r.Cells["ID"].Value));
         Assert.Equal(new[] { "IfcWall", "Portante", "", "COMPLETO" },
             new[] { "Classe IFC", "Commenti", "Codice WBS", "Stato" }.Select(c => Cell(h, "1001", c)));
-        Assert.Equal(new[] { "", "", "INCOMPLETO" }, new[] { "Classe IFC", "Commenti", "Stato" }.Select(c => Cell(h, "1002", c)));
+        Assert.Equal(new[] { "IfcWall", "", "INCOMPLETO" }, new[] { "Classe IFC", "Commenti", "Stato" }.Select(c => Cell(h, "1002", c)));
         Assert.Equal(new[] { "0.8", "NON ASSEGNATO", "" }, new[] { "Larghezza", "Codice WBS", "Commenti" }.Select(c => Cell(h, "1203", c)));
         Assert.Equal(System.Drawing.Color.LightSalmon, Grid(h).Rows[5].Cells[Array.IndexOf(Columns(h), "Codice WBS")].Style.BackColor);
     }
