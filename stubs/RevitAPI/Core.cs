@@ -1,5 +1,5 @@
-// Stand-in for Revit's API (not Revit's code): ids, elements, parameters, categories and the
-// in-memory document that the add-in works on. Only the members the add-in calls are here.
+// Stand-in for Revit's API (not Revit's code): ids, categories, parameter definitions and
+// parameters. Only the members the add-in calls are here.
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
-// Stand-in for Revit's API (not Revit's code): the element base class and the element classes
-// the add-in reads. Class-specific values live in Data and are kept in the model file.
+// Stand-in for Revit's API (not Revit's code): the element base class, element types and the
+// project information. Class-specific values live in Data and are kept in the model file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
