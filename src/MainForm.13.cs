@@ -27,48 +27,12 @@ namespace VALVINO
 
             foreach (LayoutPlacedItem item in items)
             {
-                if (item == null || item.Element == null)
+                if (item == null || !(item.Element is Viewport || item.Element is ScheduleSheetInstance))
                     continue;
 
-                double x;
-                double y;
-                double w;
-                double h;
-
-                if (item.Element is Viewport)
-                {
-                    Outline o = (item.Element as Viewport).GetBoxOutline();
-
-                    x = o.MinimumPoint.X;
-                    y = o.MinimumPoint.Y;
-                    w = o.MaximumPoint.X - o.MinimumPoint.X;
-                    h = o.MaximumPoint.Y - o.MinimumPoint.Y;
-                }
-                else if (item.Element is ScheduleSheetInstance)
-                {
-                    BoundingBoxXYZ bb =
-                        item.Element.get_BoundingBox(sheet);
-
-                    if (bb == null)
-                        continue;
-
-                    x = bb.Min.X;
-                    y = bb.Min.Y;
-                    w = bb.Max.X - bb.Min.X;
-                    h = bb.Max.Y - bb.Min.Y;
-                }
-                else
-                {
-                    continue;
-                }
-
-                rects.Add(new PreviewRect
-                {
-                    X = x,
-                    Y = y,
-                    W = w,
-                    H = h
-                });
+                PreviewRect rect = GetPlacedItemRect(sheet, item.Element);
+                if (rect != null)
+                    rects.Add(rect);
             }
 
             for (int i = 0; i < rects.Count; i++)
