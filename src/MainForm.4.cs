@@ -643,6 +643,9 @@ namespace VALVINO
             // families are selected.
             string selectedName = GetSelectedCompileFamilyNames().FirstOrDefault();
             if (string.IsNullOrWhiteSpace(selectedName)) return;
+            // The row handlers fired by the restore's own Text changes must not save the
+            // half-restored rows over the saved choices that are still to be read.
+            restoringCompileChoices = true;
 
             if (savedTextParamsByFamily.ContainsKey(selectedName))
             {
@@ -686,6 +689,7 @@ namespace VALVINO
                 numSequenceDigits.Value = Math.Max(numSequenceDigits.Minimum,
                     Math.Min(numSequenceDigits.Maximum,
                         (decimal)savedSequenceDigitsByFamily[selectedName]));
+            restoringCompileChoices = false;
 
             SyncCompileRowsFromModel();
         }

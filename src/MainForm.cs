@@ -74,6 +74,7 @@ namespace VALVINO
         bool updatingCompileDropdownItems = false;
         bool allowCheckedListToggle = false;
         bool suppressCompileFamilyUpdate = false;
+        bool restoringCompileChoices = false;
         const string MixedTextValuePlaceholder = "<valori diversi>";
         List<ComboBox> textParamCombos = new List<ComboBox>();
         List<TextBox> textValueBoxes = new List<TextBox>();

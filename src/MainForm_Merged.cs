@@ -103,6 +103,7 @@ namespace VALVINO
         }
 private void SaveCompileParameterChoices()
         {
+            if (restoringCompileChoices) return;
             if (cmbIfcPredefinedType != null) savedIfcPredefinedType = cmbIfcPredefinedType.Text;
             if (cmbIfcExport != null) savedIfcExport = cmbIfcExport.Text;
 

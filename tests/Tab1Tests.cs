@@ -111,7 +111,24 @@ public class Tab1Tests
         Assert.Equal("96", El(h, 1101).LookupParameter("Area netta").AsValueString());
         Assert.All(h.Get<List<Button>>("numericClearButtons").Take(2), b => Assert.True(b.Visible));
         Assert.Equal(new[] { "Valori numerici assegnati!" }, h.Dialogs);
+
+        // Every choice of the tab comes back on the saved model, and checking another family and unchecking it keeps them.
+        Choose(TextCombos(h)[0], "Commenti");
+        Choose(h.Get<ComboBox>("cmbSequenceParam"), "Contrassegno");
+        h.Get<TextBox>("txtSequencePrefix").Text = "NR-";
+        h.Get<NumericUpDown>("numSequenceDigits").Value = 3;
+        Choose(h.Get<ComboBox>("cmbIfcPredefinedType"), "IfcWall");
+        Choose(h.Get<ComboBox>("cmbIfcExport"), "NO");
+        object saved = Choices(h);
+        h.Reopen(1);
+        Assert.Equal(saved, Choices(h));
+        Check(h, true, "Porta singola (Porte)");
+        Check(h, false, "Porta singola (Porte)");
+        Assert.Equal(saved, Choices(h));
     }
+
+    static object Choices(Harness h) => (string.Join("|", TextCombos(h).Concat(NumericCombos(h)).Select(c => c.Text)), h.Get<ComboBox>("cmbSequenceParam").Text,
+        h.Get<TextBox>("txtSequencePrefix").Text, h.Get<NumericUpDown>("numSequenceDigits").Value, h.Get<ComboBox>("cmbIfcPredefinedType").Text, h.Get<ComboBox>("cmbIfcExport").Text);
 
     [Fact]
     public void NumberInstancesNumbersTheCheckedInstancesInIdOrder()
