@@ -44,14 +44,16 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        /// <summary>The view's extent on paper, in feet: the crop box divided by the scale.</summary>
+        /// <summary>The view's extent on paper, in feet, centred on zero: the crop box divided by
+        /// the scale; with no crop box, the width and height in the model file (a schedule's), or
+        /// half a foot.</summary>
         public BoundingBoxUV Outline
         {
             get
             {
                 BoundingBoxXYZ crop = CropBox;
-                if (crop == null) return new BoundingBoxUV(0, 0, 0.5, 0.5);
-                double w = Math.Abs(crop.Max.X - crop.Min.X) / Scale, h = Math.Abs(crop.Max.Y - crop.Min.Y) / Scale;
+                double w = crop == null ? double.Parse(Get("width", "0.5"), CultureInfo.InvariantCulture) : Math.Abs(crop.Max.X - crop.Min.X) / Scale;
+                double h = crop == null ? double.Parse(Get("height", "0.5"), CultureInfo.InvariantCulture) : Math.Abs(crop.Max.Y - crop.Min.Y) / Scale;
                 return new BoundingBoxUV(-w / 2, -h / 2, w / 2, h / 2);
             }
         }
