@@ -335,19 +335,22 @@ private void SaveCompileParameterChoices()
                 if (scelta != DialogResult.Yes) return;
             }
 
-            // The paths are switched before parsing. If the IDS fails to load, the CSV path is
-            // already cleared, and nothing is saved to the model.
-            assignedParameterIdsPath = dialog.FileName;
-            assignedParameterCsvPath = "";
+            // The paths are switched only once the IDS is read. If it fails to load, the earlier
+            // requirements come back, the paths stay as they were, and nothing is saved to the model.
+            List<RowData> previousRequirements = previewData.ToList();
             try
             {
-                LoadReviewParameterRequirementsFromIds(assignedParameterIdsPath);
+                LoadReviewParameterRequirementsFromIds(dialog.FileName);
             }
             catch (Exception ex)
             {
+                previewData.Clear();
+                previewData.AddRange(previousRequirements);
                 MessageBox.Show("IDS non leggibile: " + ex.Message);
                 return;
             }
+            assignedParameterIdsPath = dialog.FileName;
+            assignedParameterCsvPath = "";
             SaveSheetLayoutsToModel();
 
             if (clbReviewFamilies.CheckedItems.Count > 0)

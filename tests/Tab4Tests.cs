@@ -65,6 +65,25 @@ public class Tab4Tests
     }
 
     [Fact]
+    public void AnUnreadableIdsIsRefusedAndTheEarlierRequirementsStay()
+    {
+        using var h = Open("Muri");
+        h.Files.Enqueue(h.PathOf("requisiti.csv"));
+        h.Click("BtnLoadReviewCsv_Click");
+        h.Answer = DialogResult.Yes;
+        h.Files.Enqueue(h.Write("non_ids.ids", "non e un file IDS"));
+        h.Click("BtnLoadReviewIds_Click");
+        Assert.StartsWith("IDS non leggibile: ", h.Dialogs.Last());
+        Generate(h);
+        Assert.Contains("Commenti", Columns(h));
+
+        h.Reopen(4);
+        Assert.Equal(new[] { "Muri" }, h.Get<CheckedListBox>("clbReviewFamilies").CheckedItems.Cast<string>());
+        Generate(h);
+        Assert.Contains("Commenti", Columns(h));
+    }
+
+    [Fact]
     public void AbacoListsCheckedFamiliesWithTheirState()
     {
         using var h = Open();
