@@ -111,10 +111,10 @@ public partial class MainForm: Form
         double w,
         double h)
     {
-        // Same mapping as DimensionPreviewRectToScreen, with the Y axis flipped.
-        int px = canvas.Left + (int)(((x - minX) / w) * canvas.Width);
-        int py = canvas.Top + (int)(((maxY - y) / h) * canvas.Height);
-        return new Point(px, py);
+        // The corner of a zero-size rectangle at the point: DimensionPreviewRectToScreen places
+        // it by the same mapping, with the Y axis flipped.
+        return DimensionPreviewRectToScreen(
+            new DimensionPreviewRect { X = x, Y = y }, canvas, minX, minY, maxX, maxY, w, h).Location;
     }
 
     string GetSmartDimensionViewMode(View view)
