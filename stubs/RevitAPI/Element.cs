@@ -35,7 +35,7 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ get_BoundingBox(View view) => Box == null ? null : new BoundingBoxXYZ { Min = Box.Min, Max = Box.Max };
 
         internal string Get(string key, string fallback = "") => Data.TryGetValue(key, out string v) ? v : fallback;
-        internal double GetDouble(string key) => double.Parse(Get(key, "0"), CultureInfo.InvariantCulture);
+        internal double GetDouble(string key, string fallback = "0") => double.Parse(Get(key, fallback), CultureInfo.InvariantCulture);
         internal void SetData(string key, object value) => Data[key] = Convert.ToString(value, CultureInfo.InvariantCulture);
 
         /// <summary>Own parameters, then the shared parameters bound to this element's category;

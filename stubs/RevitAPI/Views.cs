@@ -52,8 +52,8 @@ namespace Autodesk.Revit.DB
             get
             {
                 BoundingBoxXYZ crop = CropBox;
-                double w = crop == null ? double.Parse(Get("width", "0.5"), CultureInfo.InvariantCulture) : Math.Abs(crop.Max.X - crop.Min.X) / Scale;
-                double h = crop == null ? double.Parse(Get("height", "0.5"), CultureInfo.InvariantCulture) : Math.Abs(crop.Max.Y - crop.Min.Y) / Scale;
+                double w = crop == null ? GetDouble("width", "0.5") : Math.Abs(crop.Max.X - crop.Min.X) / Scale;
+                double h = crop == null ? GetDouble("height", "0.5") : Math.Abs(crop.Max.Y - crop.Min.Y) / Scale;
                 return new BoundingBoxUV(-w / 2, -h / 2, w / 2, h / 2);
             }
         }
