@@ -354,7 +354,7 @@ private void GetViewPreviewSize(SheetLayoutData layout, View view, double sheetW
             double outlineH = Math.Abs(outline.Max.V - outline.Min.V);
             if (outlineW > 0.01 && outlineH > 0.01)
             {
-                double currentScale = Math.Max(1, GetViewScaleForList(view));
+                double currentScale = Math.Max(1, view.Scale);
                 // The outline is measured at the view's current scale, so it is multiplied by
                 // current/target. Example: outline 0.4 at 1:100 with target 50 gives factor 2, so
                 // 0.8.

@@ -192,8 +192,10 @@ public class Tab2Tests
     public void CreateMakesTheTickedSheetsWithTitleBlockAndViewsWherePlaced()
     {
         using var h = Open();
-        AddViews(h, P, "Piano terra");
+        AddViews(h, P, "Piano terra", "Modello 3D");
         XYZ at = Center(Rect(h, P, "Piano terra"));
+        object model = Rect(h, P, "Modello 3D");
+        string state = Col(h, "Stato")[0];
         AddViews(h, "Abaco porte", "Sezione A", "Abaco porte");
         Create(h, 0, 2);
 
@@ -202,11 +204,14 @@ public class Tab2Tests
         ViewSheet plan = Sheet(h, P), abaco = Sheet(h, "Abaco porte");
         Assert.Equal("A1", TitleBlock(h, plan).Symbol.Name);
         Assert.Equal("A3", TitleBlock(h, abaco).Symbol.Name);
-        Viewport vp = Assert.Single(Viewports(h, plan));
-        Assert.Equal("Piano terra", h.Doc.GetElement(vp.ViewId).Name);
-        Outline box = vp.GetBoxOutline();
+        Outline box = Viewports(h, plan).Single(v => h.Doc.GetElement(v.ViewId).Name == "Piano terra").GetBoxOutline();
         Assert.Equal(at.X, (box.MinimumPoint.X + box.MaximumPoint.X) / 2, 6);
         Assert.Equal(at.Y, (box.MinimumPoint.Y + box.MaximumPoint.Y) / 2, 6);
+        // A 3D view is drawn at the size of its viewport, so the margin check agrees after creation.
+        box = Viewports(h, plan).Single(v => h.Doc.GetElement(v.ViewId).Name == "Modello 3D").GetBoxOutline();
+        Assert.Equal(D(model, "W"), box.MaximumPoint.X - box.MinimumPoint.X, 6);
+        Assert.Equal(D(model, "H"), box.MaximumPoint.Y - box.MinimumPoint.Y, 6);
+        Assert.Equal(state, Col(h, "Stato")[0]);
         Assert.Equal("Sezione A", h.Doc.GetElement(Assert.Single(Viewports(h, abaco)).ViewId).Name);
         Assert.Single(On<ScheduleSheetInstance>(h, abaco));
 

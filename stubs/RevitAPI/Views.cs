@@ -29,8 +29,21 @@ namespace Autodesk.Revit.DB
             {
                 Document.CheckModifiable();
                 if (value < 1 || value > 24000) throw new ArgumentOutOfRangeException(nameof(value));
-                SetData("scale", value);
+                SetScale(value);
             }
+        }
+
+        /// <summary>A view with no crop box other than a schedule keeps its extent in the model, so
+        /// its width and height on paper follow the scale.</summary>
+        private void SetScale(int value)
+        {
+            if (CropBox == null && ViewType != ViewType.Schedule && Data.ContainsKey("width"))
+            {
+                double factor = (double)Scale / value;
+                SetData("width", GetDouble("width") * factor);
+                SetData("height", GetDouble("height") * factor);
+            }
+            SetData("scale", value);
         }
 
         public BoundingBoxXYZ CropBox
@@ -45,8 +58,8 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>The view's extent on paper, in feet, centred on zero: the crop box divided by
-        /// the scale; with no crop box, the width and height in the model file (a schedule's), or
-        /// half a foot.</summary>
+        /// the scale; with no crop box, the width and height in the model file (a schedule's or a 3D
+        /// view's), or half a foot.</summary>
         public BoundingBoxUV Outline
         {
             get
@@ -61,7 +74,7 @@ namespace Autodesk.Revit.DB
         internal override void ParameterChanged(Parameter parameter)
         {
             if (parameter.Definition is InternalDefinition d && d.BuiltInParameter == BuiltInParameter.VIEW_SCALE)
-                SetData("scale", parameter.AsInteger());
+                SetScale(parameter.AsInteger());
         }
 
         /// <summary>Whether an element is seen in the view: inside the crop box in plan.</summary>
