@@ -22,7 +22,7 @@ namespace VALVINO.Resolver {
     internal static string OneLine(string value) { return Spaces.Replace(value ?? "", " ").Trim(); }
     internal static string ModelName(BcfModelReference model) {
       var name = model.FileName;
-      if (string.IsNullOrWhiteSpace(name)) { Uri parsed; name = Uri.TryCreate(model.Reference, UriKind.Absolute, out parsed) ? parsed.AbsolutePath : model.Reference; }
+      if (string.IsNullOrWhiteSpace(name)) { Uri parsed; name = Uri.TryCreate(model.Reference, UriKind.Absolute, out parsed) ? Uri.UnescapeDataString(parsed.AbsolutePath) : model.Reference; }
       name = OneLine((name ?? "").Replace('\\', '/').Split('/').Last());
       if (name.EndsWith(".ifc", StringComparison.OrdinalIgnoreCase)) name = name.Substring(0, name.Length - 4);
       return name == "" && model.IfcProject != "" ? "IFC " + model.IfcProject : name;

@@ -151,9 +151,9 @@ namespace VALVINO.Resolver {
           ElementType type = document.GetElement(element.GetTypeId()) as ElementType;
           string guid = element.get_Parameter(BuiltInParameter.IFC_GUID)?.AsString() ?? "";
           // The authoring-tool id is compared with the element id in invariant culture, so digit
-          // grouping or locale never affects matching.
+          // grouping or locale never affects matching, and with the element's UniqueId.
           string application = element.Id.Value.ToString(CultureInfo.InvariantCulture);
-          if (guids.Contains(guid) || applications.Contains(application)) index.AddHost(element, type, guid, application);
+          if (guids.Contains(guid) || applications.Contains(application) || applications.Contains(element.UniqueId)) index.AddHost(element, type, guid, application);
           FamilyInstance instance = element as FamilyInstance;
           if (instance != null) {
             foreach (ElementId childId in instance.GetSubComponentIds()) {
@@ -162,7 +162,7 @@ namespace VALVINO.Resolver {
               if (child == null || child.Id.Value <= 0) continue;
               string childGuid = child.get_Parameter(BuiltInParameter.IFC_GUID)?.AsString() ?? "";
               string childApplication = child.Id.Value.ToString(CultureInfo.InvariantCulture);
-              if (guids.Contains(childGuid) || applications.Contains(childApplication)) index.AddSub(element, child.Id, childGuid, childApplication);
+              if (guids.Contains(childGuid) || applications.Contains(childApplication) || applications.Contains(child.UniqueId)) index.AddSub(element, child.Id, childGuid, childApplication);
             }
           }
           // Elements without an IFC GUID go into the fallback index, so components can still match
