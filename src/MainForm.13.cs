@@ -231,8 +231,8 @@ namespace VALVINO
 
         private void ClearSheetContent(ViewSheet sheet)
         {
-            // Only viewports and schedule instances are collected; the title block and other sheet
-            // elements remain.
+            // Only viewports and schedule instances are collected; the title block, its revision
+            // schedule and other sheet elements remain.
             List<ElementId> viewportIds = new FilteredElementCollector(_doc, sheet.Id)
                 .OfClass(typeof(Viewport))
                 .Cast<Viewport>()
@@ -242,6 +242,7 @@ namespace VALVINO
             List<ElementId> scheduleInstanceIds = new FilteredElementCollector(_doc, sheet.Id)
                 .OfClass(typeof(ScheduleSheetInstance))
                 .Cast<ScheduleSheetInstance>()
+                .Where(x => !x.IsTitleblockRevisionSchedule)
                 .Select(x => x.Id)
                 .ToList();
 
@@ -748,7 +749,9 @@ namespace VALVINO
             RefreshSheetGridFromSavedData();
             pnlSheetPreview.Invalidate();
 
-            MessageBox.Show(existingLayouts.Count > 0
+            MessageBox.Show(createdCount == 0
+                ? "Nessuna tavola creata: cartiglio non trovato per il formato."
+                : existingLayouts.Count > 0
                 ? "Nuove tavole create. Alcune tavole selezionate esistevano gia: per quelle usa SALVA SETUP."
                 : "Tavole create senza duplicati.");
         }

@@ -553,7 +553,7 @@ namespace VALVINO
                 return;
             }
 
-            FolderBrowserDialog folderDialog = new FolderBrowserDialog();
+            using FolderBrowserDialog folderDialog = new FolderBrowserDialog();
             folderDialog.Description = "Scegli dove esportare i PDF delle tavole selezionate";
 
             if (folderDialog.ShowDialog() != DialogResult.OK)
@@ -609,11 +609,20 @@ namespace VALVINO
                         MessageBoxIcon.Warning) != DialogResult.Yes)
                     return;
 
-                // Existing files are deleted only after the user answers Yes. A No answer aborts
-                // the whole export before anything is written.
-                foreach (var file in plannedFiles.Where(x => File.Exists(x.FilePath)))
+                // Existing files are deleted only after the user answers Yes. A No answer, or a file
+                // that cannot be deleted (open in a viewer), aborts the whole export before anything
+                // is written.
+                try
                 {
-                    File.Delete(file.FilePath);
+                    foreach (var file in plannedFiles.Where(x => File.Exists(x.FilePath)))
+                    {
+                        File.Delete(file.FilePath);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show("Impossibile sostituire i PDF esistenti: chiudili se sono aperti e riprova.\n\n" + ex.Message);
+                    return;
                 }
             }
 
@@ -709,7 +718,8 @@ namespace VALVINO
                 return null;
 
             // A match on the stored unique id of the created sheet is tried first. Only then does
-            // the lookup fall back to the first layout matching by number, name or title.
+            // the lookup fall back to the first layout matching by number, which is unique among
+            // sheets, and then by name or title.
             var byUniqueId = savedSheetLayouts.FirstOrDefault(l =>
                 l.CreatedSheetUniqueId == sheet.UniqueId);
 
@@ -717,7 +727,7 @@ namespace VALVINO
                 return byUniqueId;
 
             return savedSheetLayouts.FirstOrDefault(l =>
-                l.SheetNumber == sheet.SheetNumber ||
+                l.SheetNumber == sheet.SheetNumber) ?? savedSheetLayouts.FirstOrDefault(l =>
                 l.SheetName == sheet.Name ||
                 l.SheetTitle == sheet.Name);
         }

@@ -422,6 +422,8 @@ namespace VALVINO
             if (externalDefinition != null)
                 externalGuid = externalDefinition.GUID;
 
+            // A name match is kept aside, so a GUID match later in the map still wins.
+            Definition byName = null;
             DefinitionBindingMapIterator iterator = _doc.ParameterBindings.ForwardIterator();
             iterator.Reset();
             while (iterator.MoveNext())
@@ -434,11 +436,11 @@ namespace VALVINO
                 if (externalGuid.HasValue && boundExternal != null && boundExternal.GUID == externalGuid.Value)
                     return boundDefinition;
 
-                if (Normalize(boundDefinition.Name) == normalizedName)
-                    return boundDefinition;
+                if (byName == null && Normalize(boundDefinition.Name) == normalizedName)
+                    byName = boundDefinition;
             }
 
-            return null;
+            return byName;
         }
 
         /// <summary>

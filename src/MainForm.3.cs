@@ -48,7 +48,7 @@ namespace VALVINO
             // The category is given as a raw numeric id and is not named by the enum here, so it
             // must stay in step with the category actually meant for railings.
             if (familyName == "Ringhiere") return GetModelElementsByBuiltInCategory((BuiltInCategory)(-2000175));
-            if (familyName == "Solido topografico") return GetModelElementsByBuiltInCategory(BuiltInCategory.OST_Topography);
+            if (familyName == "Solido topografico") return GetModelElementsByBuiltInCategory(BuiltInCategory.OST_Toposolid);
             // The exact-label checks above must stay before these prefix checks. The bare labels
             // carry no " - " suffix, so either order would match them the same way, but the prefix
             // form needs the suffix to extract a type name.
@@ -173,7 +173,7 @@ namespace VALVINO
             if (familyName == "Facciate continue") return new FilteredElementCollector(_doc).OfClass(typeof(Wall)).Cast<Wall>().Where(x => IsCurtainWall(x)).Cast<Element>().ToList();
             if (familyName == "Bordi solaio") return GetModelElementsByBuiltInCategory(BuiltInCategory.OST_EdgeSlab);
             if (familyName == "Ringhiere") return GetModelElementsByBuiltInCategory((BuiltInCategory)(-2000175));
-            if (familyName == "Solido topografico") return GetModelElementsByBuiltInCategory(BuiltInCategory.OST_Topography);
+            if (familyName == "Solido topografico") return GetModelElementsByBuiltInCategory(BuiltInCategory.OST_Toposolid);
             if (familyName.StartsWith("Muri - ")) { var tn = familyName.Substring("Muri - ".Length); return new FilteredElementCollector(_doc).OfClass(typeof(Wall)).Cast<Wall>().Where(x => { var wt = _doc.GetElement(x.GetTypeId()) as WallType; return wt != null && wt.Name == tn; }).Cast<Element>().ToList(); }
             if (familyName.StartsWith("Pavimenti - ")) { var tn = familyName.Substring("Pavimenti - ".Length); return new FilteredElementCollector(_doc).OfClass(typeof(Floor)).Cast<Floor>().Where(x => { var mt = _doc.GetElement(x.GetTypeId()) as FloorType; return mt != null && mt.Name == tn; }).Cast<Element>().ToList(); }
             if (familyName.StartsWith("Tetti - ")) { var tn = familyName.Substring("Tetti - ".Length); return new FilteredElementCollector(_doc).OfClass(typeof(RoofBase)).Cast<RoofBase>().Where(x => { var rt = _doc.GetElement(x.GetTypeId()) as RoofType; return rt != null && rt.Name == tn; }).Cast<Element>().ToList(); }

@@ -357,8 +357,8 @@ namespace VALVINO
                 string catName = fi.Category != null ? fi.Category.Name.ToLower() : "";
                 // The category is matched by Italian and English substrings, since category names
                 // follow the interface language.
-                if (catName.Contains("porta") || catName.Contains("door") ||
-                    catName.Contains("finestra") || catName.Contains("window"))
+                if (catName.Contains("porta") || catName.Contains("porte") || catName.Contains("door") ||
+                    catName.Contains("finestra") || catName.Contains("finestre") || catName.Contains("window"))
                 {
                     AddNativeGeometryNameIfBuiltInExists(
                         result, element, "Altezza", BuiltInParameter.DOOR_HEIGHT);
@@ -472,8 +472,8 @@ namespace VALVINO
 
             string catName = category.Name == null ? "" : category.Name.ToLower();
 
-            if (catName.Contains("porta") || catName.Contains("door") ||
-                catName.Contains("finestra") || catName.Contains("window"))
+            if (catName.Contains("porta") || catName.Contains("porte") || catName.Contains("door") ||
+                catName.Contains("finestra") || catName.Contains("finestre") || catName.Contains("window"))
             {
                 result.Add("Altezza");
                 result.Add("Larghezza");

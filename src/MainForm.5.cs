@@ -277,9 +277,9 @@ namespace VALVINO
             if (lblSequenceExample == null) return;
             string prefix = txtSequencePrefix != null ? txtSequencePrefix.Text : "";
             int digits = numSequenceDigits != null ? (int)numSequenceDigits.Value : 1;
-            // The preview always starts at 1, matching the counter used by BtnApplySequence_Click;
-            // with 3 digits and prefix "A" it reads "A001 ... Ax".
-            string first = ((int)1).ToString().PadLeft(digits, '0');
+            // The preview starts at the start value, 1 unless changed, matching the counter used by
+            // BtnApplySequence_Click; with 3 digits and prefix "A" it reads "A001 ... Ax".
+            string first = (numSequenceStart != null ? (int)numSequenceStart.Value : 1).ToString().PadLeft(digits, '0');
             lblSequenceExample.Text = "Esempio: " + prefix + first + " ... " + prefix + "x";
         }
 
@@ -514,9 +514,9 @@ namespace VALVINO
             preserveParameterSelections = true;
             UpdateParameterDropdowns();
             preserveParameterSelections = false;
-            // Closing only hides the popup, so its rows, which were added to the shared row lists,
-            // keep living controls behind them.
-            popup.FormClosing += (s, e) => { e.Cancel = true; popup.Hide(); };
+            // Closing by the user only hides the popup, so its rows, which were added to the shared
+            // row lists, keep living controls behind them; it closes with the main window.
+            popup.FormClosing += (s, e) => { if (e.CloseReason != CloseReason.UserClosing) return; e.Cancel = true; popup.Hide(); };
             popup.Show(this);
         }
 
@@ -669,7 +669,7 @@ namespace VALVINO
                 return;
             }
 
-            int current = 1;
+            int current = (int)numSequenceStart.Value;
             int digits = (int)numSequenceDigits.Value;
             string prefix = txtSequencePrefix.Text ?? "";
             int updated = 0;
@@ -683,7 +683,7 @@ namespace VALVINO
                     // Elements are numbered in ascending element-id order within each group, so
                     // rerunning on an unchanged selection yields the same numbers; the counter is
                     // shared across all selected groups, so numbering continues from one group
-                    // into the next instead of restarting at 1.
+                    // into the next instead of restarting at the start value.
                     foreach (Element element in GetCompileElements(actualName).OrderBy(x => GetElementIdValue(x.Id)).ToList())
                     {
                     // The instance parameter is tried first; only when it is missing or read-only

@@ -204,18 +204,22 @@ namespace VALVINO
                 return "";
             }
 
-            // The predefined type names are searched too, so a value found under one of them is
-            // normalized as if it were a class name.
+            // The export class names are searched on the instance and its type first; only when
+            // none is set is a value found under a predefined type name normalized as if it were a
+            // class name.
             string value = GetParameterValueByPossibleNames(
                 element,
                 "Esporta in formato IFC con nome",
                 "Export to IFC As",
                 "Export to IFC as",
                 "IfcExportAs",
-                "IFC Export As",
-                "Tipo predefinito IFC",
-                "IFC Predefined Type",
-                "IfcExportType");
+                "IFC Export As");
+            if (string.IsNullOrWhiteSpace(value))
+                value = GetParameterValueByPossibleNames(
+                    element,
+                    "Tipo predefinito IFC",
+                    "IFC Predefined Type",
+                    "IfcExportType");
 
             return NormalizeIfcClassName(value);
         }
@@ -321,17 +325,9 @@ namespace VALVINO
             }
 
             value = value.Trim();
-            // Removes the status markers the grid puts into cells, so only the typed value is
-            // compared or written. Replace is case sensitive and matches inside words: "X" is
-            // removed from any value, so "BOX" becomes "BO" and "OK" is stripped from "TOKEN".
-            value = value.Replace("EDIT", "")
-                         .Replace("OK", "")
-                         .Replace("X", "")
-                         .Replace("ATTENZIONE", "")
-                         .Replace("✓", "")
-                         .Replace("✎", "")
-                         .Replace("✕", "")
-                         .Trim();
+            // Removes a leading status marker (✓, ✎ or ✕ and a space), so only the typed value is
+            // compared or written; the letters of the value itself are kept.
+            value = ReviewCellText.Clean(value);
 
             // The placeholder texts for an empty, missing or unassigned value count as no value,
             // so a cell that shows them is treated as incomplete and writes an empty string to a
@@ -474,6 +470,8 @@ namespace VALVINO
             };
 
             menu.Items.Add(copyItem);
+            // The menu is disposed once it has closed and its click has run.
+            menu.Closed += (s, args) => BeginInvoke((Action)menu.Dispose);
             menu.Show(gridReview, gridReview.PointToClient(Cursor.Position));
         }
 
@@ -550,9 +548,11 @@ namespace VALVINO
 
                         if (!string.IsNullOrWhiteSpace(typedValue))
                         {
+                            // The value is typed in the document units, as the grid shows it, and
+                            // stored in internal units.
                             if (TryParseReviewNumber(typedValue, out value))
                             {
-                                param.Set(value);
+                                param.Set(UnitUtils.ConvertToInternalUnits(value, param.GetUnitTypeId()));
                             }
                         }
                     }
@@ -610,7 +610,7 @@ namespace VALVINO
                 return;
             }
 
-            SaveFileDialog dialog = new SaveFileDialog();
+            using SaveFileDialog dialog = new SaveFileDialog();
             dialog.Filter = "Excel Workbook (*.xlsx)|*.xlsx";
             dialog.FileName = "VALVINO_Report.xlsx";
 

@@ -152,7 +152,7 @@ namespace VALVINO
 
             for (int i = 0; i < walls.Count; i++)
             {
-                if (!interiorWalls.Contains(walls[i].Wall))
+                if (i == 0 && !interiorWalls.Contains(walls[i].Wall))
                     interiorWalls.Add(walls[i].Wall);
 
                 if (i >= walls.Count - 1) continue;
@@ -462,7 +462,7 @@ namespace VALVINO
 
             btnPickStd.Click += (s, e) =>
             {
-                WinForms.OpenFileDialog ofd = new WinForms.OpenFileDialog();
+                using WinForms.OpenFileDialog ofd = new WinForms.OpenFileDialog();
                 ofd.Filter = "Revit Project (*.rvt)|*.rvt";
                 if (ofd.ShowDialog() == WinForms.DialogResult.OK)
                 {

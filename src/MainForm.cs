@@ -192,6 +192,9 @@ namespace VALVINO
         [System.Runtime.InteropServices.DllImport("dwmapi.dll", PreserveSig = true)]
         static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
 
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        static extern bool DestroyIcon(IntPtr hIcon);
+
         public MainForm(Document doc)
         {
             _doc = doc;
@@ -399,7 +402,7 @@ namespace VALVINO
 
         /// <summary>
         /// Only the highlight changes here. The font is recreated on each call because bold and
-        /// regular need separate Font objects.
+        /// regular need separate Font objects; the font it replaces is disposed.
         /// </summary>
         void UpdateComposerTabMenu()
         {
@@ -410,7 +413,10 @@ namespace VALVINO
                 bool selected = i == tabControl.SelectedIndex;
                 composerTabButtons[i].BackColor = selected ? Color.FromArgb(24, 24, 24) : Color.Black;
                 composerTabButtons[i].ForeColor = Color.White;
+                Font oldFont = composerTabButtons[i].Font;
                 composerTabButtons[i].Font = new Font("Segoe UI", 9.5f, selected ? FontStyle.Bold : FontStyle.Regular);
+                // A font equal to the old one is not taken, so the old one stays in use.
+                if (!ReferenceEquals(composerTabButtons[i].Font, oldFont)) oldFont.Dispose();
             }
         }
 
@@ -460,9 +466,10 @@ namespace VALVINO
                 using (Bitmap icon32 = new Bitmap(source, new Size(32, 32)))
                 {
                     // The logo is scaled to 32x32 and turned into the form icon through a native
-                    // icon handle.
+                    // icon handle; the icon keeps its own copy, so the handle is destroyed.
                     IntPtr hIcon = icon32.GetHicon();
-                    Icon = Icon.FromHandle(hIcon);
+                    Icon = (Icon)Icon.FromHandle(hIcon).Clone();
+                    DestroyIcon(hIcon);
                 }
             }
             catch
@@ -504,13 +511,14 @@ namespace VALVINO
 
             string text = tabControl.TabPages[e.Index].Text;
             Color textColor = selected ? Color.White : Color.FromArgb(190, 190, 190);
-            TextRenderer.DrawText(
-                e.Graphics,
-                text,
-                new Font("Segoe UI", 9.5f, selected ? FontStyle.Bold : FontStyle.Regular),
-                bounds,
-                textColor,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            using (Font font = new Font("Segoe UI", 9.5f, selected ? FontStyle.Bold : FontStyle.Regular))
+                TextRenderer.DrawText(
+                    e.Graphics,
+                    text,
+                    font,
+                    bounds,
+                    textColor,
+                    TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
 
         /// <summary>

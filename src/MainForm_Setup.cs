@@ -20,7 +20,7 @@ namespace VALVINO
                 // Each corner arc spans a square of twice the radius; for radius 10 the arcs are
                 // 20×20 at each corner.
                 int diameter = radius * 2;
-                System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
+                using System.Drawing.Drawing2D.GraphicsPath path = new System.Drawing.Drawing2D.GraphicsPath();
                 System.Drawing.Rectangle r = new System.Drawing.Rectangle(0, 0, control.Width, control.Height);
                 path.AddArc(r.Left, r.Top, diameter, diameter, 180, 90);
                 path.AddArc(r.Right - diameter, r.Top, diameter, diameter, 270, 90);
@@ -291,10 +291,10 @@ namespace VALVINO
             string key = Normalize(csvCategoryName);
             BuiltInCategory? preferred = null;
 
-            // The order of these tests matters: "facciatacontinua" is checked before
-            // "muri"/"wall", "arredifissi" before "arredi", and "bordisolaio" can never be reached
-            // because "solaio" matches floors first.
-            if (key.Contains("paviment") || key.Contains("solaio") || key == "floors") preferred = BuiltInCategory.OST_Floors;
+            // The order of these tests matters: "bordisolaio" is checked before "solaio" (floors),
+            // "facciatacontinua" before "muri"/"wall", and "arredifissi" before "arredi".
+            if (key.Contains("bordisolaio") || key.Contains("slabedge")) preferred = BuiltInCategory.OST_EdgeSlab;
+            else if (key.Contains("paviment") || key.Contains("solaio") || key == "floors") preferred = BuiltInCategory.OST_Floors;
             else if (key.Contains("facciatacontinua") || key.Contains("facciatecontinue") || key.Contains("curtainwall")) preferred = BuiltInCategory.OST_Walls;
             else if (key.Contains("muri") || key.Contains("wall")) preferred = BuiltInCategory.OST_Walls;
             else if (key.Contains("porte") || key.Contains("door")) preferred = BuiltInCategory.OST_Doors;
@@ -307,7 +307,6 @@ namespace VALVINO
             else if (key.Contains("fondazioni") || key.Contains("foundation")) preferred = BuiltInCategory.OST_StructuralFoundation;
             else if (key.Contains("tetti") || key.Contains("roof")) preferred = BuiltInCategory.OST_Roofs;
             else if (key.Contains("controsoffitti") || key.Contains("ceilings")) preferred = BuiltInCategory.OST_Ceilings;
-            else if (key.Contains("bordisolaio") || key.Contains("slabedge")) preferred = BuiltInCategory.OST_EdgeSlab;
             else if (key.Contains("ringhiere") || key.Contains("railing")) preferred = BuiltInCategory.OST_Railings;
             else if (key.Contains("scale") || key.Contains("stairs")) preferred = BuiltInCategory.OST_Stairs;
             else if (key.Contains("rampe") || key.Contains("ramp")) preferred = BuiltInCategory.OST_Ramps;

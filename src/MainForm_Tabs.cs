@@ -465,7 +465,7 @@ namespace VALVINO
                     new FilteredElementCollector(_doc).OfClass(typeof(Wall)).Cast<Wall>().Any(IsCurtainWall)) names.Add("Facciate continue");
                 if (new FilteredElementCollector(_doc).OfCategory(BuiltInCategory.OST_EdgeSlab).WhereElementIsNotElementType().Any()) names.Add("Bordi solaio");
                 if (new FilteredElementCollector(_doc).OfCategory(BuiltInCategory.OST_RailingSystem).WhereElementIsNotElementType().Any()) names.Add("Ringhiere");
-                if (new FilteredElementCollector(_doc).OfCategory(BuiltInCategory.OST_Topography).WhereElementIsNotElementType().Any()) names.Add("Solido topografico");
+                if (new FilteredElementCollector(_doc).OfCategory(BuiltInCategory.OST_Toposolid).WhereElementIsNotElementType().Any()) names.Add("Solido topografico");
             }
             catch { }
             return names;

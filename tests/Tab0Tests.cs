@@ -48,6 +48,11 @@ public class Tab0Tests
         Assert.NotNull(h.All<Wall>().First().LookupParameter("Codice WBS"));
         Assert.Null(h.All<FamilyInstance>().First(i => i.Category.Name == "Arredi").LookupParameter("Codice WBS"));
 
+        // "Bordi solaio" names the slab edges, not the floors.
+        h.Files.Enqueue(h.Write("bordi.csv", "Categoria;Parametro", "Bordi solaio;Fase"));
+        h.Click("BtnCsv_Click");
+        Assert.Equal("Bordi solaio / Fase", grid.Rows[0].Cells[2].Value);
+
         h.Form.Close();
         h.Doc.Save();
         Document saved = h.App.OpenDocumentFile(h.Doc.PathName);

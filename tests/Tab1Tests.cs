@@ -43,7 +43,7 @@ public class Tab1Tests
     public void FamilyListAndParameterListsFollowTheCheckedFamilies()
     {
         using var h = Bound();
-        Assert.Equal(new[] { "Elemento generico (Modelli generici)", "Finestra doppia (Finestre)", "Muri", "Pavimenti", "Porta singola (Porte)", "Scrivania (Arredi)" },
+        Assert.Equal(new[] { "Elemento generico (Modelli generici)", "Finestra doppia (Finestre)", "Muri", "Pavimenti", "Porta singola (Porte)", "Scrivania (Arredi)", "Solido topografico" },
             h.Get<CheckedListBox>("clbFamilies").Items.Cast<string>());
 
         Check(h, true, "Muri");

@@ -203,6 +203,8 @@ public class Tab2Tests
         Assert.Equal(new[] { "Abaco porte", P }, h.All<ViewSheet>().Select(s => s.Name).OrderBy(n => n));
         ViewSheet plan = Sheet(h, P), abaco = Sheet(h, "Abaco porte");
         Assert.Equal("A1", TitleBlock(h, plan).Symbol.Name);
+        // The A1 title block's revision schedule stays where it is placed.
+        Assert.Single(On<ScheduleSheetInstance>(h, plan), s => s.IsTitleblockRevisionSchedule);
         Assert.Equal("A3", TitleBlock(h, abaco).Symbol.Name);
         Outline box = Viewports(h, plan).Single(v => h.Doc.GetElement(v.ViewId).Name == "Piano terra").GetBoxOutline();
         Assert.Equal(at.X, (box.MinimumPoint.X + box.MaximumPoint.X) / 2, 6);

@@ -102,6 +102,19 @@ public class Tab4Tests
         Assert.Equal(new[] { "IfcWall", "", "INCOMPLETO" }, new[] { "Classe IFC", "Commenti", "Stato" }.Select(c => Cell(h, "1002", c)));
         Assert.Equal(new[] { "0.8", "NON ASSEGNATO", "" }, new[] { "Larghezza", "Codice WBS", "Commenti" }.Select(c => Cell(h, "1203", c)));
         Assert.Equal(System.Drawing.Color.LightSalmon, Grid(h).Rows[5].Cells[Array.IndexOf(Columns(h), "Codice WBS")].Style.BackColor);
+
+        // A value's own letters are kept; the type's export class wins over the instance's predefined type.
+        using (var t = new Transaction(h.Doc, "setup"))
+        {
+            t.Start();
+            h.Doc.GetElement(new ElementId(1003L)).LookupParameter("Commenti").Set("X");
+            h.Doc.GetElement(new ElementId(1401L)).LookupParameter("Tipo predefinito IFC").Set("DESK");
+            t.Commit();
+        }
+        list.SetItemChecked(list.Items.IndexOf("Scrivania"), true);
+        Generate(h);
+        Assert.Equal(new[] { "X", "COMPLETO" }, new[] { "Commenti", "Stato" }.Select(c => Cell(h, "1003", c)));
+        Assert.Equal("IfcFurniture", Cell(h, "1401", "Classe IFC"));
     }
 
     [Fact]

@@ -106,12 +106,7 @@ namespace Autodesk.Revit.DB
             switch (Storage)
             {
                 case StorageType.Double:
-                    double v = (double)RawValue;
-                    string spec = Definition.Spec;
-                    if (spec == "LENGTH") v *= 0.3048;
-                    else if (spec == "AREA") v *= 0.09290304;
-                    else if (spec == "VOLUME") v *= 0.028316846592;
-                    return v.ToString("0.###", CultureInfo.InvariantCulture);
+                    return UnitUtils.ConvertFromInternalUnits((double)RawValue, GetUnitTypeId()).ToString("0.###", CultureInfo.InvariantCulture);
                 case StorageType.Integer:
                     return Definition.Spec == "YESNO" ? ((int)RawValue != 0 ? "Sì" : "No") : RawValue.ToString();
                 case StorageType.ElementId:
@@ -121,6 +116,9 @@ namespace Autodesk.Revit.DB
                     return (string)RawValue;
             }
         }
+
+        /// <summary>The unit the value is shown in: the spec (LENGTH, AREA, VOLUME or another).</summary>
+        public ForgeTypeId GetUnitTypeId() => new ForgeTypeId(Definition.Spec);
 
         bool Write(object value)
         {
@@ -141,6 +139,15 @@ namespace Autodesk.Revit.DB
             return Write(null);
         }
         public bool Set(ElementId value) => Storage == StorageType.ElementId ? Write(value) : throw new InvalidOperationException("The parameter is not an id.");
+    }
+
+    /// <summary>Metres, square and cubic metres for the sample models' display units; feet inside.</summary>
+    public static partial class UnitUtils
+    {
+        static double Factor(ForgeTypeId unit) =>
+            unit.TypeId == "LENGTH" ? 0.3048 : unit.TypeId == "AREA" ? 0.09290304 : unit.TypeId == "VOLUME" ? 0.028316846592 : 1.0;
+        internal static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value * Factor(unitTypeId);
+        public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value / Factor(unitTypeId);
     }
 
     public partial class ParameterSet : IEnumerable

@@ -58,7 +58,8 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>Deletes the element and what depends on it: viewports on a sheet or of a view,
-        /// elements owned by a view, instances of a type, types of a family.</summary>
+        /// elements owned by a view, instances of a type, types of a family. A title block's
+        /// revision schedule goes only with its sheet.</summary>
         public ICollection<ElementId> Delete(ElementId elementId)
         {
             CheckModifiable();
@@ -66,6 +67,8 @@ namespace Autodesk.Revit.DB
             var queue = new Queue<Element>();
             Element first = GetElement(elementId);
             if (first == null) throw new ArgumentException("The element does not exist in the document.");
+            if (first is ScheduleSheetInstance { IsTitleblockRevisionSchedule: true })
+                throw new ArgumentException("A title block's revision schedule cannot be deleted.");
             queue.Enqueue(first);
             while (queue.Count > 0)
             {

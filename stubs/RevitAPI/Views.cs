@@ -114,7 +114,8 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>Creates a sheet with the next free number and places one instance of the
-        /// title-block type on it, at the origin, with the type's instance parameters.</summary>
+        /// title-block type on it, at the origin, with the type's instance parameters, and the
+        /// title block's revision schedule where the type has one.</summary>
         public static ViewSheet Create(Document document, ElementId titleBlockTypeId)
         {
             var sheet = new ViewSheet { CategoryId = BuiltInCategory.OST_Sheets };
@@ -138,6 +139,12 @@ namespace Autodesk.Revit.DB
                     tb.AddParameter(p.Definition.Name, ((InternalDefinition)p.Definition).BuiltInParameter, p.Definition.Spec, p.RawValue, p.IsReadOnly);
                 double w = symbol.GetDouble("width"), h = symbol.GetDouble("height");
                 tb.Box = new BoundingBoxXYZ { Min = XYZ.Zero, Max = new XYZ(w, h, 0) };
+                if (symbol.Get("revisionSchedule") == "1")
+                {
+                    var revisions = new ScheduleSheetInstance { CategoryId = BuiltInCategory.OST_ScheduleGraphics, OwnerView = sheet.Id };
+                    revisions.SetData("revisionSchedule", "1");
+                    document.Add(revisions);
+                }
             }
             return sheet;
         }
@@ -196,6 +203,8 @@ namespace Autodesk.Revit.DB
     public partial class ScheduleSheetInstance : Element
     {
         public ElementId ScheduleId => new ElementId(long.Parse(Get("viewId", "-1"), CultureInfo.InvariantCulture));
+        /// <summary>The revision schedule of a title block: placed with it, and not deleted on its own.</summary>
+        public bool IsTitleblockRevisionSchedule => Get("revisionSchedule", "0") == "1";
 
         /// <summary>The insertion point: the schedule's top-left corner on the sheet. Its box
         /// runs from there by the schedule's width and height on paper.</summary>
