@@ -415,7 +415,8 @@ namespace VALVINO
                 composerTabButtons[i].ForeColor = Color.White;
                 Font oldFont = composerTabButtons[i].Font;
                 composerTabButtons[i].Font = new Font("Segoe UI", 9.5f, selected ? FontStyle.Bold : FontStyle.Regular);
-                // A font equal to the old one is not taken, so the old one stays in use.
+                // The setter keeps the old font when the new one is equal, so only a replaced font
+                // is disposed.
                 if (!ReferenceEquals(composerTabButtons[i].Font, oldFont)) oldFont.Dispose();
             }
         }
