@@ -319,27 +319,11 @@ namespace VALVINO
 
         private string CleanReviewCellValue(string value)
         {
-            if (string.IsNullOrWhiteSpace(value))
-            {
-                return "";
-            }
-
-            value = value.Trim();
             // Removes a leading status marker (✓, ✎ or ✕ and a space), so only the typed value is
-            // compared or written; the letters of the value itself are kept.
-            value = ReviewCellText.Clean(value);
-
-            // The placeholder texts for an empty, missing or unassigned value count as no value,
-            // so a cell that shows them is treated as incomplete and writes an empty string to a
-            // text parameter.
-            if (value.Equals("VUOTO", StringComparison.CurrentCultureIgnoreCase) ||
-                value.Equals("NON ESISTE", StringComparison.CurrentCultureIgnoreCase) ||
-                value.Equals("NON ASSEGNATO", StringComparison.CurrentCultureIgnoreCase))
-            {
-                return "";
-            }
-
-            return value;
+            // compared or written; the letters of the value itself are kept. The placeholder texts
+            // for an empty, missing or unassigned value count as no value, so a cell that shows
+            // them is treated as incomplete and writes an empty string to a text parameter.
+            return ReviewCellText.Clean(value);
         }
 
 
