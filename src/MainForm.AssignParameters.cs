@@ -33,7 +33,7 @@ namespace VALVINO
             catch { }
         }
 
-        private void BuildTab1(TabPage tab)
+        private void BuildAssignParametersTab(TabPage tab)
         {
             Button btnShared = new Button
             {

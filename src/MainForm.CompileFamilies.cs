@@ -15,7 +15,7 @@ namespace VALVINO
         /// the tab scrolls when the window is smaller than the layout. The row lists are cleared
         /// before rows are added, so rebuilding the tab never keeps controls from an earlier build.
         /// </summary>
-        private void BuildTab2(TabPage tab)
+        private void BuildCompileParametersTab(TabPage tab)
         {
             tab.AutoScroll = true;
             clbFamilies = new CheckedListBox { Left = 20, Top = 20, Width = 430, Height = 620, CheckOnClick = true };

@@ -149,7 +149,7 @@ private void SaveCompileParameterChoices()
             SaveSheetLayoutsToModel();
         }
 
-        private void BuildTab3(TabPage tab)
+        private void BuildReviewTab(TabPage tab)
         {
             clbReviewFamilies = new CheckedListBox { Left = 20, Top = 20, Width = 380, Height = 500, CheckOnClick = true };
             EnableCheckedListRangeSelection(clbReviewFamilies);

@@ -184,7 +184,7 @@ namespace VALVINO
         }
 
 
-        private void BuildTab4(TabPage tab)
+        private void BuildSmartLayoutTab(TabPage tab)
         {
             btnLoadSheetCsv = new Button { Text = "Carica elenco elaborati CSV", Left = 20, Top = 20, Width = 210 };
             lblTitleBlockFamily = new Label { Text = "Famiglia cartiglio da usare:", Left = 250, Top = 25, Width = 180 };

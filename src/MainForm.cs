@@ -244,16 +244,16 @@ namespace VALVINO
 
             // The add order below fixes the indices 0..4 that EnsureActiveTabInitialized checks: 1
             // = Compila, 2 = Smart Layout, 4 = Review.
-            TabPage tab1 = new TabPage("Assegna Parametri");
-            TabPage tab2 = new TabPage("Compila Parametri");
-            TabPage tab4 = new TabPage("Smart Layout");
+            TabPage tabAssign = new TabPage("Assegna Parametri");
+            TabPage tabCompile = new TabPage("Compila Parametri");
+            TabPage tabSmartLayout = new TabPage("Smart Layout");
             TabPage tabStandards = new TabPage("Standard extractor");
-            TabPage tab3 = new TabPage("Review");
-            tabControl.TabPages.Add(tab1);
-            tabControl.TabPages.Add(tab2);
-            tabControl.TabPages.Add(tab4);
+            TabPage tabReview = new TabPage("Review");
+            tabControl.TabPages.Add(tabAssign);
+            tabControl.TabPages.Add(tabCompile);
+            tabControl.TabPages.Add(tabSmartLayout);
             tabControl.TabPages.Add(tabStandards);
-            tabControl.TabPages.Add(tab3);
+            tabControl.TabPages.Add(tabReview);
 
             composerTabMenu = new Panel();
             composerTabMenu.Dock = DockStyle.None;
@@ -273,11 +273,11 @@ namespace VALVINO
 
             // Each tab builds its own controls here. The loads below fill those controls, so they
             // must come after all the builds.
-            BuildTab1(tab1);
-            BuildTab2(tab2);
-            BuildTab4(tab4);
+            BuildAssignParametersTab(tabAssign);
+            BuildCompileParametersTab(tabCompile);
+            BuildSmartLayoutTab(tabSmartLayout);
             BuildStandardsExtractorsTab(tabStandards);
-            BuildTab3(tab3);
+            BuildReviewTab(tabReview);
 
             LoadSavedSheetLayouts();
             ReloadSavedAssignedParameterCsv();
