@@ -46,7 +46,7 @@ namespace VALVINO
         List<Button> composerTabButtons = new List<Button>();
         CheckedListBox clbFamilies;
 
-        // ===== NUOVA UI: parametro testo unico + più parametri numerici con formule =====
+        // ===== UI: parametro testo unico + più parametri numerici con formule =====
         ComboBox cmbTextParams;
         ComboBox cmbNumericParams;
         TextBox txtValue;
