@@ -315,7 +315,7 @@ namespace VALVINO
                 RefreshSheetGridFromSavedData();
                 RefreshAssociatedViewsList();
 
-                // UI leggera: prima mostra il layout, poi carica la lista pesante dalla view attiva.
+                // UI leggera: prima mostra il layout, poi carica la lista pesante delle viste del modello.
                 pnlSheetPreview.Invalidate();
                 // The list load is deferred until after the current message has finished, so the
                 // tab layout paints first. The status refresh is queued one step later again.
