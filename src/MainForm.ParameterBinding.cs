@@ -449,7 +449,7 @@ namespace VALVINO
         /// </summary>
         private double? GetSmartValue(FamilyInstance el, string targetName)
         {
-            string nomeR = targetName.ToLower();
+            string lowerTargetName = targetName.ToLower();
             FamilySymbol sym = el.Symbol;
 
             // MAPPATURA UNIVERSALE PER FAMIGLIE CUSTOM
@@ -465,25 +465,25 @@ namespace VALVINO
             // parameter that has a value is returned.
             foreach (var key in mappa.Keys)
             {
-                if (nomeR.Contains(key))
+                if (lowerTargetName.Contains(key))
                 {
-                    foreach (string s in mappa[key])
+                    foreach (string candidateName in mappa[key])
                     {
-                        Parameter pS = sym.LookupParameter(s);
-                        if (pS != null && pS.HasValue) return pS.AsDouble();
+                        Parameter typeParameter = sym.LookupParameter(candidateName);
+                        if (typeParameter != null && typeParameter.HasValue) return typeParameter.AsDouble();
                     }
                 }
             }
 
             // Fallback standard
             Parameter p = null;
-            if (nomeR.Contains("altezza"))
+            if (lowerTargetName.Contains("altezza"))
                 p = el.get_Parameter(BuiltInParameter.DOOR_HEIGHT) ?? el.get_Parameter(BuiltInParameter.WINDOW_HEIGHT);
-            else if (nomeR.Contains("larghezza"))
+            else if (lowerTargetName.Contains("larghezza"))
                 p = el.get_Parameter(BuiltInParameter.DOOR_WIDTH) ?? el.get_Parameter(BuiltInParameter.WINDOW_WIDTH);
-            else if (nomeR.Contains("volume"))
+            else if (lowerTargetName.Contains("volume"))
                 p = el.get_Parameter(BuiltInParameter.HOST_VOLUME_COMPUTED);
-            else if (nomeR.Contains("area"))
+            else if (lowerTargetName.Contains("area"))
                 p = el.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED);
 
             return p != null && p.HasValue ? p.AsDouble() : (double?)null;
