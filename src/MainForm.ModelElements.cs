@@ -207,23 +207,23 @@ namespace VALVINO
             // Matching is by substring on the lowercased target, and the branch order decides
             // ties. For example, "Lunghezza di taglio" contains "lunghezza" and reads a length,
             // while a target holding both "area" and "volume" reads volume.
-            string tn = targetName.ToLower();
+            string lowerTargetName = targetName.ToLower();
             Parameter p = null;
 
             Wall w = el as Wall;
             if (w != null && IsCurtainWall(w))
             {
-                if (tn.Contains("volume")) return null;
-                if (tn.Contains("area")) p = LookupNativeDoubleParameter(el, "Area") ?? el.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED);
-                else if (tn.Contains("lunghezza") || tn.Contains("length")) p = LookupNativeDoubleParameter(el, "Lunghezza", "Length") ?? el.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH);
+                if (lowerTargetName.Contains("volume")) return null;
+                if (lowerTargetName.Contains("area")) p = LookupNativeDoubleParameter(el, "Area") ?? el.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED);
+                else if (lowerTargetName.Contains("lunghezza") || lowerTargetName.Contains("length")) p = LookupNativeDoubleParameter(el, "Lunghezza", "Length") ?? el.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH);
             }
-            else if (tn.Contains("perimetro") || tn.Contains("perimeter")) p = LookupNativeDoubleParameter(el, "Perimetro", "Perimeter");
-            else if (tn.Contains("spessore") || tn.Contains("thickness")) p = LookupNativeDoubleParameter(el, "Spessore", "Thickness", "Default Thickness", "Width");
-            else if (tn.Contains("lunghezza") || tn.Contains("length")) p = LookupNativeDoubleParameter(el, "Lunghezza di taglio", "Cut Length", "Lunghezza", "Length") ?? el.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH);
-            else if (tn.Contains("volume")) p = LookupNativeDoubleParameter(el, "Volume") ?? el.get_Parameter(BuiltInParameter.HOST_VOLUME_COMPUTED);
-            else if (tn.Contains("area")) p = LookupNativeDoubleParameter(el, "Area") ?? el.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED);
-            else if (tn.Contains("altezza")) p = LookupNativeDoubleParameter(el, "Altezza", "Height") ?? el.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
-            else if (tn.Contains("larghezza") || tn.Contains("width")) p = LookupNativeDoubleParameter(el, "Larghezza", "Width");
+            else if (lowerTargetName.Contains("perimetro") || lowerTargetName.Contains("perimeter")) p = LookupNativeDoubleParameter(el, "Perimetro", "Perimeter");
+            else if (lowerTargetName.Contains("spessore") || lowerTargetName.Contains("thickness")) p = LookupNativeDoubleParameter(el, "Spessore", "Thickness", "Default Thickness", "Width");
+            else if (lowerTargetName.Contains("lunghezza") || lowerTargetName.Contains("length")) p = LookupNativeDoubleParameter(el, "Lunghezza di taglio", "Cut Length", "Lunghezza", "Length") ?? el.get_Parameter(BuiltInParameter.CURVE_ELEM_LENGTH);
+            else if (lowerTargetName.Contains("volume")) p = LookupNativeDoubleParameter(el, "Volume") ?? el.get_Parameter(BuiltInParameter.HOST_VOLUME_COMPUTED);
+            else if (lowerTargetName.Contains("area")) p = LookupNativeDoubleParameter(el, "Area") ?? el.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED);
+            else if (lowerTargetName.Contains("altezza")) p = LookupNativeDoubleParameter(el, "Altezza", "Height") ?? el.get_Parameter(BuiltInParameter.WALL_USER_HEIGHT_PARAM);
+            else if (lowerTargetName.Contains("larghezza") || lowerTargetName.Contains("width")) p = LookupNativeDoubleParameter(el, "Larghezza", "Width");
 
             // A parameter that exists but has no value gives null, not zero, so missing readings
             // stay distinguishable from real zeros. The value is returned exactly as AsDouble
