@@ -65,8 +65,8 @@ namespace VALVINO
             if (familyName.StartsWith("Pavimenti - "))
             {
                 var tn = familyName.Substring("Pavimenti - ".Length);
-                var els = new FilteredElementCollector(_doc).OfClass(typeof(Floor)).Cast<Floor>().Where(x => { var mt = _doc.GetElement(x.GetTypeId()) as FloorType; return mt != null && mt.Name == tn; }).Cast<Element>().ToList();
-                if (els.Count == 0) { var mt = new FilteredElementCollector(_doc).OfClass(typeof(FloorType)).Cast<FloorType>().FirstOrDefault(x => x.Name == tn); if (mt != null) els.Add(mt); }
+                var els = new FilteredElementCollector(_doc).OfClass(typeof(Floor)).Cast<Floor>().Where(x => { var ft = _doc.GetElement(x.GetTypeId()) as FloorType; return ft != null && ft.Name == tn; }).Cast<Element>().ToList();
+                if (els.Count == 0) { var ft = new FilteredElementCollector(_doc).OfClass(typeof(FloorType)).Cast<FloorType>().FirstOrDefault(x => x.Name == tn); if (ft != null) els.Add(ft); }
                 return els;
             }
             if (familyName.StartsWith("Tetti - "))
@@ -175,7 +175,7 @@ namespace VALVINO
             if (familyName == "Ringhiere") return GetModelElementsByBuiltInCategory((BuiltInCategory)(-2000175));
             if (familyName == "Solido topografico") return GetModelElementsByBuiltInCategory(BuiltInCategory.OST_Toposolid);
             if (familyName.StartsWith("Muri - ")) { var tn = familyName.Substring("Muri - ".Length); return new FilteredElementCollector(_doc).OfClass(typeof(Wall)).Cast<Wall>().Where(x => { var wt = _doc.GetElement(x.GetTypeId()) as WallType; return wt != null && wt.Name == tn; }).Cast<Element>().ToList(); }
-            if (familyName.StartsWith("Pavimenti - ")) { var tn = familyName.Substring("Pavimenti - ".Length); return new FilteredElementCollector(_doc).OfClass(typeof(Floor)).Cast<Floor>().Where(x => { var mt = _doc.GetElement(x.GetTypeId()) as FloorType; return mt != null && mt.Name == tn; }).Cast<Element>().ToList(); }
+            if (familyName.StartsWith("Pavimenti - ")) { var tn = familyName.Substring("Pavimenti - ".Length); return new FilteredElementCollector(_doc).OfClass(typeof(Floor)).Cast<Floor>().Where(x => { var ft = _doc.GetElement(x.GetTypeId()) as FloorType; return ft != null && ft.Name == tn; }).Cast<Element>().ToList(); }
             if (familyName.StartsWith("Tetti - ")) { var tn = familyName.Substring("Tetti - ".Length); return new FilteredElementCollector(_doc).OfClass(typeof(RoofBase)).Cast<RoofBase>().Where(x => { var rt = _doc.GetElement(x.GetTypeId()) as RoofType; return rt != null && rt.Name == tn; }).Cast<Element>().ToList(); }
             if (familyName.StartsWith("Controsoffitti - ")) { var tn = familyName.Substring("Controsoffitti - ".Length); return new FilteredElementCollector(_doc).OfClass(typeof(Ceiling)).Cast<Ceiling>().Where(x => { var ct = _doc.GetElement(x.GetTypeId()) as CeilingType; return ct != null && ct.Name == tn; }).Cast<Element>().ToList(); }
 
