@@ -608,10 +608,10 @@ namespace VALVINO
         /// </summary>
         private void PreserveCompileDropdownState(Action action)
         {
-            List<string> txt = textParamCombos.Select(x => x.Text).ToList();
-            List<string> vals = textValueBoxes.Select(x => x.Text).ToList();
-            List<string> num = numericParamCombos.Select(x => x.Text).ToList();
-            string seq = cmbSequenceParam != null ? cmbSequenceParam.Text : "";
+            List<string> textParamNames = textParamCombos.Select(x => x.Text).ToList();
+            List<string> textValues = textValueBoxes.Select(x => x.Text).ToList();
+            List<string> numericParamNames = numericParamCombos.Select(x => x.Text).ToList();
+            string sequenceParamName = cmbSequenceParam != null ? cmbSequenceParam.Text : "";
 
             // The flags are reset only when the action returns normally; an exception would leave
             // both set.
@@ -623,14 +623,14 @@ namespace VALVINO
 
             // The counts are checked on both sides so that a change in the number of rows cannot
             // index out of range.
-            for (int i = 0; i < txt.Count && i < textParamCombos.Count; i++)
-                textParamCombos[i].Text = txt[i];
-            for (int i = 0; i < vals.Count && i < textValueBoxes.Count; i++)
-                textValueBoxes[i].Text = vals[i];
-            for (int i = 0; i < num.Count && i < numericParamCombos.Count; i++)
-                numericParamCombos[i].Text = num[i];
+            for (int i = 0; i < textParamNames.Count && i < textParamCombos.Count; i++)
+                textParamCombos[i].Text = textParamNames[i];
+            for (int i = 0; i < textValues.Count && i < textValueBoxes.Count; i++)
+                textValueBoxes[i].Text = textValues[i];
+            for (int i = 0; i < numericParamNames.Count && i < numericParamCombos.Count; i++)
+                numericParamCombos[i].Text = numericParamNames[i];
             if (cmbSequenceParam != null)
-                cmbSequenceParam.Text = seq;
+                cmbSequenceParam.Text = sequenceParamName;
         }
 
         private void RestoreSavedCompileChoicesForSelection()
