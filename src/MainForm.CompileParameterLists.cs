@@ -649,26 +649,26 @@ namespace VALVINO
 
             if (savedTextParamsByFamily.ContainsKey(selectedName))
             {
-                List<string> params_ = savedTextParamsByFamily[selectedName];
-                Dictionary<string, string> vals =
+                List<string> paramNames = savedTextParamsByFamily[selectedName];
+                Dictionary<string, string> savedValues =
                     savedTextValuesByFamily.ContainsKey(selectedName)
                         ? savedTextValuesByFamily[selectedName]
                         : new Dictionary<string, string>();
                 // Saved parameters fill the rows in order; a value is restored only when one was
                 // saved under that parameter name.
-                for (int i = 0; i < params_.Count && i < textParamCombos.Count; i++)
+                for (int i = 0; i < paramNames.Count && i < textParamCombos.Count; i++)
                 {
-                    textParamCombos[i].Text = params_[i];
-                    if (vals.ContainsKey(params_[i]))
-                        textValueBoxes[i].Text = vals[params_[i]];
+                    textParamCombos[i].Text = paramNames[i];
+                    if (savedValues.ContainsKey(paramNames[i]))
+                        textValueBoxes[i].Text = savedValues[paramNames[i]];
                 }
             }
 
             if (savedNumericParamsByFamily.ContainsKey(selectedName))
             {
-                List<string> params_ = savedNumericParamsByFamily[selectedName];
-                for (int i = 0; i < params_.Count && i < numericParamCombos.Count; i++)
-                    numericParamCombos[i].Text = params_[i];
+                List<string> paramNames = savedNumericParamsByFamily[selectedName];
+                for (int i = 0; i < paramNames.Count && i < numericParamCombos.Count; i++)
+                    numericParamCombos[i].Text = paramNames[i];
             }
 
             // The blocked set is rebuilt from the restored text choices so a saved sequence
@@ -677,8 +677,8 @@ namespace VALVINO
                 textParamCombos.Select(x => x.Text).Where(x => !string.IsNullOrWhiteSpace(x)));
             if (savedSequenceParamByFamily.ContainsKey(selectedName))
             {
-                string p = savedSequenceParamByFamily[selectedName];
-                cmbSequenceParam.Text = blockedSequenceParamNames.Contains(p) ? "" : p;
+                string sequenceParamName = savedSequenceParamByFamily[selectedName];
+                cmbSequenceParam.Text = blockedSequenceParamNames.Contains(sequenceParamName) ? "" : sequenceParamName;
             }
             if (savedSequencePrefixByFamily.ContainsKey(selectedName))
                 txtSequencePrefix.Text = savedSequencePrefixByFamily[selectedName];
