@@ -103,7 +103,7 @@ namespace VALVINO
 
             Color back = (e.State & DrawItemState.Selected) == DrawItemState.Selected
                 ? Color.FromArgb(42, 132, 255)
-                : Color.FromArgb(32, DWMWA_TEXT_COLOR, 42);
+                : Color.FromArgb(32, 36, 42);
 
             Color text = usedInSheet
                 ? Color.FromArgb(255, 110, 110)
