@@ -172,9 +172,9 @@ namespace VALVINO
             // becomes empty.
             string[] headers = lines.Length > 0 ? SplitFlexibleCsvLine(lines[0]) : new string[0];
             int sheetNameColumn;
+            int codeColumn;
             int formatColumn;
-            int layoutColumn;
-            DetectSheetCsvColumns(headers, out sheetNameColumn, out formatColumn, out layoutColumn);
+            DetectSheetCsvColumns(headers, out sheetNameColumn, out codeColumn, out formatColumn);
 
             foreach (string line in lines.Skip(1))
             {
@@ -184,20 +184,20 @@ namespace VALVINO
 
                 string sheetName;
                 TryGetSheetCsvValue(parts, sheetNameColumn, out sheetName);
+                string sheetCode;
+                TryGetSheetCsvValue(parts, codeColumn, out sheetCode);
                 string format;
                 TryGetSheetCsvValue(parts, formatColumn, out format);
-                string layoutType;
-                TryGetSheetCsvValue(parts, layoutColumn, out layoutType);
 
                 // Header matching may fail; positional columns are the fallback when a named
                 // column is missing or blank.
                 if (string.IsNullOrWhiteSpace(sheetName)) sheetName = parts[0].Trim();
-                // With only two columns the second column is the layout, and the format falls back
-                // to the sheet name; with three or more, columns 1 and 2 supply format and layout.
-                if (string.IsNullOrWhiteSpace(format)) format = parts.Length >= 3 ? parts[1].Trim() : sheetName;
+                // With only two columns the second column is the format, and the code falls back
+                // to the sheet name; with three or more, columns 1 and 2 supply code and format.
+                if (string.IsNullOrWhiteSpace(sheetCode)) sheetCode = parts.Length >= 3 ? parts[1].Trim() : sheetName;
                 // Reached only when parts has at least two entries, so parts[1] is always in range
                 // here.
-                if (string.IsNullOrWhiteSpace(layoutType)) layoutType = parts.Length >= 3 ? parts[2].Trim() : parts[1].Trim();
+                if (string.IsNullOrWhiteSpace(format)) format = parts.Length >= 3 ? parts[2].Trim() : parts[1].Trim();
 
                 if (string.IsNullOrWhiteSpace(sheetName)) continue;
 
@@ -205,13 +205,11 @@ namespace VALVINO
                 // its created sheet link, views, scales and placements.
                 var existing = savedSheetLayouts.FirstOrDefault(x => x.SheetName == sheetName);
 
-                // The CSV format column is stored as SheetCode and the layout column as Format, so
-                // the two swap names between file and model.
                 newLayouts.Add(new SheetLayoutData
                 {
                     SheetName = sheetName,
-                    SheetCode = format,
-                    Format = layoutType,
+                    SheetCode = sheetCode,
+                    Format = format,
                     SelectedForOutput = existing != null && existing.SelectedForOutput,
                     CreatedSheetUniqueId = existing != null ? existing.CreatedSheetUniqueId : "",
                     SheetTitle = existing != null ? existing.SheetTitle : "",
