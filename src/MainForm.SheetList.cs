@@ -476,9 +476,9 @@ namespace VALVINO
                     ViewSheet existingSheet = GetExistingSheet(selected);
                     if (existingSheet != null)
                     {
-                        string ignoredResult;
-                        EvaluateExistingSheetContent(existingSheet, selected, out ignoredResult);
-                        SetLayoutStatusRow(selected, ignoredResult);
+                        string message;
+                        EvaluateExistingSheetContent(existingSheet, selected, out message);
+                        SetLayoutStatusRow(selected, message);
                     }
                     else
                     {
