@@ -846,13 +846,13 @@ namespace VALVINO
 
                 if (item.Element is Viewport)
                 {
-                    Outline o =
+                    Outline boxOutline =
                         (item.Element as Viewport).GetBoxOutline();
 
-                    x = o.MinimumPoint.X;
-                    y = o.MinimumPoint.Y;
-                    w = o.MaximumPoint.X - o.MinimumPoint.X;
-                    h = o.MaximumPoint.Y - o.MinimumPoint.Y;
+                    x = boxOutline.MinimumPoint.X;
+                    y = boxOutline.MinimumPoint.Y;
+                    w = boxOutline.MaximumPoint.X - boxOutline.MinimumPoint.X;
+                    h = boxOutline.MaximumPoint.Y - boxOutline.MinimumPoint.Y;
                 }
                 else if (item.Element is ScheduleSheetInstance)
                 {
