@@ -872,7 +872,7 @@ namespace VALVINO
                     continue;
                 }
 
-                PreviewRect pr = new PreviewRect
+                PreviewRect rect = new PreviewRect
                 {
                     ViewUniqueId = item.View != null ? item.View.UniqueId : "",
                     X = x,
@@ -884,9 +884,9 @@ namespace VALVINO
 
                 // Default VALVINO:
                 // sotto il cartiglio non si posiziona nulla.
-                pr.OutOfBounds = IsPreviewRectOutsideSafeArea(pr, previewSheetBounds[sheetName], titleBlockZone);
+                rect.OutOfBounds = IsPreviewRectOutsideSafeArea(rect, previewSheetBounds[sheetName], titleBlockZone);
 
-                previewRects[sheetName].Add(pr);
+                previewRects[sheetName].Add(rect);
             }
 
             UpdatePreviewOverlapFlags(sheetName);
