@@ -272,9 +272,9 @@ private PreviewRect CreatePreviewRectForUnplacedView(SheetLayoutData layout, Vie
     double sheetHeight = Math.Max(0.01, bounds.MaxY - bounds.MinY);
     double gap = Math.Min(sheetWidth, sheetHeight) * 0.035;
 
-    double rectW;
     // Preview size comes from the view's outline or crop box at the target scale, and is clamped
     // to 8%–90% of the sheet in each direction.
+    double rectW;
     double rectH;
     GetViewPreviewSize(layout, view, sheetWidth, sheetHeight, out rectW, out rectH);
 
