@@ -796,25 +796,13 @@ namespace VALVINO
             Outline outline =
                 GetSheetUsableOutline(sheet);
 
-            double minX =
-                outline.MinimumPoint.X;
-
-            double minY =
-                outline.MinimumPoint.Y;
-
-            double maxX =
-                outline.MaximumPoint.X;
-
-            double maxY =
-                outline.MaximumPoint.Y;
-
             previewSheetBounds[sheetName] =
                 new PreviewSheetBounds
                 {
-                    MinX = minX,
-                    MinY = minY,
-                    MaxX = maxX,
-                    MaxY = maxY
+                    MinX = outline.MinimumPoint.X,
+                    MinY = outline.MinimumPoint.Y,
+                    MaxX = outline.MaximumPoint.X,
+                    MaxY = outline.MaximumPoint.Y
                 };
 
             // The title block zone is stored per sheet name so later manual recalculations can
