@@ -701,11 +701,11 @@ namespace VALVINO
 
                 foreach (SheetLayoutData layout in missingLayouts)
                 {
-                    ViewSheet existingSheet = GetExistingSheet(layout);
+                    ViewSheet sheet = GetExistingSheet(layout);
 
                     // Checked again because a sheet created earlier in this loop could now match a
                     // later layout by number, code or title.
-                    if (existingSheet == null)
+                    if (sheet == null)
                     {
                         FamilySymbol titleBlock = GetTitleBlockSymbolForFormat(layout.Format);
 
@@ -725,15 +725,15 @@ namespace VALVINO
 
                         // The sheet is created and filled inside a single transaction, so a
                         // failure rolls back every sheet made in this pass.
-                        existingSheet = ViewSheet.Create(_doc, titleBlock.Id);
-                        existingSheet.Name = layout.SheetName;
+                        sheet = ViewSheet.Create(_doc, titleBlock.Id);
+                        sheet.Name = layout.SheetName;
                         // Storing the UniqueId lets GetExistingSheet find this sheet directly next
                         // time, even if its number or name changes.
-                        layout.CreatedSheetUniqueId = existingSheet.UniqueId;
-                        ApplySheetTitle(existingSheet, layout);
+                        layout.CreatedSheetUniqueId = sheet.UniqueId;
+                        ApplySheetTitle(sheet, layout);
 
                         string message;
-                        UpdateExistingSheetContent(existingSheet, layout, out message);
+                        UpdateExistingSheetContent(sheet, layout, out message);
                         SetLayoutStatusRow(layout, message);
                         createdCount++;
                     }
