@@ -247,8 +247,8 @@ namespace VALVINO
 
                     if (sheetBounds != null)
                     {
-                        var titleZoneGroup = GetPreviewTitleBlockZone(layout.SheetName, sheetBounds);
-                        r.OutOfBounds = IsPreviewRectOutsideSafeArea(r, sheetBounds, titleZoneGroup);
+                        var titleZone = GetPreviewTitleBlockZone(layout.SheetName, sheetBounds);
+                        r.OutOfBounds = IsPreviewRectOutsideSafeArea(r, sheetBounds, titleZone);
                     }
                 }
             }
