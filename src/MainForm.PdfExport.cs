@@ -46,9 +46,9 @@ namespace VALVINO
 
             public override string ToString()
             {
-                string s = Scale > 0 ? $" - 1:{Scale}" : "";
-                string n = string.IsNullOrWhiteSpace(Note) ? "" : " - " + Note;
-                return $"{Name} [{ViewType}]{s}{n}";
+                string scaleText = Scale > 0 ? $" - 1:{Scale}" : "";
+                string noteText = string.IsNullOrWhiteSpace(Note) ? "" : " - " + Note;
+                return $"{Name} [{ViewType}]{scaleText}{noteText}";
             }
         }
 
