@@ -383,7 +383,7 @@ public partial class MainForm: Form
                 Line = ((LocationCurve)w.Location).Curve as Line
             })
             .Where(x => x.Box != null && x.Line != null)
-            .Where(x => x.Line.Length >= 1.312336)
+            .Where(x => x.Line.Length >= SmartDimensionMinLengthFeet)
             .OrderByDescending(x => x.Line.Length)
             .Select(x => new DimensionWallBox
             {
@@ -399,7 +399,7 @@ public partial class MainForm: Form
         // Prima quota murature verticali, raggruppate per fascia orizzontale.
         List<DimensionWallBox> vertical = boxes
             .Where(x =>
-                x.Box.Max.Y - x.Box.Min.Y >= 1.312336 &&
+                x.Box.Max.Y - x.Box.Min.Y >= SmartDimensionMinLengthFeet &&
                 (x.Box.Max.Y - x.Box.Min.Y) > (x.Box.Max.X - x.Box.Min.X))
             .ToList();
 
@@ -437,7 +437,7 @@ public partial class MainForm: Form
         // Poi quota murature orizzontali, raggruppate per fascia verticale.
         List<DimensionWallBox> horizontal = boxes
             .Where(x =>
-                x.Box.Max.X - x.Box.Min.X >= 1.312336 &&
+                x.Box.Max.X - x.Box.Min.X >= SmartDimensionMinLengthFeet &&
                 (x.Box.Max.X - x.Box.Min.X) >= (x.Box.Max.Y - x.Box.Min.Y))
             .ToList();
 
