@@ -158,7 +158,7 @@ namespace VALVINO
                 DimensionWallBox upper = ordered[i + 1];
                 // Skip pairs whose vertical gap is under 1.312336 (touching or overlapping walls);
                 // a dimension across so small a gap would not be readable.
-                if (upper.Box.Min.Y - lower.Box.Max.Y < 1.312336)
+                if (upper.Box.Min.Y - lower.Box.Max.Y < SmartDimensionMinSpacingFeet)
                 {
                     continue;
                 }
@@ -166,7 +166,7 @@ namespace VALVINO
                 double overlapMaxX = Math.Min(lower.Box.Max.X, upper.Box.Max.X);
                 // The two walls must share at least 1.312336 of X extent, otherwise they don't
                 // face each other and there is no common place for a perpendicular line.
-                if (overlapMaxX - overlapMinX < 1.312336)
+                if (overlapMaxX - overlapMinX < SmartDimensionMinLengthFeet)
                 {
                     continue;
                 }
@@ -209,7 +209,7 @@ namespace VALVINO
             // A wall counts as vertical when it is at least 1.312336 tall and taller than wide.
             // Ties go to the horizontal set, whose test uses >=, so a square box is never in both
             // sets.
-            List<DimensionWallBox> verticalWalls = wallBoxes.Where((DimensionWallBox x) => x.Box.Max.Y - x.Box.Min.Y >= 1.312336 && x.Box.Max.Y - x.Box.Min.Y > x.Box.Max.X - x.Box.Min.X).OrderBy((DimensionWallBox x) => (x.Box.Min.X + x.Box.Max.X) * 0.5).ToList<DimensionWallBox>();
+            List<DimensionWallBox> verticalWalls = wallBoxes.Where((DimensionWallBox x) => x.Box.Max.Y - x.Box.Min.Y >= SmartDimensionMinLengthFeet && x.Box.Max.Y - x.Box.Min.Y > x.Box.Max.X - x.Box.Min.X).OrderBy((DimensionWallBox x) => (x.Box.Min.X + x.Box.Max.X) * 0.5).ToList<DimensionWallBox>();
             int createdHorizontal = 0;
             foreach (List<DimensionWallBox> row in this.GroupVerticalWallRows(verticalWalls))
             {
@@ -221,13 +221,13 @@ namespace VALVINO
                 {
                     DimensionWallBox left = rowOrdered[i];
                     DimensionWallBox right = rowOrdered[i + 1];
-                    if (right.Box.Min.X - left.Box.Max.X < 1.312336)
+                    if (right.Box.Min.X - left.Box.Max.X < SmartDimensionMinSpacingFeet)
                     {
                         continue;
                     }
                     double overlapMinY = Math.Max(left.Box.Min.Y, right.Box.Min.Y);
                     double overlapMaxY = Math.Min(left.Box.Max.Y, right.Box.Max.Y);
-                    if (overlapMaxY - overlapMinY < 1.312336)
+                    if (overlapMaxY - overlapMinY < SmartDimensionMinLengthFeet)
                     {
                         continue;
                     }
@@ -242,7 +242,7 @@ namespace VALVINO
                     }
                 }
             }
-            List<DimensionWallBox> horizontalWalls = wallBoxes.Where((DimensionWallBox x) => x.Box.Max.X - x.Box.Min.X >= 1.312336 && x.Box.Max.X - x.Box.Min.X >= x.Box.Max.Y - x.Box.Min.Y).OrderBy((DimensionWallBox x) => (x.Box.Min.Y + x.Box.Max.Y) * 0.5).ToList<DimensionWallBox>();
+            List<DimensionWallBox> horizontalWalls = wallBoxes.Where((DimensionWallBox x) => x.Box.Max.X - x.Box.Min.X >= SmartDimensionMinLengthFeet && x.Box.Max.X - x.Box.Min.X >= x.Box.Max.Y - x.Box.Min.Y).OrderBy((DimensionWallBox x) => (x.Box.Min.Y + x.Box.Max.Y) * 0.5).ToList<DimensionWallBox>();
             int createdVertical = 0;
             foreach (List<DimensionWallBox> column in this.GroupHorizontalWallColumns(horizontalWalls))
             {
@@ -253,13 +253,13 @@ namespace VALVINO
                 {
                     DimensionWallBox lower = columnOrdered[j];
                     DimensionWallBox upper = columnOrdered[j + 1];
-                    if (upper.Box.Min.Y - lower.Box.Max.Y < 1.312336)
+                    if (upper.Box.Min.Y - lower.Box.Max.Y < SmartDimensionMinSpacingFeet)
                     {
                         continue;
                     }
                     double overlapMinX = Math.Max(lower.Box.Min.X, upper.Box.Min.X);
                     double overlapMaxX = Math.Min(lower.Box.Max.X, upper.Box.Max.X);
-                    if (overlapMaxX - overlapMinX < 1.312336)
+                    if (overlapMaxX - overlapMinX < SmartDimensionMinLengthFeet)
                     {
                         continue;
                     }
@@ -290,7 +290,7 @@ namespace VALVINO
                     double rowMinY = currentRow.Min((DimensionWallBox x) => x.Box.Min.Y);
                     double rowMaxY = currentRow.Max((DimensionWallBox x) => x.Box.Max.Y);
                     double overlap = Math.Min(rowMaxY, item.Box.Max.Y) - Math.Max(rowMinY, item.Box.Min.Y);
-                    if (overlap >= 1.312336)
+                    if (overlap >= SmartDimensionMinLengthFeet)
                     {
                         row = currentRow;
                         break;
@@ -321,7 +321,7 @@ namespace VALVINO
                     double columnMinX = currentColumn.Min((DimensionWallBox x) => x.Box.Min.X);
                     double columnMaxX = currentColumn.Max((DimensionWallBox x) => x.Box.Max.X);
                     double overlap = Math.Min(columnMaxX, item.Box.Max.X) - Math.Max(columnMinX, item.Box.Min.X);
-                    if (overlap >= 1.312336)
+                    if (overlap >= SmartDimensionMinLengthFeet)
                     {
                         column = currentColumn;
                         break;
