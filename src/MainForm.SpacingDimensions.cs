@@ -110,7 +110,7 @@ namespace VALVINO
                 // Pairs of slabs whose vertical clear gap is at least 1.312336 model units are
                 // both kept for the interior chain; a slab that only touches or overlaps its
                 // neighbours is left out.
-                if (gap >= 1.312336)
+                if (gap >= SmartDimensionMinSpacingFeet)
                 {
                     if (!interiorFloors.Contains(floorBoxes[i].Floor)) interiorFloors.Add(floorBoxes[i].Floor);
                     if (!interiorFloors.Contains(floorBoxes[i + 1].Floor)) interiorFloors.Add(floorBoxes[i + 1].Floor);
@@ -169,7 +169,7 @@ namespace VALVINO
                 // A wall joins the interior chain only when its midline is at least 1.312336 units
                 // from the previous wall in sort order; the first wall is always included, so
                 // near-duplicates and close parallel faces collapse onto the earlier wall.
-                if (gap >= 1.312336 && !interiorWalls.Contains(walls[i + 1].Wall))
+                if (gap >= SmartDimensionMinSpacingFeet && !interiorWalls.Contains(walls[i + 1].Wall))
                     interiorWalls.Add(walls[i + 1].Wall);
             }
 
