@@ -63,14 +63,14 @@ public partial class MainForm: Form
             graphics.DrawString(viewName, titleFont, titleBrush, canvas.Left + 8, canvas.Top + 6);
         }
 
-        string count =
+        string countText =
             elements.Count + " elementi  |  " +
             dimensions.Count + " quote";
 
         using (Font countFont = new Font("Segoe UI", 7, FontStyle.Bold))
         using (SolidBrush countBrush = new SolidBrush(Color.FromArgb(80, 225, 140)))
         {
-            graphics.DrawString(count, countFont, countBrush, canvas.Right - 115, canvas.Top + 7);
+            graphics.DrawString(countText, countFont, countBrush, canvas.Right - 115, canvas.Top + 7);
         }
 
         Rectangle drawing = new Rectangle(
