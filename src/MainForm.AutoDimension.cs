@@ -107,16 +107,16 @@ public partial class MainForm: Form
 
         foreach (DimensionPreviewRect r in elements)
         {
-            Rectangle rr = DimensionPreviewRectToScreen(r, drawing, minX, minY, maxX, maxY, w, h);
+            Rectangle screenRect = DimensionPreviewRectToScreen(r, drawing, minX, minY, maxX, maxY, w, h);
 
             using (SolidBrush elementBrush = new SolidBrush(Color.FromArgb(135, 90, 170, 220)))
             {
-                graphics.FillRectangle(elementBrush, rr);
+                graphics.FillRectangle(elementBrush, screenRect);
             }
 
             using (Pen elementPen = new Pen(Color.FromArgb(45, 140, 210), 1))
             {
-                graphics.DrawRectangle(elementPen, rr);
+                graphics.DrawRectangle(elementPen, screenRect);
             }
         }
 
@@ -167,9 +167,9 @@ public partial class MainForm: Form
         int y = canvas.Top + (int)(((maxY - (r.Y + r.H)) / h) * canvas.Height);
         // The drawn size never falls below 5 pixels, so thin walls and floors stay visible at
         // small scales.
-        int ww = Math.Max(5, (int)((r.W / w) * canvas.Width));
-        int hh = Math.Max(5, (int)((r.H / h) * canvas.Height));
-        return new Rectangle(x, y, ww, hh);
+        int width = Math.Max(5, (int)((r.W / w) * canvas.Width));
+        int height = Math.Max(5, (int)((r.H / h) * canvas.Height));
+        return new Rectangle(x, y, width, height);
     }
 
     void DrawDimensionPreviewTicks(Graphics graphics, Rectangle rect)
