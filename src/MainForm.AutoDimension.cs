@@ -102,12 +102,12 @@ public partial class MainForm: Form
 
         // Keeps the span at least 0.01 so the scale divisions below never divide by zero when
         // every point shares one X or Y.
-        double w = Math.Max(0.01, maxX - minX);
-        double h = Math.Max(0.01, maxY - minY);
+        double spanX = Math.Max(0.01, maxX - minX);
+        double spanY = Math.Max(0.01, maxY - minY);
 
         foreach (DimensionPreviewRect r in elements)
         {
-            Rectangle screenRect = DimensionPreviewRectToScreen(r, drawing, minX, minY, maxX, maxY, w, h);
+            Rectangle screenRect = DimensionPreviewRectToScreen(r, drawing, minX, minY, maxX, maxY, spanX, spanY);
 
             using (SolidBrush elementBrush = new SolidBrush(Color.FromArgb(135, 90, 170, 220)))
             {
@@ -130,8 +130,8 @@ public partial class MainForm: Form
                 minY,
                 maxX,
                 maxY,
-                w,
-                h);
+                spanX,
+                spanY);
 
             Point p2 = DimensionPreviewPointToScreen(
                 d.X2,
@@ -141,8 +141,8 @@ public partial class MainForm: Form
                 minY,
                 maxX,
                 maxY,
-                w,
-                h);
+                spanX,
+                spanY);
 
             using (Pen dimPen = new Pen(Color.FromArgb(80, 225, 140), 2))
             {
@@ -158,17 +158,17 @@ public partial class MainForm: Form
         double minY,
         double maxX,
         double maxY,
-        double w,
-        double h)
+        double spanX,
+        double spanY)
     {
-        int x = canvas.Left + (int)(((r.X - minX) / w) * canvas.Width);
+        int x = canvas.Left + (int)(((r.X - minX) / spanX) * canvas.Width);
         // The Y axis is flipped: model Y grows upward but screen Y grows downward, so the top edge
         // of the rectangle (Y + H) is measured down from maxY.
-        int y = canvas.Top + (int)(((maxY - (r.Y + r.H)) / h) * canvas.Height);
+        int y = canvas.Top + (int)(((maxY - (r.Y + r.H)) / spanY) * canvas.Height);
         // The drawn size never falls below 5 pixels, so thin walls and floors stay visible at
         // small scales.
-        int width = Math.Max(5, (int)((r.W / w) * canvas.Width));
-        int height = Math.Max(5, (int)((r.H / h) * canvas.Height));
+        int width = Math.Max(5, (int)((r.W / spanX) * canvas.Width));
+        int height = Math.Max(5, (int)((r.H / spanY) * canvas.Height));
         return new Rectangle(x, y, width, height);
     }
 

@@ -108,13 +108,13 @@ public partial class MainForm: Form
         double minY,
         double maxX,
         double maxY,
-        double w,
-        double h)
+        double spanX,
+        double spanY)
     {
         // The corner of a zero-size rectangle at the point: DimensionPreviewRectToScreen places
         // it by the same mapping, with the Y axis flipped.
         return DimensionPreviewRectToScreen(
-            new DimensionPreviewRect { X = x, Y = y }, canvas, minX, minY, maxX, maxY, w, h).Location;
+            new DimensionPreviewRect { X = x, Y = y }, canvas, minX, minY, maxX, maxY, spanX, spanY).Location;
     }
 
     string GetSmartDimensionViewMode(View view)
