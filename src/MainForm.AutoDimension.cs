@@ -452,14 +452,14 @@ public partial class MainForm: Form
 
                 // Same clamp as the vertical pass, on X: the shared column position is kept 0.05
                 // inside this wall's box.
-                double xx = Math.Max(x.Box.Min.X + 0.05, Math.Min(colX, x.Box.Max.X - 0.05));
+                double lineX = Math.Max(x.Box.Min.X + 0.05, Math.Min(colX, x.Box.Max.X - 0.05));
 
                 if (TryCreateWallThicknessDimensionOnLine(
                     view,
                     x.Wall,
                     Line.CreateBound(
-                        new XYZ(xx, x.Box.Min.Y - x.Wall.Width * 1.4, 0),
-                        new XYZ(xx, x.Box.Max.Y + x.Wall.Width * 1.4, 0)),
+                        new XYZ(lineX, x.Box.Min.Y - x.Wall.Width * 1.4, 0),
+                        new XYZ(lineX, x.Box.Max.Y + x.Wall.Width * 1.4, 0)),
                     dimensionType))
                 {
                     count++;
