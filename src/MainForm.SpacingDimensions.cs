@@ -370,15 +370,15 @@ namespace VALVINO
             {
                 // Exterior and interior side faces are collected separately so a failure on one
                 // side still keeps the references from the other.
-                IList<Reference> ext = HostObjectUtils.GetSideFaces(wall, ShellLayerType.Exterior);
-                if (ext != null) refs.AddRange(ext);
+                IList<Reference> exterior = HostObjectUtils.GetSideFaces(wall, ShellLayerType.Exterior);
+                if (exterior != null) refs.AddRange(exterior);
             }
             catch { }
 
             try
             {
-                IList<Reference> inn = HostObjectUtils.GetSideFaces(wall, ShellLayerType.Interior);
-                if (inn != null) refs.AddRange(inn);
+                IList<Reference> interior = HostObjectUtils.GetSideFaces(wall, ShellLayerType.Interior);
+                if (interior != null) refs.AddRange(interior);
             }
             catch { }
 
