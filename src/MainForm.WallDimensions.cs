@@ -101,22 +101,22 @@ namespace VALVINO
             // The minimum here is 5, not 4. The wall chain is set out 2.1× and the floor chain
             // 3.2× this offset, so the two stay in separate lanes.
             double dimOffset = Math.Max(Math.Min(overallMaxX - overallMinX, maxY - minY) * 0.1, 5.0);
-            double leftDimOffset = dimOffset * 2.1;
-            double topChainOffset = dimOffset * 3.2;
+            double wallChainOffset = dimOffset * 2.1;
+            double floorChainOffset = dimOffset * 3.2;
             // The left chain uses every wall, ordered bottom to top, whatever its X position.
             List<DimensionWallBox> leftWalls = wallBoxes.OrderBy((DimensionWallBox x) => (x.Box.Min.Y + x.Box.Max.Y) * 0.5).ToList<DimensionWallBox>();
-            if (TryCreateWallChainDimension(view, leftWalls.Select((DimensionWallBox x) => x.Wall).ToList<Wall>(), Line.CreateBound(new XYZ(overallMinX - leftDimOffset, minY, 0.0), new XYZ(overallMinX - leftDimOffset, maxY, 0.0)), dimensionType) != null)
+            if (TryCreateWallChainDimension(view, leftWalls.Select((DimensionWallBox x) => x.Wall).ToList<Wall>(), Line.CreateBound(new XYZ(overallMinX - wallChainOffset, minY, 0.0), new XYZ(overallMinX - wallChainOffset, maxY, 0.0)), dimensionType) != null)
             {
                 count++;
             }
             // Only walls whose bottom lies above the vertical midpoint are treated as top walls
             // for the horizontal chain.
             List<DimensionWallBox> topWalls = wallBoxes.Where((DimensionWallBox x) => x.Box.Min.Y > (minY + maxY) * 0.5).OrderBy((DimensionWallBox x) => (x.Box.Min.X + x.Box.Max.X) * 0.5).ToList<DimensionWallBox>();
-            if (TryCreateWallChainDimension(view, topWalls.Select((DimensionWallBox x) => x.Wall).ToList<Wall>(), Line.CreateBound(new XYZ(overallMinX, maxY + leftDimOffset, 0.0), new XYZ(overallMaxX, maxY + leftDimOffset, 0.0)), dimensionType) != null)
+            if (TryCreateWallChainDimension(view, topWalls.Select((DimensionWallBox x) => x.Wall).ToList<Wall>(), Line.CreateBound(new XYZ(overallMinX, maxY + wallChainOffset, 0.0), new XYZ(overallMaxX, maxY + wallChainOffset, 0.0)), dimensionType) != null)
             {
                 count++;
             }
-            count += TryCreateFloorChainDimensions(view, floorBoxes.Select(x => x.Floor).ToList<Floor>(), overallMinX, minY, overallMaxX, maxY, topChainOffset, dimensionType);
+            count += TryCreateFloorChainDimensions(view, floorBoxes.Select(x => x.Floor).ToList<Floor>(), overallMinX, minY, overallMaxX, maxY, floorChainOffset, dimensionType);
             return count;
         }
 
