@@ -69,7 +69,7 @@ namespace VALVINO
             {
                 return 0;
             }
-            List<DimensionWallBox> wallBoxes = walls.Select(new Func<Wall, DimensionWallBox>(delegate (Wall wall)
+            List<DimensionWallBox> wallBoxes = walls.Select(delegate (Wall wall)
             {
                 BoundingBoxXYZ bb = wall.get_BoundingBox(view);
                 if (bb == null)
@@ -83,7 +83,7 @@ namespace VALVINO
                     Cx = (bb.Min.X + bb.Max.X) * 0.5,
                     Cy = (bb.Min.Y + bb.Max.Y) * 0.5
                 };
-            })).Where((DimensionWallBox x) => x != null).ToList<DimensionWallBox>();
+            }).Where((DimensionWallBox x) => x != null).ToList<DimensionWallBox>();
             var floorBoxes = floors.Select(delegate (Floor floor)
             {
                 BoundingBoxXYZ bb = floor.get_BoundingBox(view);
@@ -123,7 +123,7 @@ namespace VALVINO
         private int TryCreateReadableSectionDimensions(View view, List<Wall> walls, List<Floor> floors, DimensionType dimensionType)
         {
             int count = 0;
-            List<DimensionWallBox> wallBoxes = walls.Select(new Func<Wall, DimensionWallBox>(delegate (Wall wall)
+            List<DimensionWallBox> wallBoxes = walls.Select(delegate (Wall wall)
             {
                 BoundingBoxXYZ bb = wall.get_BoundingBox(view);
                 if (bb == null)
@@ -137,7 +137,7 @@ namespace VALVINO
                     Cx = (bb.Min.X + bb.Max.X) * 0.5,
                     Cy = (bb.Min.Y + bb.Max.Y) * 0.5
                 };
-            })).Where((DimensionWallBox x) => x != null).ToList<DimensionWallBox>();
+            }).Where((DimensionWallBox x) => x != null).ToList<DimensionWallBox>();
             if (wallBoxes.Count < 2)
             {
                 return 0;
@@ -187,7 +187,7 @@ namespace VALVINO
         private int TryCreateReadablePlanWallDimensions(View view, List<Wall> walls, DimensionType dimensionType)
         {
             int count = 0;
-            List<DimensionWallBox> wallBoxes = walls.Select(new Func<Wall, DimensionWallBox>(delegate (Wall wall)
+            List<DimensionWallBox> wallBoxes = walls.Select(delegate (Wall wall)
             {
                 BoundingBoxXYZ bb = wall.get_BoundingBox(view);
                 if (bb == null)
@@ -201,7 +201,7 @@ namespace VALVINO
                     Cx = (bb.Min.X + bb.Max.X) * 0.5,
                     Cy = (bb.Min.Y + bb.Max.Y) * 0.5
                 };
-            })).Where((DimensionWallBox x) => x != null).ToList<DimensionWallBox>();
+            }).Where((DimensionWallBox x) => x != null).ToList<DimensionWallBox>();
             if (wallBoxes.Count < 2)
             {
                 return 0;
