@@ -172,37 +172,37 @@ namespace VALVINO
             // same column can win both roles.
             for (int i = 0; i < header.Length; i++)
             {
-                string h = Normalize(header[i]);
-                int c = -1;
-                int p = -1;
+                string key = Normalize(header[i]);
+                int categoryScore = -1;
+                int parameterScore = -1;
 
-                if (h == "categoria" || h == "category" || h == "categorierevit" || h == "revitcategory")
-                    c = 100;
-                else if (h.Contains("categoria") || h.Contains("category"))
-                    c = 80;
-                else if (h.Contains("entity") || h.Contains("classeifc") || h.Contains("ifcclass"))
-                    c = 65;
-                else if (h.Contains("classe") || h.Contains("elemento") || h.Contains("element"))
-                    c = 45;
+                if (key == "categoria" || key == "category" || key == "categorierevit" || key == "revitcategory")
+                    categoryScore = 100;
+                else if (key.Contains("categoria") || key.Contains("category"))
+                    categoryScore = 80;
+                else if (key.Contains("entity") || key.Contains("classeifc") || key.Contains("ifcclass"))
+                    categoryScore = 65;
+                else if (key.Contains("classe") || key.Contains("elemento") || key.Contains("element"))
+                    categoryScore = 45;
 
-                if (h == "parametro" || h == "parameter" || h == "nomeparametro" || h == "parametername" || h == "basename")
-                    p = 100;
-                else if (h.Contains("parametro") || h.Contains("parameter") || h.Contains("basename"))
-                    p = 85;
-                else if (h.Contains("proprieta") || h.Contains("property") || h.Contains("attributo") || h.Contains("attribute") || h.Contains("requisito"))
-                    p = 65;
+                if (key == "parametro" || key == "parameter" || key == "nomeparametro" || key == "parametername" || key == "basename")
+                    parameterScore = 100;
+                else if (key.Contains("parametro") || key.Contains("parameter") || key.Contains("basename"))
+                    parameterScore = 85;
+                else if (key.Contains("proprieta") || key.Contains("property") || key.Contains("attributo") || key.Contains("attribute") || key.Contains("requisito"))
+                    parameterScore = 65;
 
                 // Unmatched columns score -1, which beats the initial -1 never; if no header
                 // matches, the defaults 0 and 1 stay.
-                if (c > bestCategoryScore)
+                if (categoryScore > bestCategoryScore)
                 {
-                    bestCategoryScore = c;
+                    bestCategoryScore = categoryScore;
                     categoryIndex = i;
                 }
 
-                if (p > bestParameterScore)
+                if (parameterScore > bestParameterScore)
                 {
-                    bestParameterScore = p;
+                    bestParameterScore = parameterScore;
                     parameterIndex = i;
                 }
             }
