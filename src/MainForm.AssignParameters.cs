@@ -222,23 +222,23 @@ namespace VALVINO
 
             for (int i = 0; i < header.Length; i++)
             {
-                string h = Normalize(header[i]);
-                int n = -1;
-                int c = -1;
-                int f = -1;
+                string key = Normalize(header[i]);
+                int nameScore = -1;
+                int codeScore = -1;
+                int formatScore = -1;
 
-                if (h == "formato" || h == "format" || h == "sheetformat") f = 100;
-                else if (h.Contains("formato") || h.Contains("format") || h.Contains("dimensione") || h.Contains("size") || h.Contains("foglio")) f = 75;
+                if (key == "formato" || key == "format" || key == "sheetformat") formatScore = 100;
+                else if (key.Contains("formato") || key.Contains("format") || key.Contains("dimensione") || key.Contains("size") || key.Contains("foglio")) formatScore = 75;
 
-                if (h == "codifica" || h == "codicetavola" || h == "numerotavola" || h == "sheetnumber") c = 100;
-                else if (h.Contains("codifica") || h.Contains("codice") || h.Contains("numero") || h.Contains("sheetnumber") || h.Contains("tavolanumero")) c = 75;
+                if (key == "codifica" || key == "codicetavola" || key == "numerotavola" || key == "sheetnumber") codeScore = 100;
+                else if (key.Contains("codifica") || key.Contains("codice") || key.Contains("numero") || key.Contains("sheetnumber") || key.Contains("tavolanumero")) codeScore = 75;
 
-                if (h == "nometavola" || h == "titolotavola" || h == "sheetname" || h == "titolo") n = 100;
-                else if (h.Contains("nometavola") || h.Contains("titolotavola") || h.Contains("titolo") || h.Contains("contenuto") || h.Contains("descrizione") || h.Contains("elaborato") || h.Contains("sheetname")) n = 75;
+                if (key == "nometavola" || key == "titolotavola" || key == "sheetname" || key == "titolo") nameScore = 100;
+                else if (key.Contains("nometavola") || key.Contains("titolotavola") || key.Contains("titolo") || key.Contains("contenuto") || key.Contains("descrizione") || key.Contains("elaborato") || key.Contains("sheetname")) nameScore = 75;
 
-                if (f > bestFormat) { bestFormat = f; formatIndex = i; }
-                if (c > bestCode) { bestCode = c; codeIndex = i; }
-                if (n > bestName) { bestName = n; nameIndex = i; }
+                if (formatScore > bestFormat) { bestFormat = formatScore; formatIndex = i; }
+                if (codeScore > bestCode) { bestCode = codeScore; codeIndex = i; }
+                if (nameScore > bestName) { bestName = nameScore; nameIndex = i; }
             }
 
             // Fallback coerente con il modello ambiente: Nome, Codifica, Formato.
