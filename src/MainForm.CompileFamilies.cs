@@ -212,7 +212,7 @@ namespace VALVINO
             // Families with at least one placed instance in an allowed model category. This list
             // is then extended with every loaded family of an allowed category, so families
             // without instances also appear in the checklist.
-            List<string> usedSystemNames = new FilteredElementCollector(_doc)
+            List<string> listedFamilyNames = new FilteredElementCollector(_doc)
                 .OfClass(typeof(FamilyInstance))
                 .Cast<FamilyInstance>()
                 .Where(x => x.Category != null
@@ -238,7 +238,7 @@ namespace VALVINO
                 rememberFamilyCategory(x.Symbol.Family.Name, x.Category.Name);
             // Only families with placed instances and system-family labels go into usedNames.
             // Loaded but unplaced families are listed without being marked as used.
-            foreach (string name in usedSystemNames)
+            foreach (string name in listedFamilyNames)
                 if (!string.IsNullOrWhiteSpace(name))
                     usedNames.Add(name);
             foreach (Family f in new FilteredElementCollector(_doc)
@@ -250,13 +250,13 @@ namespace VALVINO
                     && IsAllowedModelFamilyCategory(f.FamilyCategory))
                 .ToList())
             {
-                usedSystemNames.Add(f.Name);
+                listedFamilyNames.Add(f.Name);
                 rememberFamilyCategory(f.Name, f.FamilyCategory.Name);
             }
 
-            List<string> usedFilteredSystemNames = GetUsedSystemFamilyDisplayNames();
-            usedSystemNames.AddRange(usedFilteredSystemNames);
-            foreach (string name in usedFilteredSystemNames)
+            List<string> usedSystemFamilyLabels = GetUsedSystemFamilyDisplayNames();
+            listedFamilyNames.AddRange(usedSystemFamilyLabels);
+            foreach (string name in usedSystemFamilyLabels)
             {
                 if (string.IsNullOrWhiteSpace(name)) continue;
                 usedNames.Add(name);
@@ -267,7 +267,7 @@ namespace VALVINO
 
             // Hidden names are dropped, duplicates from the several sources are removed, and the
             // rest are sorted with the default string comparer.
-            List<string> ordered = usedSystemNames
+            List<string> ordered = listedFamilyNames
                 .Where(IsVisibleModelFamilyListName)
                 .Distinct()
                 .OrderBy(x => x)
