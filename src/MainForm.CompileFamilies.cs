@@ -267,12 +267,11 @@ namespace VALVINO
 
             // Hidden names are dropped, duplicates from the several sources are removed, and the
             // rest are sorted with the default string comparer.
-            List<string> ordered = listedFamilyNames
+            cachedCompileFamilyNames = listedFamilyNames
                 .Where(IsVisibleModelFamilyListName)
                 .Distinct()
                 .OrderBy(x => x)
                 .ToList();
-            cachedCompileFamilyNames = ordered;
             // Stored in normalized form, so lookups must normalize their key too.
             cachedUsedModelFamilyNames = new HashSet<string>(usedNames.Where(IsVisibleModelFamilyListName).Select(Normalize));
             cachedModelFamilyCategoryLabels = categoryLabels
