@@ -226,7 +226,7 @@ namespace VALVINO
                 .ToList();
             // A second pass over the same instances, recording each family's category for the
             // display suffix.
-            foreach (FamilyInstance x in new FilteredElementCollector(_doc)
+            foreach (FamilyInstance instance in new FilteredElementCollector(_doc)
                 .OfClass(typeof(FamilyInstance))
                 .Cast<FamilyInstance>()
                 .Where(x => x.Category != null
@@ -235,13 +235,13 @@ namespace VALVINO
                     && IsAllowedModelFamilyCategory(x.Category)
                     && x.Symbol != null
                     && x.Symbol.Family != null))
-                rememberFamilyCategory(x.Symbol.Family.Name, x.Category.Name);
+                rememberFamilyCategory(instance.Symbol.Family.Name, instance.Category.Name);
             // Only families with placed instances and system-family labels go into usedNames.
             // Loaded but unplaced families are listed without being marked as used.
             foreach (string name in listedFamilyNames)
                 if (!string.IsNullOrWhiteSpace(name))
                     usedNames.Add(name);
-            foreach (Family f in new FilteredElementCollector(_doc)
+            foreach (Family family in new FilteredElementCollector(_doc)
                 .OfClass(typeof(Family))
                 .Cast<Family>()
                 .Where(f => f.FamilyCategory != null
@@ -250,8 +250,8 @@ namespace VALVINO
                     && IsAllowedModelFamilyCategory(f.FamilyCategory))
                 .ToList())
             {
-                listedFamilyNames.Add(f.Name);
-                rememberFamilyCategory(f.Name, f.FamilyCategory.Name);
+                listedFamilyNames.Add(family.Name);
+                rememberFamilyCategory(family.Name, family.FamilyCategory.Name);
             }
 
             List<string> usedSystemFamilyLabels = GetUsedSystemFamilyDisplayNames();
