@@ -1,10 +1,7 @@
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ExcelRange = ClosedXML.Excel.IXLRange;
-using ExcelWorksheet = ClosedXML.Excel.IXLWorksheet;
 
 namespace VALVINO
 {

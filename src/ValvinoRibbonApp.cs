@@ -4,20 +4,12 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using ClosedXML.Excel;
-using ClosedXML.Excel.Drawings;
-using g = System.Drawing;
-using w = System.Windows.Forms;
 using Color = System.Drawing.Color;
 using Form = System.Windows.Forms.Form;
-using ExcelRange = ClosedXML.Excel.IXLRange;
-using ExcelWorksheet = ClosedXML.Excel.IXLWorksheet;
 
 namespace VALVINO
 {
