@@ -12,6 +12,6 @@ namespace VALVINO
         /// <summary>
         /// Tab number selected when the shared panel opens.
         /// </summary>
-        protected override int TabIndex => 3; // Δ Сравнение
+        protected override int TabIndex => 3; // Standard extractor
     }
 }
