@@ -64,19 +64,19 @@ namespace VALVINO.Resolver {
       // The scope branches below apply only when at least two components each resolved to a known
       // model and point at at least two distinct elements; otherwise the issue falls to Unknown.
       bool originsKnown = comps.Count >= 2 && origins.All(o => o.Kind == ResolverOriginKind.Current || o.Kind == ResolverOriginKind.External) && origins.Select(o => o.ElementKey).Distinct(StringComparer.Ordinal).Count() >= 2;
-      var externals = origins.Where(o => o.Kind == ResolverOriginKind.Current || o.Kind == ResolverOriginKind.External).GroupBy(o => o.ModelId, StringComparer.Ordinal).Select(g => g.First()).ToList();
+      var knownModels = origins.Where(o => o.Kind == ResolverOriginKind.Current || o.Kind == ResolverOriginKind.External).GroupBy(o => o.ModelId, StringComparer.Ordinal).Select(g => g.First()).ToList();
       bool current = origins.Any(o => o.Kind == ResolverOriginKind.Current);
       // The index pairs each component with its origin, which relies on origins being built from
       // comps in the same order.
       d.CanResolveInCurrent = comps.Where((c, i) => origins[i].Kind == ResolverOriginKind.Current).Any(c => match(c) != null && match(c).Found != null);
-      var nonCurrentExternals = externals.Where(o => o.Kind == ResolverOriginKind.External).ToList();
+      var nonCurrentExternals = knownModels.Where(o => o.Kind == ResolverOriginKind.External).ToList();
       // Title and type are checked for clash words in English and Italian; with no such word the
       // issue is NotClash whatever the origins are.
       if(!Clash.IsMatch(topic.Type + " " + topic.Title)) d.Scope=ResolverClashScope.NotClash;
       else if (originsKnown && current && nonCurrentExternals.Count == 0) { d.Scope=ResolverClashScope.InternalCurrent; d.Context="Interna al modello corrente"; }
       else if (originsKnown && current) { d.Scope=ResolverClashScope.CurrentAndExternal; d.Context="Corrente VS "+string.Join(" VS ", nonCurrentExternals.Select(o=>OneLine(o.ModelName))); }
-      else if (originsKnown && externals.Count==1) { d.Scope=ResolverClashScope.InternalExternal; d.Context="Interna al modello esterno: "+OneLine(externals[0].ModelName); }
-      else if (originsKnown && externals.Count>1) { d.Scope=ResolverClashScope.BetweenExternal; d.Context="Tra modelli esterni: "+string.Join(" VS ", externals.Select(o=>OneLine(o.ModelName))); }
+      else if (originsKnown && knownModels.Count==1) { d.Scope=ResolverClashScope.InternalExternal; d.Context="Interna al modello esterno: "+OneLine(knownModels[0].ModelName); }
+      else if (originsKnown && knownModels.Count>1) { d.Scope=ResolverClashScope.BetweenExternal; d.Context="Tra modelli esterni: "+string.Join(" VS ", knownModels.Select(o=>OneLine(o.ModelName))); }
       else { d.Scope=ResolverClashScope.Unknown; d.Context=current ? "Coinvolge il corrente; altre appartenenze non determinabili" : "Appartenenza non determinabile"; }
       d.Evidence = d.Context + "\r\n" + string.Join(Environment.NewLine, origins.Select(o => o.Evidence).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct())
         + "\r\nRisolvibile indica un modello con elementi della segnalazione identificati: la correzione resta da effettuare e verificare. Gli ID Revit sono disponibili soltanto per elementi riconosciuti nel modello corrente.";
