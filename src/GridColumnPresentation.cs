@@ -113,12 +113,12 @@ internal static class GridColumnPresentation
             var header = column.HeaderCell.Style;
             header.WrapMode = DataGridViewTriState.True;
             var affordanceCount = (state.Filtered == null ? 0 : 1) + (state.SortDirection == null ? 0 : 1);
-            var filterAffordance = (int)(affordanceCount * 20 * grid.DeviceDpi / 96f);
-            header.Padding = new Padding(0, 0, filterAffordance, 0);
+            var affordanceWidth = (int)(affordanceCount * 20 * grid.DeviceDpi / 96f);
+            header.Padding = new Padding(0, 0, affordanceWidth, 0);
             var font = header.Font ?? grid.ColumnHeadersDefaultCellStyle.Font ?? grid.Font;
             // At 96 DPI with both marks, the padding is 40 px, so the width is text + 40 + 26. The
             // width and minimum only ever grow.
-            var required = TextRenderer.MeasureText(column.HeaderText, font).Width + filterAffordance + 26;
+            var required = TextRenderer.MeasureText(column.HeaderText, font).Width + affordanceWidth + 26;
             column.MinimumWidth = Math.Max(column.MinimumWidth, required);
             if (column.Width < required) column.Width = required;
         }
