@@ -31,24 +31,24 @@ namespace VALVINO.Resolver {
     internal static ResolverDiagnosis ForComponent(BcfTopic topic, BcfComponent component, ResolverMatch match, ResolverComponentOrigin origin) {
       // Resolvable here only when the match is uniquely recognised and the origin is not flagged
       // as conflicting; a conflicting origin blocks even a found element.
-      var d = new ResolverDiagnosis { Title = OneLine(topic != null ? topic.Title : null), CanResolveInCurrent = match != null && match.Found != null && (origin == null || origin.Kind != ResolverOriginKind.Conflicting) };
+      var diagnosis = new ResolverDiagnosis { Title = OneLine(topic != null ? topic.Title : null), CanResolveInCurrent = match != null && match.Found != null && (origin == null || origin.Kind != ResolverOriginKind.Conflicting) };
       string destination = "da identificare";
-      if (d.CanResolveInCurrent) destination = "corrente";
+      if (diagnosis.CanResolveInCurrent) destination = "corrente";
       else if ((origin == null || origin.Kind != ResolverOriginKind.Conflicting) && !string.IsNullOrWhiteSpace(component.DeclaredModel)) {
         destination = ModelName(new BcfModelReference { FileName = component.DeclaredModel });
-        d.Evidence = "Modello IFC dichiarato per questo GUID nei metadati VALVINO del BCF: " + component.DeclaredModel + ".";
+        diagnosis.Evidence = "Modello IFC dichiarato per questo GUID nei metadati VALVINO del BCF: " + component.DeclaredModel + ".";
       }
       else if (origin != null && origin.Kind == ResolverOriginKind.External && !string.IsNullOrWhiteSpace(origin.ModelName)) destination = OneLine(origin.ModelName);
-      d.Context = "Risolvibile nel modello " + destination;
+      diagnosis.Context = "Risolvibile nel modello " + destination;
       // Evidence joins three lines; a null origin or status leaves an empty line, and a missing
       // status becomes "Da analizzare".
-      d.Evidence = d.Evidence + "\r\n" + (origin == null ? null : origin.Evidence) + "\r\n" + ((match == null ? null : match.Status) ?? "Da analizzare");
-      return d;
+      diagnosis.Evidence = diagnosis.Evidence + "\r\n" + (origin == null ? null : origin.Evidence) + "\r\n" + ((match == null ? null : match.Status) ?? "Da analizzare");
+      return diagnosis;
     }
 
     public static ResolverDiagnosis Create(BcfTopic topic, Func<BcfComponent,ResolverMatch> match, Func<BcfComponent, ResolverComponentOrigin> getOrigin = null) {
-      var d = new ResolverDiagnosis { Title = OneLine(topic != null ? topic.Title : null) };
-      if (topic == null) return d;
+      var diagnosis = new ResolverDiagnosis { Title = OneLine(topic != null ? topic.Title : null) };
+      if (topic == null) return diagnosis;
       // Only selected components count, and repeated keys keep the first occurrence so one element
       // is not counted twice.
       var comps = topic.Components.Where(c => c.Role == "Selezionato").GroupBy(c => c.Key).Select(g => g.First()).ToList();
@@ -68,30 +68,30 @@ namespace VALVINO.Resolver {
       bool current = origins.Any(o => o.Kind == ResolverOriginKind.Current);
       // The index pairs each component with its origin, which relies on origins being built from
       // comps in the same order.
-      d.CanResolveInCurrent = comps.Where((c, i) => origins[i].Kind == ResolverOriginKind.Current).Any(c => match(c) != null && match(c).Found != null);
+      diagnosis.CanResolveInCurrent = comps.Where((c, i) => origins[i].Kind == ResolverOriginKind.Current).Any(c => match(c) != null && match(c).Found != null);
       var nonCurrentExternals = knownModels.Where(o => o.Kind == ResolverOriginKind.External).ToList();
       // Title and type are checked for clash words in English and Italian; with no such word the
       // issue is NotClash whatever the origins are.
-      if(!Clash.IsMatch(topic.Type + " " + topic.Title)) d.Scope=ResolverClashScope.NotClash;
-      else if (originsKnown && current && nonCurrentExternals.Count == 0) { d.Scope=ResolverClashScope.InternalCurrent; d.Context="Interna al modello corrente"; }
-      else if (originsKnown && current) { d.Scope=ResolverClashScope.CurrentAndExternal; d.Context="Corrente VS "+string.Join(" VS ", nonCurrentExternals.Select(o=>OneLine(o.ModelName))); }
-      else if (originsKnown && knownModels.Count==1) { d.Scope=ResolverClashScope.InternalExternal; d.Context="Interna al modello esterno: "+OneLine(knownModels[0].ModelName); }
-      else if (originsKnown && knownModels.Count>1) { d.Scope=ResolverClashScope.BetweenExternal; d.Context="Tra modelli esterni: "+string.Join(" VS ", knownModels.Select(o=>OneLine(o.ModelName))); }
-      else { d.Scope=ResolverClashScope.Unknown; d.Context=current ? "Coinvolge il corrente; altre appartenenze non determinabili" : "Appartenenza non determinabile"; }
-      d.Evidence = d.Context + "\r\n" + string.Join(Environment.NewLine, origins.Select(o => o.Evidence).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct())
+      if(!Clash.IsMatch(topic.Type + " " + topic.Title)) diagnosis.Scope=ResolverClashScope.NotClash;
+      else if (originsKnown && current && nonCurrentExternals.Count == 0) { diagnosis.Scope=ResolverClashScope.InternalCurrent; diagnosis.Context="Interna al modello corrente"; }
+      else if (originsKnown && current) { diagnosis.Scope=ResolverClashScope.CurrentAndExternal; diagnosis.Context="Corrente VS "+string.Join(" VS ", nonCurrentExternals.Select(o=>OneLine(o.ModelName))); }
+      else if (originsKnown && knownModels.Count==1) { diagnosis.Scope=ResolverClashScope.InternalExternal; diagnosis.Context="Interna al modello esterno: "+OneLine(knownModels[0].ModelName); }
+      else if (originsKnown && knownModels.Count>1) { diagnosis.Scope=ResolverClashScope.BetweenExternal; diagnosis.Context="Tra modelli esterni: "+string.Join(" VS ", knownModels.Select(o=>OneLine(o.ModelName))); }
+      else { diagnosis.Scope=ResolverClashScope.Unknown; diagnosis.Context=current ? "Coinvolge il corrente; altre appartenenze non determinabili" : "Appartenenza non determinabile"; }
+      diagnosis.Evidence = diagnosis.Context + "\r\n" + string.Join(Environment.NewLine, origins.Select(o => o.Evidence).Where(s => !string.IsNullOrWhiteSpace(s)).Distinct())
         + "\r\nRisolvibile indica un modello con elementi della segnalazione identificati: la correzione resta da effettuare e verificare. Gli ID Revit sono disponibili soltanto per elementi riconosciuti nel modello corrente.";
       var destinations = new List<string>();
-      if (d.CanResolveInCurrent) destinations.Add("corrente");
+      if (diagnosis.CanResolveInCurrent) destinations.Add("corrente");
       // An empty model name is shown as an unnamed external so it still counts as a destination;
       // names are deduplicated ignoring case.
       destinations.AddRange(nonCurrentExternals.Select(o=>OneLine(o.ModelName)).Select(n=>n==""?"esterno non nominato":n).Distinct(StringComparer.OrdinalIgnoreCase));
-      d.Context = "Risolvibile nel modello " + (destinations.Count==0 ? "da identificare" : string.Join(", ", destinations));
-      if (origins.Any(o => o.Kind == ResolverOriginKind.Unknown || o.Kind == ResolverOriginKind.Conflicting) || comps.Count == 0) d.Evidence += "\r\nAppartenenze mancanti o ambigue: nessun modello non verificato viene indicato come destinazione della correzione.";
+      diagnosis.Context = "Risolvibile nel modello " + (destinations.Count==0 ? "da identificare" : string.Join(", ", destinations));
+      if (origins.Any(o => o.Kind == ResolverOriginKind.Unknown || o.Kind == ResolverOriginKind.Conflicting) || comps.Count == 0) diagnosis.Evidence += "\r\nAppartenenze mancanti o ambigue: nessun modello non verificato viene indicato come destinazione della correzione.";
       // Models declared at topic level are reported only as context and never used as
       // destinations.
       var declared = topic.Models.Select(ModelName).Where(n => n != "").Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-      if (declared.Count > 0) d.Evidence += "\r\nIFC dichiarati nel BCF (non prova di appartenenza dei singoli componenti): " + string.Join("; ", declared);
-      return d;
+      if (declared.Count > 0) diagnosis.Evidence += "\r\nIFC dichiarati nel BCF (non prova di appartenenza dei singoli componenti): " + string.Join("; ", declared);
+      return diagnosis;
     }
   }
 }
