@@ -44,35 +44,35 @@ namespace VALVINO.Resolver {
       List<ResolverCandidate> values; return key != null && map.TryGetValue(key, out values) ? values.ToList() : new List<ResolverCandidate>();
     }
     public ResolverMatch Resolve(BcfComponent component, bool explicitModel) {
-      var m = new ResolverMatch { Status = "Non trovato", Method = "Nessuna corrispondenza certa nel perimetro selezionato" };
+      var match = new ResolverMatch { Status = "Non trovato", Method = "Nessuna corrispondenza certa nel perimetro selezionato" };
       bool revitTag = component.OriginatingSystem.IndexOf("Revit", StringComparison.OrdinalIgnoreCase) >= 0;
       if (component.IfcGuid != "") {
         // A malformed GUID stops the lookup, with no fallback to native IDs that could point at
         // the wrong element.
-        if (!IfcIdentifier.IsValid(component.IfcGuid)) { m.Status = "GUID non valido"; m.Method = "Identificativo IFC non valido; nessun ripiego per ID"; return m; }
-        m.Candidates = Get(guids, component.IfcGuid); m.Method = "GUID IFC (parametro IFC / identificativo di esportazione Revit)";
+        if (!IfcIdentifier.IsValid(component.IfcGuid)) { match.Status = "GUID non valido"; match.Method = "Identificativo IFC non valido; nessun ripiego per ID"; return match; }
+        match.Candidates = Get(guids, component.IfcGuid); match.Method = "GUID IFC (parametro IFC / identificativo di esportazione Revit)";
         var byUnique = revitTag ? Get(uniqueIds, component.AuthoringToolId) : new List<ResolverCandidate>();
         // When both the GUID and a Revit UniqueId hit, only elements found by both are kept; if
         // none overlap, the identifiers conflict.
-        if (byUnique.Count > 0 && m.Candidates.Count > 0) {
-          var same = m.Candidates.Where(c => byUnique.Any(u => u.Key == c.Key)).ToList();
-          if (same.Count == 0) { m.Status = "Identificativi discordanti"; return m; }
-          m.Candidates = same;
+        if (byUnique.Count > 0 && match.Candidates.Count > 0) {
+          var same = match.Candidates.Where(c => byUnique.Any(u => u.Key == c.Key)).ToList();
+          if (same.Count == 0) { match.Status = "Identificativi discordanti"; return match; }
+          match.Candidates = same;
         }
-        if (m.Candidates.Count == 0) { m.Method = "GUID IFC non trovato: verificare modello, revisione e impostazioni di esportazione"; return m; }
+        if (match.Candidates.Count == 0) { match.Method = "GUID IFC non trovato: verificare modello, revisione e impostazioni di esportazione"; return match; }
       } else if (revitTag && component.AuthoringToolId != "") {
-        m.Candidates = Get(uniqueIds, component.AuthoringToolId); m.Method = "UniqueId Revit";
-        long id; if (m.Candidates.Count == 0 && long.TryParse(component.AuthoringToolId, out id) && id > 0) {
+        match.Candidates = Get(uniqueIds, component.AuthoringToolId); match.Method = "UniqueId Revit";
+        long id; if (match.Candidates.Count == 0 && long.TryParse(component.AuthoringToolId, out id) && id > 0) {
           // A bare numeric ID is used only when the user tied the model explicitly, because the
           // same number can exist in other models.
-          if (!explicitModel) { m.Status = "Riferimento insufficiente"; m.Method = "Solo ID numerico: manca un GUID IFC o UniqueId verificabile. L'ID potrebbe appartenere a un altro modello."; return m; }
-          m.Candidates = Get(ids, id.ToString(CultureInfo.InvariantCulture)); m.Method = "ID Revit nel modello associato dall'utente (verificare la revisione)";
+          if (!explicitModel) { match.Status = "Riferimento insufficiente"; match.Method = "Solo ID numerico: manca un GUID IFC o UniqueId verificabile. L'ID potrebbe appartenere a un altro modello."; return match; }
+          match.Candidates = Get(ids, id.ToString(CultureInfo.InvariantCulture)); match.Method = "ID Revit nel modello associato dall'utente (verificare la revisione)";
         }
-      } else { m.Status = "Riferimento insufficiente"; m.Method = "Nessun GUID IFC o identificativo Revit verificabile"; return m; }
+      } else { match.Status = "Riferimento insufficiente"; match.Method = "Nessun GUID IFC o identificativo Revit verificabile"; return match; }
       // One candidate means recognised, several mean ambiguous, and none means not found.
-      m.Status = m.Candidates.Count == 1 ? "Riconosciuto" : m.Candidates.Count > 1 ? "Ambiguo" : "Non trovato";
-      if (m.Candidates.Count > 1) m.Method += "; piu' corrispondenze: identificativo non univoco";
-      return m;
+      match.Status = match.Candidates.Count == 1 ? "Riconosciuto" : match.Candidates.Count > 1 ? "Ambiguo" : "Non trovato";
+      if (match.Candidates.Count > 1) match.Method += "; piu' corrispondenze: identificativo non univoco";
+      return match;
     }
   }
 }
