@@ -75,7 +75,7 @@ namespace VALVINO.Resolver
             // This check uses the compressed file size. The decompressed total is limited
             // separately in Entries.
             if (info.Length > TotalLimit) throw new InvalidDataException("File BCF oltre il limite di 512 MB.");
-            var p = new BcfPackage { path = path, fileLength = info.Length, fileTime = info.LastWriteTimeUtc };
+            var package = new BcfPackage { path = path, fileLength = info.Length, fileTime = info.LastWriteTimeUtc };
             using (var fs = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (var zip = new ZipArchive(fs, ZipArchiveMode.Read))
             {
@@ -85,17 +85,17 @@ namespace VALVINO.Resolver
                 if (files.Values.Where(e => new[] { ".bcf", ".bcfv", ".bcfp", ".xml", ".version" }.Contains(Path.GetExtension(e.FullName).ToLowerInvariant())).Sum(e => (long)e.Length) > 64L * 1024 * 1024)
                     throw new InvalidDataException("Contenuti XML oltre il limite complessivo di 64 MB.");
                 ZipArchiveEntry ve; if (!files.TryGetValue("bcf.version", out ve)) throw new InvalidDataException("bcf.version non presente: selezionare un archivio BCF 2.0, 2.1 o 3.0.");
-                p.Version = Attr(ReadXml(ve).Root, "VersionId");
-                if (p.Version != "2.0" && p.Version != "2.1" && p.Version != "3.0") throw new InvalidDataException("Versione BCF non supportata: " + p.Version + ". Supportate: 2.0, 2.1, 3.0.");
+                package.Version = Attr(ReadXml(ve).Root, "VersionId");
+                if (package.Version != "2.0" && package.Version != "2.1" && package.Version != "3.0") throw new InvalidDataException("Versione BCF non supportata: " + package.Version + ". Supportate: 2.0, 2.1, 3.0.");
                 foreach (var name in new[] { "project.bcfp", "documents.xml", "extensions.xml" })
                 {
-                    ZipArchiveEntry e; if (files.TryGetValue(name, out e)) { cancellation.ThrowIfCancellationRequested(); var doc = ReadXml(e); p.Metadata += name + Environment.NewLine + (doc == null ? null : doc.ToString()) + Environment.NewLine; if (name == "project.bcfp") p.Project = Desc(doc.Root, "Name").FirstOrDefault()?.Value ?? ""; }
+                    ZipArchiveEntry e; if (files.TryGetValue(name, out e)) { cancellation.ThrowIfCancellationRequested(); var doc = ReadXml(e); package.Metadata += name + Environment.NewLine + (doc == null ? null : doc.ToString()) + Environment.NewLine; if (name == "project.bcfp") package.Project = Desc(doc.Root, "Name").FirstOrDefault()?.Value ?? ""; }
                 }
                 var ids = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var e in files.Values.Where(x => Path.GetFileName(x.FullName.Replace('\\', '/')).Equals("markup.bcf", StringComparison.OrdinalIgnoreCase)))
                 {
                     cancellation.ThrowIfCancellationRequested();
-                    if (p.Topics.Count >= 10000) throw new InvalidDataException("Oltre 10.000 segnalazioni: suddividere il BCF.");
+                    if (package.Topics.Count >= 10000) throw new InvalidDataException("Oltre 10.000 segnalazioni: suddividere il BCF.");
                     XElement root = ReadXml(e).Root, t = Child(root, "Topic");
                     if (t == null) throw new InvalidDataException("Topic assente: " + e.FullName);
                     // The GUID is parsed and re-formatted before it is added, so the same GUID
@@ -122,7 +122,7 @@ namespace VALVINO.Resolver
                     topic.Models = Desc(Child(root, "Header"), "File").Select(f => new BcfModelReference { FileName = Value(f, "Filename"), IfcProject = Attr(f, "IfcProject"), Reference = Value(f, "Reference") }).ToList();
                     // Version 3.0 lists viewpoints as "ViewPoint" under the Topic. Versions 2.x
                     // use "Viewpoints" elements directly under the markup root.
-                    var pointNodes = p.Version == "3.0" ? Desc(t, "ViewPoint") : root.Elements().Where(x => x.Name.LocalName == "Viewpoints");
+                    var pointNodes = package.Version == "3.0" ? Desc(t, "ViewPoint") : root.Elements().Where(x => x.Name.LocalName == "Viewpoints");
                     foreach (var v in pointNodes)
                     {
                         cancellation.ThrowIfCancellationRequested();
@@ -130,24 +130,24 @@ namespace VALVINO.Resolver
                         // The folder and the relative file are joined, and the result goes through
                         // SafePath again. This rejects any ".." the join could form and makes the
                         // key match the normalized names used in the entry map.
-                        if (view.File != "") { ZipArchiveEntry ev; var n = SafePath(topic.Folder + SafePath(view.File)); if (files.TryGetValue(n, out ev)) { var vdoc = ReadXml(ev); view.Xml = vdoc.ToString(); view.Components = ParseComponents(vdoc.Root, p.Version); } else view.Warning = "Viewpoint non presente nell'archivio: " + view.File; }
+                        if (view.File != "") { ZipArchiveEntry ev; var n = SafePath(topic.Folder + SafePath(view.File)); if (files.TryGetValue(n, out ev)) { var vdoc = ReadXml(ev); view.Xml = vdoc.ToString(); view.Components = ParseComponents(vdoc.Root, package.Version); } else view.Warning = "Viewpoint non presente nell'archivio: " + view.File; }
                         // A missing snapshot only adds a warning. The bytes are read later by
                         // ReadSnapshot.
                         if (view.Snapshot != "") { var sn = SafePath(topic.Folder + SafePath(view.Snapshot)); if (!files.ContainsKey(sn)) view.Warning = view.Warning + " Anteprima non presente: " + view.Snapshot; }
-                        if (view.Warning != "") p.Warnings.Add(topic.Title + ": " + view.Warning);
+                        if (view.Warning != "") package.Warnings.Add(topic.Title + ": " + view.Warning);
                         topic.Viewpoints.Add(view);
                     }
-                    p.Topics.Add(topic);
+                    package.Topics.Add(topic);
                 }
                 // Archives with no markup.bcf are rejected even when every other file is valid.
-                if (p.Topics.Count == 0) throw new InvalidDataException("L'archivio non contiene segnalazioni markup.bcf.");
+                if (package.Topics.Count == 0) throw new InvalidDataException("L'archivio non contiene segnalazioni markup.bcf.");
                 ZipArchiveEntry map; if (files.TryGetValue("valvino/component-models.xml", out map))
                 {
                     var document = ReadXml(map); var root = document.Root; if (root == null || root.Name != "ComponentModels" || Attr(root, "Schema") != "1") throw new InvalidDataException("Mappa componenti/modelli VALVINO non supportata.");
                     // Declarations are grouped by IfcGuid, and duplicate file/project pairs are
                     // collapsed by Distinct, since anonymous types compare by value.
                     var declarations = root.Elements("Component").GroupBy(x => Attr(x, "IfcGuid"), StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.Select(x => new { File = Attr(x, "FileName"), Project = Attr(x, "IfcProject") }).Distinct().ToList(), StringComparer.Ordinal);
-                    foreach (var topic in p.Topics)
+                    foreach (var topic in package.Topics)
                         foreach (var component in topic.Components)
                         if (IfcIdentifier.IsValid(component.IfcGuid) && declarations.ContainsKey(component.IfcGuid))
                         {
@@ -159,7 +159,7 @@ namespace VALVINO.Resolver
                         }
                 }
             }
-            return p;
+            return package;
         }
         static string DescribeReference(XElement e)
         {
