@@ -231,20 +231,20 @@ namespace VALVINO
     public static bool TryReadState(string line, out IdsParameterBinding binding)
     {
       binding = null;
-      string[] v = (line ?? "").Split('|');
+      string[] fields = (line ?? "").Split('|');
       Guid guid;
-      if (v.Length < 5 || v[0] != "IDSBIND" || !System.Guid.TryParse(v[3], out guid)
-        || (v[4] != "" && !Regex.IsMatch(v[4], "^IFC[A-Z]+$")))
+      if (fields.Length < 5 || fields[0] != "IDSBIND" || !System.Guid.TryParse(fields[3], out guid)
+        || (fields[4] != "" && !Regex.IsMatch(fields[4], "^IFC[A-Z]+$")))
       {
         return false;
       }
       try
       {
         binding = new IdsParameterBinding {
-          PropertySet = Uri.UnescapeDataString(v[1]), PropertyName = Uri.UnescapeDataString(v[2]),
-          Guid = guid.ToString("D"), IfcType = v[4], NumericUnits = v.Length >= 6
-            && (v[5] == "SI" || v[5] == "PROJECT") ? v[5] : "",
-          Automatic = v.Length > 6 && v[6] == "AUTO"
+          PropertySet = Uri.UnescapeDataString(fields[1]), PropertyName = Uri.UnescapeDataString(fields[2]),
+          Guid = guid.ToString("D"), IfcType = fields[4], NumericUnits = fields.Length >= 6
+            && (fields[5] == "SI" || fields[5] == "PROJECT") ? fields[5] : "",
+          Automatic = fields.Length > 6 && fields[6] == "AUTO"
         };
         return true;
       }
