@@ -68,12 +68,12 @@ internal static class IdsEvaluator {
             return Cardinal(facet,present.Count>0,match,string.Join(", ",present),applicability);
         }
         if(facet.Kind=="material"||facet.Kind=="classification") {
-            bool materials=facet.Kind=="material";bool known=materials?element.MaterialsKnown:element.ClassificationsKnown;var all=materials?element.Materials:element.Classifications;
-            if(!known)return IdsResult.Make(IdsOutcome.Unknown,materials?"Associazione materiali non disponibile.":"Sistema/classificazione IFC non ricostruibile da Revit.","");
+            bool isMaterial=facet.Kind=="material";bool known=isMaterial?element.MaterialsKnown:element.ClassificationsKnown;var all=isMaterial?element.Materials:element.Classifications;
+            if(!known)return IdsResult.Make(IdsOutcome.Unknown,isMaterial?"Associazione materiali non disponibile.":"Sistema/classificazione IFC non ricostruibile da Revit.","");
             // Classifications are narrowed by system name, but materials are not filtered by Set.
-            var candidates=materials?all:all.Where(f=>facet.Set.Matches(f.Name,"")).ToList();
+            var candidates=isMaterial?all:all.Where(f=>facet.Set.Matches(f.Name,"")).ToList();
             // A material may match by value or by category.
-            bool match=candidates.Any(f=>facet.Value==null||facet.Value.Matches(f.Value,"")||(materials&&facet.Value.Matches(f.Category,"")));
+            bool match=candidates.Any(f=>facet.Value==null||facet.Value.Matches(f.Value,"")||(isMaterial&&facet.Value.Matches(f.Category,"")));
             return Cardinal(facet,candidates.Count>0,match,string.Join(", ",candidates.Select(f=>f.Value)),applicability);
         }
         if(facet.Kind=="partOf") {
