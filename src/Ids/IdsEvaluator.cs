@@ -78,8 +78,8 @@ internal static class IdsEvaluator {
         }
         if(facet.Kind=="partOf") {
             if(!element.RelationsKnown)return IdsResult.Make(IdsOutcome.Unknown,"Relazione IFC "+(facet.Relation==""?"partOf":facet.Relation)+" non confermabile senza struttura IFC esportata.","");
-            var relation=element.Parents.Where(p=>facet.Relation==""||p.Relation==facet.Relation);
-            bool match=relation.Any(p=>Entity(facet,p.Entity,p.PredefinedType,true).Outcome==IdsOutcome.Pass);
+            var parents=element.Parents.Where(p=>facet.Relation==""||p.Relation==facet.Relation);
+            bool match=parents.Any(p=>Entity(facet,p.Entity,p.PredefinedType,true).Outcome==IdsOutcome.Pass);
             // A parent failing the entity test counts as absent, so a required relation is
             // reported missing rather than mismatched.
             return Cardinal(facet,match,match,"",applicability);
