@@ -22,7 +22,7 @@ internal static class WeightDensity
     /// A missing file gives an empty library. Lines without exactly one tab, with a blank name or
     /// with a bad value are skipped, and a repeated name keeps its last value.
     /// </summary>
-    public static Dictionary<string,double> LoadLibrary(string path){var d=new Dictionary<string,double>(StringComparer.OrdinalIgnoreCase);if(!File.Exists(path))return d;foreach(string line in File.ReadAllLines(path)){string[] p=line.Split('\t');if(p.Length==2&&p[0].Trim()!=""&&TryReadStored(p[1],out double v))d[p[0]]=v;}return d;}
+    public static Dictionary<string,double> LoadLibrary(string path){var library=new Dictionary<string,double>(StringComparer.OrdinalIgnoreCase);if(!File.Exists(path))return library;foreach(string line in File.ReadAllLines(path)){string[] fields=line.Split('\t');if(fields.Length==2&&fields[0].Trim()!=""&&TryReadStored(fields[1],out double density))library[fields[0]]=density;}return library;}
     /// <summary>
     /// The file is written to a temporary name and then swapped in, so the library is never left
     /// half-written. A tab or line break in a name would break the one-entry-per-line format.
