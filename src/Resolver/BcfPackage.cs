@@ -82,7 +82,7 @@ namespace VALVINO.Resolver
                 var files = Entries(zip);
                 // This 64 MB cap applies only to the XML-like extensions. Images and other files
                 // count only toward the 512 MB total.
-                if (files.Values.Where(e => new[] { ".bcf", ".bcfv", ".bcfp", ".xml", ".version" }.Contains(Path.GetExtension(e.FullName).ToLowerInvariant())).Sum(e => (long)e.Length) > 64L * 1024 * 1024)
+                if (files.Values.Where(e => new[] { ".bcf", ".bcfv", ".bcfp", ".xml", ".version" }.Contains(Path.GetExtension(e.FullName).ToLowerInvariant())).Sum(e => e.Length) > 64L * 1024 * 1024)
                     throw new InvalidDataException("Contenuti XML oltre il limite complessivo di 64 MB.");
                 ZipArchiveEntry ve; if (!files.TryGetValue("bcf.version", out ve)) throw new InvalidDataException("bcf.version non presente: selezionare un archivio BCF 2.0, 2.1 o 3.0.");
                 package.Version = Attr(ReadXml(ve).Root, "VersionId");
