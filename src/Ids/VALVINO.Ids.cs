@@ -33,27 +33,27 @@ namespace VALVINO.Ids {
             // Metadata must be plain text.
             foreach(var metadata in info.Elements()) { Single(info,metadata.Name.LocalName,false); CheckAttributes(metadata); if(metadata.HasElements)throw new InvalidDataException("Metadati IDS non validi."); }
             var title = Single(info, "title", true); var specsNode = Single(xml.Root, "specifications", true); CheckChildren(specsNode, "specification"); CheckAttributes(specsNode);
-            var d = new IdsDocument { Title = title.Value, Source = source };
-            foreach (var n in specsNode.Elements(Ns + "specification")) {
+            var document = new IdsDocument { Title = title.Value, Source = source };
+            foreach (var specNode in specsNode.Elements(Ns + "specification")) {
                 // Checked before adding, so exactly 1000 specifications are allowed.
-                if (d.Specifications.Count >= 1000) throw new InvalidDataException("Oltre 1000 specifiche IDS."); CheckChildren(n, "applicability", "requirements"); CheckAttributes(n, "name", "ifcVersion", "identifier", "description", "instructions");
-                if (n.Attribute("minOccurs") != null || n.Attribute("maxOccurs") != null) throw new InvalidDataException("IDS: minOccurs/maxOccurs devono essere in applicability, non in specification.");
-                var s = new IdsSpecification { Name = (string)n.Attribute("name") }; if (string.IsNullOrWhiteSpace(s.Name)) throw new InvalidDataException("Specifica IDS senza nome.");
+                if (document.Specifications.Count >= 1000) throw new InvalidDataException("Oltre 1000 specifiche IDS."); CheckChildren(specNode, "applicability", "requirements"); CheckAttributes(specNode, "name", "ifcVersion", "identifier", "description", "instructions");
+                if (specNode.Attribute("minOccurs") != null || specNode.Attribute("maxOccurs") != null) throw new InvalidDataException("IDS: minOccurs/maxOccurs devono essere in applicability, non in specification.");
+                var spec = new IdsSpecification { Name = (string)specNode.Attribute("name") }; if (string.IsNullOrWhiteSpace(spec.Name)) throw new InvalidDataException("Specifica IDS senza nome.");
                 // A null separator splits on any whitespace, so "IFC4  IFC4X3_ADD2" gives two
                 // versions, and duplicates are collapsed.
-                var ifc = ((string)n.Attribute("ifcVersion") ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries); s.IfcVersions = ifc.Distinct().ToList();
-                if (s.IfcVersions.Count == 0 || s.IfcVersions.Any(v => v != "IFC2X3" && v != "IFC4" && v != "IFC4X3_ADD2")) throw new InvalidDataException("Versione IFC della specifica non valida: " + s.Name);
-                var a = Single(n, "applicability", true); CheckAttributes(a, "minOccurs", "maxOccurs"); s.MinOccurs = Count((string)a.Attribute("minOccurs") ?? "1");
+                var ifc = ((string)specNode.Attribute("ifcVersion") ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries); spec.IfcVersions = ifc.Distinct().ToList();
+                if (spec.IfcVersions.Count == 0 || spec.IfcVersions.Any(v => v != "IFC2X3" && v != "IFC4" && v != "IFC4X3_ADD2")) throw new InvalidDataException("Versione IFC della specifica non valida: " + spec.Name);
+                var applicability = Single(specNode, "applicability", true); CheckAttributes(applicability, "minOccurs", "maxOccurs"); spec.MinOccurs = Count((string)applicability.Attribute("minOccurs") ?? "1");
                 // An absent attribute means 1, and "unbounded" is stored as null.
-                var max = (string)a.Attribute("maxOccurs") ?? "1"; s.MaxOccurs = max == "unbounded" ? (int?)null : Count(max);
-                if (s.MaxOccurs.HasValue && s.MaxOccurs.Value < s.MinOccurs) throw new InvalidDataException("Cardinalita applicability incoerente."); s.Applicability = Facets(a, false);
-                var r = Single(n, "requirements", false); if (r != null) { CheckAttributes(r, "description"); s.Requirements = Facets(r, true); }
+                var max = (string)applicability.Attribute("maxOccurs") ?? "1"; spec.MaxOccurs = max == "unbounded" ? (int?)null : Count(max);
+                if (spec.MaxOccurs.HasValue && spec.MaxOccurs.Value < spec.MinOccurs) throw new InvalidDataException("Cardinalita applicability incoerente."); spec.Applicability = Facets(applicability, false);
+                var requirements = Single(specNode, "requirements", false); if (requirements != null) { CheckAttributes(requirements, "description"); spec.Requirements = Facets(requirements, true); }
                 // A maxOccurs of 0 marks a prohibited specification, so even an empty requirements
                 // element is rejected.
-                if (s.MaxOccurs == 0 && r != null) throw new InvalidDataException("Una specifica vietata non deve contenere requirements.");
-                d.Specifications.Add(s);
+                if (spec.MaxOccurs == 0 && requirements != null) throw new InvalidDataException("Una specifica vietata non deve contenere requirements.");
+                document.Specifications.Add(spec);
             }
-            if (d.Specifications.Count == 0) throw new InvalidDataException("IDS senza specifiche."); return d;
+            if (document.Specifications.Count == 0) throw new InvalidDataException("IDS senza specifiche."); return document;
         }
         /// <summary>
         /// NumberStyles.None rejects signs, spaces and decimals, and values above int.MaxValue fail
