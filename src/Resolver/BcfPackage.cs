@@ -96,24 +96,24 @@ namespace VALVINO.Resolver
                 {
                     cancellation.ThrowIfCancellationRequested();
                     if (package.Topics.Count >= 10000) throw new InvalidDataException("Oltre 10.000 segnalazioni: suddividere il BCF.");
-                    XElement root = ReadXml(e).Root, t = Child(root, "Topic");
-                    if (t == null) throw new InvalidDataException("Topic assente: " + e.FullName);
+                    XElement root = ReadXml(e).Root, topicNode = Child(root, "Topic");
+                    if (topicNode == null) throw new InvalidDataException("Topic assente: " + e.FullName);
                     // The GUID is parsed and re-formatted before it is added, so the same GUID
                     // written in different case or with braces still counts as a duplicate.
-                    var guid = Attr(t, "Guid"); Guid g; if (!Guid.TryParse(guid, out g) || !ids.Add(g.ToString())) throw new InvalidDataException("GUID topic non valido o duplicato: " + guid);
+                    var guid = Attr(topicNode, "Guid"); Guid g; if (!Guid.TryParse(guid, out g) || !ids.Add(g.ToString())) throw new InvalidDataException("GUID topic non valido o duplicato: " + guid);
                     var topic = new BcfTopic
                     {
-                        Guid = guid, Title = Value(t, "Title"), Status = Attr(t, "TopicStatus"), Type = Attr(t, "TopicType"), Priority = Value(t, "Priority"), AssignedTo = Value(t, "AssignedTo"), Description = Value(t, "Description"),
-                        CreationDate = Value(t, "CreationDate"), Author = Value(t, "CreationAuthor"), DueDate = Value(t, "DueDate"), Stage = Value(t, "Stage"), MarkupXml = root.ToString(),
-                        ModifiedDate = Value(t, "ModifiedDate"), ModifiedAuthor = Value(t, "ModifiedAuthor"), ServerId = Attr(t, "ServerAssignedId"), Index = Value(t, "Index")
+                        Guid = guid, Title = Value(topicNode, "Title"), Status = Attr(topicNode, "TopicStatus"), Type = Attr(topicNode, "TopicType"), Priority = Value(topicNode, "Priority"), AssignedTo = Value(topicNode, "AssignedTo"), Description = Value(topicNode, "Description"),
+                        CreationDate = Value(topicNode, "CreationDate"), Author = Value(topicNode, "CreationAuthor"), DueDate = Value(topicNode, "DueDate"), Stage = Value(topicNode, "Stage"), MarkupXml = root.ToString(),
+                        ModifiedDate = Value(topicNode, "ModifiedDate"), ModifiedAuthor = Value(topicNode, "ModifiedAuthor"), ServerId = Attr(topicNode, "ServerAssignedId"), Index = Value(topicNode, "Index")
                     };
                     // Folder keeps its trailing slash, for example "abc/", so it can be prefixed
                     // directly to the relative viewpoint and snapshot names.
                     var parent = SafePath(e.FullName); int q = parent.LastIndexOf('/'); topic.Folder = q < 0 ? "" : parent.Substring(0, q + 1);
-                    topic.Labels = string.Join(", ", Desc(t, "Label").Select(x => x.Value));
+                    topic.Labels = string.Join(", ", Desc(topicNode, "Label").Select(x => x.Value));
                     // Labels written as flat, childless "Labels" elements are read only when no
                     // "Label" descendants were found.
-                    if (topic.Labels == "") topic.Labels = string.Join(", ", t.Elements().Where(x => x.Name.LocalName == "Labels" && !x.HasElements).Select(x => x.Value));
+                    if (topic.Labels == "") topic.Labels = string.Join(", ", topicNode.Elements().Where(x => x.Name.LocalName == "Labels" && !x.HasElements).Select(x => x.Value));
                     // Only elements that carry a Guid attribute are comment entries. This skips
                     // the inner "Comment" text element that Value(c, "Comment") reads.
                     var comments = Desc(root, "Comment").Where(x => x.HasAttributes && Attr(x, "Guid") != "");
@@ -122,7 +122,7 @@ namespace VALVINO.Resolver
                     topic.Models = Desc(Child(root, "Header"), "File").Select(f => new BcfModelReference { FileName = Value(f, "Filename"), IfcProject = Attr(f, "IfcProject"), Reference = Value(f, "Reference") }).ToList();
                     // Version 3.0 lists viewpoints as "ViewPoint" under the Topic. Versions 2.x
                     // use "Viewpoints" elements directly under the markup root.
-                    var pointNodes = package.Version == "3.0" ? Desc(t, "ViewPoint") : root.Elements().Where(x => x.Name.LocalName == "Viewpoints");
+                    var pointNodes = package.Version == "3.0" ? Desc(topicNode, "ViewPoint") : root.Elements().Where(x => x.Name.LocalName == "Viewpoints");
                     foreach (var v in pointNodes)
                     {
                         cancellation.ThrowIfCancellationRequested();
