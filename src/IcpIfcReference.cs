@@ -233,11 +233,11 @@ internal sealed class IcpIfcReference
                 if (!retainLongPrefix)
                 {
                     retainLongPrefix = true;
-                    var m = RootRecord.Match(prefix.ToString());
+                    var match = RootRecord.Match(prefix.ToString());
                     // Statements are cut at 512 characters. Only proxy and virtual records keep up
                     // to 8192, so their later arguments can still be read. This check runs once
                     // per statement.
-                    if (m.Success && ProvisionClasses.Contains(m.Groups[1].Value)) limit = 8192;
+                    if (match.Success && ProvisionClasses.Contains(match.Groups[1].Value)) limit = 8192;
                 }
                 if (prefix.Length >= limit) continue;
             }
