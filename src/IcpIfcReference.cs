@@ -100,8 +100,8 @@ internal sealed class IcpIfcReference
         bool terminated = false;
         bool legacyProvision = false;
 
-        using var stream = new StreamReader(path);
-        foreach (var statement in StepPrefixes(stream))
+        using var reader = new StreamReader(path);
+        foreach (var statement in StepPrefixes(reader))
         {
             if (!sawHeader)
             {
