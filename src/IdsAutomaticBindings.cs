@@ -64,13 +64,13 @@ namespace VALVINO
       // A pair becomes a target only if some IDS property facet accepts it, so mappings, saved
       // bindings and catalog names never add properties the IDS does not ask for. Repeated keys
       // overwrite the earlier entry.
-      Action<string, string> addTarget = (@set, name) => {
-        if (!properties.Any(f => f.Set.Matches(@set, "")
+      Action<string, string> addTarget = (set, name) => {
+        if (!properties.Any(f => f.Set.Matches(set, "")
           && f.Name.Matches(name, ""))) {
           return;
         }
-        targets[IdsParameterBinding.MakeKey(@set, name)]
-          = new IdsAutomaticProperty { Set = @set, Name = name };
+        targets[IdsParameterBinding.MakeKey(set, name)]
+          = new IdsAutomaticProperty { Set = set, Name = name };
       };
       foreach (Ids.IdsFacet facet in properties) {
         if (facet.Set.Simple != null && facet.Name.Simple != null) {
