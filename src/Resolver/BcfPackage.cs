@@ -84,8 +84,8 @@ namespace VALVINO.Resolver
                 // count only toward the 512 MB total.
                 if (files.Values.Where(e => new[] { ".bcf", ".bcfv", ".bcfp", ".xml", ".version" }.Contains(Path.GetExtension(e.FullName).ToLowerInvariant())).Sum(e => e.Length) > 64L * 1024 * 1024)
                     throw new InvalidDataException("Contenuti XML oltre il limite complessivo di 64 MB.");
-                ZipArchiveEntry ve; if (!files.TryGetValue("bcf.version", out ve)) throw new InvalidDataException("bcf.version non presente: selezionare un archivio BCF 2.0, 2.1 o 3.0.");
-                package.Version = Attr(ReadXml(ve).Root, "VersionId");
+                ZipArchiveEntry versionEntry; if (!files.TryGetValue("bcf.version", out versionEntry)) throw new InvalidDataException("bcf.version non presente: selezionare un archivio BCF 2.0, 2.1 o 3.0.");
+                package.Version = Attr(ReadXml(versionEntry).Root, "VersionId");
                 if (package.Version != "2.0" && package.Version != "2.1" && package.Version != "3.0") throw new InvalidDataException("Versione BCF non supportata: " + package.Version + ". Supportate: 2.0, 2.1, 3.0.");
                 foreach (var name in new[] { "project.bcfp", "documents.xml", "extensions.xml" })
                 {
@@ -109,7 +109,7 @@ namespace VALVINO.Resolver
                     };
                     // Folder keeps its trailing slash, for example "abc/", so it can be prefixed
                     // directly to the relative viewpoint and snapshot names.
-                    var parent = SafePath(e.FullName); int q = parent.LastIndexOf('/'); topic.Folder = q < 0 ? "" : parent.Substring(0, q + 1);
+                    var markupPath = SafePath(e.FullName); int slash = markupPath.LastIndexOf('/'); topic.Folder = slash < 0 ? "" : markupPath.Substring(0, slash + 1);
                     topic.Labels = string.Join(", ", Desc(topicNode, "Label").Select(x => x.Value));
                     // Labels written as flat, childless "Labels" elements are read only when no
                     // "Label" descendants were found.
@@ -130,10 +130,10 @@ namespace VALVINO.Resolver
                         // The folder and the relative file are joined, and the result goes through
                         // SafePath again. This rejects any ".." the join could form and makes the
                         // key match the normalized names used in the entry map.
-                        if (view.File != "") { ZipArchiveEntry ev; var n = SafePath(topic.Folder + SafePath(view.File)); if (files.TryGetValue(n, out ev)) { var vdoc = ReadXml(ev); view.Xml = vdoc.ToString(); view.Components = ParseComponents(vdoc.Root, package.Version); } else view.Warning = "Viewpoint non presente nell'archivio: " + view.File; }
+                        if (view.File != "") { ZipArchiveEntry viewpointEntry; var viewpointPath = SafePath(topic.Folder + SafePath(view.File)); if (files.TryGetValue(viewpointPath, out viewpointEntry)) { var vdoc = ReadXml(viewpointEntry); view.Xml = vdoc.ToString(); view.Components = ParseComponents(vdoc.Root, package.Version); } else view.Warning = "Viewpoint non presente nell'archivio: " + view.File; }
                         // A missing snapshot only adds a warning. The bytes are read later by
                         // ReadSnapshot.
-                        if (view.Snapshot != "") { var sn = SafePath(topic.Folder + SafePath(view.Snapshot)); if (!files.ContainsKey(sn)) view.Warning = view.Warning + " Anteprima non presente: " + view.Snapshot; }
+                        if (view.Snapshot != "") { var snapshotPath = SafePath(topic.Folder + SafePath(view.Snapshot)); if (!files.ContainsKey(snapshotPath)) view.Warning = view.Warning + " Anteprima non presente: " + view.Snapshot; }
                         if (view.Warning != "") package.Warnings.Add(topic.Title + ": " + view.Warning);
                         topic.Viewpoints.Add(view);
                     }
