@@ -421,9 +421,8 @@ namespace VALVINO
         private void MoveSequenceControls(int top)
         {
             if (lblSequence != null) lblSequence.Top = top;
-            // The constant used as the vertical offset here is also the control-top offset for
-            // every sequence control below the label.
-            int controlTop = top + DWMWA_BORDER_COLOR;
+            // Every sequence control below the label sits 34 pixels lower than the label.
+            int controlTop = top + 34;
             if (cmbSequenceParam != null) cmbSequenceParam.Top = controlTop;
             if (btnClearSequenceParam != null)
             {
