@@ -332,12 +332,12 @@ namespace VALVINO
             // Column layout rule: columns 0 to 4 are fixed, column 3 holds the element id, and the
             // last column is the status. Only columns from 5 up to the one before the status map
             // to parameters, named by their header text.
-            if (rowIndex < 0 || columnIndex < 5 || columnIndex >= gridReview.Columns.Count - 1)
+            if (rowIndex < 0 || columnIndex < ReviewFirstParameterColumn || columnIndex >= gridReview.Columns.Count - 1)
             {
                 return null;
             }
 
-            string idString = gridReview.Rows[rowIndex].Cells[3].Value?.ToString();
+            string idString = gridReview.Rows[rowIndex].Cells[ReviewIdColumn].Value?.ToString();
             string paramName = gridReview.Columns[columnIndex].HeaderText;
 
             long idValue;
@@ -369,12 +369,12 @@ namespace VALVINO
             bool hasIncompleteRequiredCell = false;
 
             // An empty column 4 makes the row incomplete whatever its parameter cells hold.
-            if (string.IsNullOrWhiteSpace(row.Cells[4].Value?.ToString() ?? ""))
+            if (string.IsNullOrWhiteSpace(row.Cells[ReviewIfcClassColumn].Value?.ToString() ?? ""))
             {
                 hasIncompleteRequiredCell = true;
             }
 
-            for (int c = 5; c < gridReview.Columns.Count - 1; c++)
+            for (int c = ReviewFirstParameterColumn; c < gridReview.Columns.Count - 1; c++)
             {
                 // Only cells whose Tag is boolean true are required. An untagged or false cell
                 // never affects the status.
@@ -464,7 +464,7 @@ namespace VALVINO
         {
             // Column 4 passes this check, but GetReviewCellParameter returns null for it, so an
             // edit there is never written to the model.
-            if (e.RowIndex < 0 || e.ColumnIndex < 4 || e.ColumnIndex >= gridReview.Columns.Count - 1)
+            if (e.RowIndex < 0 || e.ColumnIndex < ReviewIfcClassColumn || e.ColumnIndex >= gridReview.Columns.Count - 1)
             {
                 return;
             }

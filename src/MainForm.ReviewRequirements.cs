@@ -465,11 +465,11 @@ private void SaveCompileParameterChoices()
             gridReview.Columns.Add("Categoria", "Categoria");
             gridReview.Columns.Add("ID", "ID");
             gridReview.Columns.Add("ClasseIFC", "Classe IFC");
-            gridReview.Columns[0].ReadOnly = true;
-            gridReview.Columns[1].ReadOnly = true;
-            gridReview.Columns[2].ReadOnly = true;
-            gridReview.Columns[3].ReadOnly = true;
-            gridReview.Columns[4].ReadOnly = true;
+            gridReview.Columns[ReviewFamilyColumn].ReadOnly = true;
+            gridReview.Columns[ReviewTypeColumn].ReadOnly = true;
+            gridReview.Columns[ReviewCategoryColumn].ReadOnly = true;
+            gridReview.Columns[ReviewIdColumn].ReadOnly = true;
+            gridReview.Columns[ReviewIfcClassColumn].ReadOnly = true;
 
             Dictionary<string, List<Element>> familyElements = new Dictionary<string, List<Element>>();
             foreach (string fam in families)
@@ -532,7 +532,7 @@ private void SaveCompileParameterChoices()
                     rowVals.Add("");
                     int ri = gridReview.Rows.Add(rowVals.ToArray());
                     DataGridViewRow row = gridReview.Rows[ri];
-                    for (int c = 0; c < 5; c++)
+                    for (int c = 0; c < ReviewFirstParameterColumn; c++)
                     {
                         row.Cells[c].ReadOnly = true;
                         row.Cells[c].Style.BackColor = Color.FromArgb(245, 245, 245);
@@ -540,22 +540,20 @@ private void SaveCompileParameterChoices()
                     }
                     // An empty ClasseIFC is highlighted in salmon to show that no explicit IFC
                     // class is set.
-                    if (string.IsNullOrWhiteSpace(row.Cells[4].Value?.ToString() ?? ""))
+                    if (string.IsNullOrWhiteSpace(row.Cells[ReviewIfcClassColumn].Value?.ToString() ?? ""))
                     {
-                        row.Cells[4].Style.BackColor = Color.LightSalmon;
-                        row.Cells[4].Style.ForeColor = Color.Black;
+                        row.Cells[ReviewIfcClassColumn].Style.BackColor = Color.LightSalmon;
+                        row.Cells[ReviewIfcClassColumn].Style.ForeColor = Color.Black;
                     }
                     else
                     {
-                        row.Cells[4].Style.BackColor = Color.LightGreen;
-                        row.Cells[4].Style.ForeColor = Color.Black;
+                        row.Cells[ReviewIfcClassColumn].Style.BackColor = Color.LightGreen;
+                        row.Cells[ReviewIfcClassColumn].Style.ForeColor = Color.Black;
                     }
 
                     // Colouring runs from column 5 up to the last column minus one, so only
                     // parameter columns are coloured and Stato is left to UpdateReviewRowStatus.
-                    // If a fixed column is added before ClasseIFC, this start index and the loop
-                    // over c < 5 must move with it.
-                    for (int c = 5; c < gridReview.Columns.Count - 1; c++)
+                    for (int c = ReviewFirstParameterColumn; c < gridReview.Columns.Count - 1; c++)
                     {
                         string paramName = gridReview.Columns[c].HeaderText;
                         bool required = IsReviewParameterRequiredForElement(el, paramName);
