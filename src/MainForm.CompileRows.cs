@@ -602,22 +602,22 @@ namespace VALVINO
                     {
                     for (int i = 0; i < textParamCombos.Count; i++)
                     {
-                        string p = textParamCombos[i].Text;
-                        if (!string.IsNullOrWhiteSpace(p))
+                        string paramName = textParamCombos[i].Text;
+                        if (!string.IsNullOrWhiteSpace(paramName))
                         {
-                            Parameter pr = LookupWritableParameterForCompile(element, p);
-                            if (pr != null && !pr.IsReadOnly && pr.StorageType == StorageType.String)
+                            Parameter param = LookupWritableParameterForCompile(element, paramName);
+                            if (param != null && !param.IsReadOnly && param.StorageType == StorageType.String)
                             {
                                 string val = i < textValueBoxes.Count ? textValueBoxes[i].Text : "";
                                 // A row still showing the mixed-values placeholder is skipped, so
                                 // pressing Apply never overwrites differing per-element values
                                 // with the placeholder text itself.
-                                if (val == MixedTextValuePlaceholder && !IsCoordinateParameterName(p)) continue;
+                                if (val == MixedTextValuePlaceholder && !IsCoordinateParameterName(paramName)) continue;
                                 // Coordinate parameters ignore the typed value and always get a
                                 // string computed per element from its bounding box, even when the
                                 // box shows the placeholder.
-                                string valueToSet = IsCoordinateParameterName(p) ? GetBoundingBoxCoordinateString(element) : val;
-                                pr.Set(valueToSet);
+                                string valueToSet = IsCoordinateParameterName(paramName) ? GetBoundingBoxCoordinateString(element) : val;
+                                param.Set(valueToSet);
                             }
                         }
                     }
@@ -642,14 +642,14 @@ namespace VALVINO
                     foreach (var combo in numericParamCombos)
                     {
                         if (string.IsNullOrWhiteSpace(combo.Text)) continue;
-                        Parameter pr = LookupWritableParameterForCompile(element, combo.Text);
+                        Parameter param = LookupWritableParameterForCompile(element, combo.Text);
                         // The value is computed separately for each element; a null result means
                         // no value applies, and the parameter is left untouched rather than
                         // zeroed.
                         double? val = GetSmartValueForCompileElement(element, combo.Text);
-                        if (pr != null && !pr.IsReadOnly && val != null)
+                        if (param != null && !param.IsReadOnly && val != null)
                             {
-                                pr.Set(val.Value);
+                                param.Set(val.Value);
                             }
                         }
                     }
