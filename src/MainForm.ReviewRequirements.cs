@@ -408,25 +408,25 @@ private void SaveCompileParameterChoices()
 
             foreach (string line in lines.Skip(1))
             {
-                string[] v = SplitFlexibleCsvLine(line);
-                if (!TryReadRequirementFromCsvParts(v, idxCategory, idxParameter, out string csvCategory, out string parameterName)) continue;
+                string[] parts = SplitFlexibleCsvLine(line);
+                if (!TryReadRequirementFromCsvParts(parts, idxCategory, idxParameter, out string csvCategory, out string parameterName)) continue;
                 // Rows without a parameter name are dropped. An unresolved category is kept as
                 // null, and the CSV text is preserved in CategoriaCsv.
                 if (string.IsNullOrWhiteSpace(parameterName)) continue;
 
                 Category cat = ResolveModelCategoryFromCsv(csvCategory, categories);
-                Definition param = null;
+                Definition definition = null;
                 // Definitions are matched on normalized names, so small differences in spelling
                 // between the CSV and the shared file still match. This scan runs over all groups
                 // for each row.
                 if (sharedFile != null)
-                    param = sharedFile.Groups.Cast<DefinitionGroup>().SelectMany(g => g.Definitions.Cast<Definition>())
+                    definition = sharedFile.Groups.Cast<DefinitionGroup>().SelectMany(g => g.Definitions.Cast<Definition>())
                                              .FirstOrDefault(d => Normalize(d.Name) == Normalize(parameterName));
 
                 previewData.Add(new RowData
                 {
                     Categoria = cat,
-                    Definizione = param,
+                    Definizione = definition,
                     CategoriaCsv = csvCategory,
                     NomeParametro = parameterName,
                     Stato = "OK"
