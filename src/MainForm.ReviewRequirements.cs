@@ -492,8 +492,8 @@ private void SaveCompileParameterChoices()
                 .OrderBy(x => x).ToList();
             foreach (string pname in sortedParams)
             {
-                int ci = gridReview.Columns.Add(pname, pname);
-                gridReview.Columns[ci].ReadOnly = true;
+                int columnIndex = gridReview.Columns.Add(pname, pname);
+                gridReview.Columns[columnIndex].ReadOnly = true;
             }
 
             gridReview.Columns.Add("Stato", "Stato");
@@ -508,10 +508,10 @@ private void SaveCompileParameterChoices()
                 List<Element> elements = familyElements.ContainsKey(fam) ? familyElements[fam] : new List<Element>();
                 foreach (Element el in elements)
                 {
-                    string tname = GetElementTypeName(el);
+                    string typeName = GetElementTypeName(el);
                     string catName = el.Category != null ? el.Category.Name : "";
                     string classeIfc = GetExplicitElementIfcClassForReview(el);
-                    List<string> rowVals = new List<string> { fam, tname, catName, GetElementIdValue(el.Id).ToString(), classeIfc };
+                    List<string> rowVals = new List<string> { fam, typeName, catName, GetElementIdValue(el.Id).ToString(), classeIfc };
 
                     foreach (string pname in sortedParams)
                     {
@@ -530,8 +530,8 @@ private void SaveCompileParameterChoices()
                     }
 
                     rowVals.Add("");
-                    int ri = gridReview.Rows.Add(rowVals.ToArray());
-                    DataGridViewRow row = gridReview.Rows[ri];
+                    int rowIndex = gridReview.Rows.Add(rowVals.ToArray());
+                    DataGridViewRow row = gridReview.Rows[rowIndex];
                     for (int c = 0; c < ReviewFirstParameterColumn; c++)
                     {
                         row.Cells[c].ReadOnly = true;
