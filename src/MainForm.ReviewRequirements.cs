@@ -101,7 +101,8 @@ namespace VALVINO
             }
             return 0;
         }
-private void SaveCompileParameterChoices()
+
+        private void SaveCompileParameterChoices()
         {
             if (restoringCompileChoices) return;
             if (cmbIfcPredefinedType != null) savedIfcPredefinedType = cmbIfcPredefinedType.Text;
