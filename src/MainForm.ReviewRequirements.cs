@@ -37,9 +37,9 @@ namespace VALVINO
             {
                 t.Start();
 
-                foreach (string f in GetSelectedCompileFamilyNames())
+                foreach (string actualName in GetSelectedCompileFamilyNames())
                 {
-                    List<Element> elements = GetCompileElements(f);
+                    List<Element> elements = GetCompileElements(actualName);
                     foreach (Element el in elements)
                     {
                         if (!string.IsNullOrWhiteSpace(ifcPredefinedType))
