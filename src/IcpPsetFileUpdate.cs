@@ -77,11 +77,11 @@ namespace VALVINO
             var rows = new List<Row>();
             var blocks = new List<Block>();
             Block currentBlock = null;
-            for (int ci = 0; ci < lines.Count; ci++)
+            for (int lineIndex = 0; lineIndex < lines.Count; lineIndex++)
             {
-                string trimmed = lines[ci].Text.Trim();
-                // Skipped lines still advance ci, so row and block indexes stay real line
-                // positions in lines.
+                string trimmed = lines[lineIndex].Text.Trim();
+                // Skipped lines still advance lineIndex, so row and block indexes stay real
+                // line positions in lines.
                 if (trimmed.Length == 0 || trimmed.StartsWith("#", StringComparison.Ordinal)) continue;
                 string[] fields = Fields(trimmed);
                 if (fields.Length == 0) continue;
@@ -89,10 +89,10 @@ namespace VALVINO
                 {
                     // A block ends at the next header's line, so rows added for it are written
                     // before that header.
-                    if (currentBlock != null) currentBlock.End = ci;
+                    if (currentBlock != null) currentBlock.End = lineIndex;
                     currentBlock = new Block
                     {
-                        Start = ci,
+                        Start = lineIndex,
                         End = lines.Count,
                         Set = fields[1],
                         // The scope belongs to the whole block.
@@ -105,7 +105,7 @@ namespace VALVINO
                 if (fields.Length < 2) continue;
                 rows.Add(new Row
                 {
-                    Index = ci,
+                    Index = lineIndex,
                     // For a flat property the Pset comes from the scopes above.
                     Set = currentBlock == null ? fields[0] : currentBlock.Set,
                     Property = currentBlock == null ? fields[1] : fields[0],
