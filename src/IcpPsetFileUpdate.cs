@@ -509,11 +509,11 @@ namespace VALVINO
 
         internal static string CacheFile(string modelKey, string root = null)
         {
-            string base_ = root ?? System.IO.Path.Combine(
+            string folder = root ?? System.IO.Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "VALVINO BIM Composer", "ICP Pset links");
             // The name is a digest of the UTF-8 key, so any model key maps to a valid file name.
-            return System.IO.Path.Combine(base_,
+            return System.IO.Path.Combine(folder,
                 IcpTextFileSnapshot.Digest(Encoding.UTF8.GetBytes(modelKey)) + ".txt");
         }
 
