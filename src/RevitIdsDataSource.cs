@@ -90,10 +90,10 @@ internal sealed class RevitIdsDataSource
         // If reading materials throws, MaterialsKnown is false, and materials added before the
         // throw stay in the list.
         try { foreach(var id in element.GetMaterialIds(false)) if(document.GetElement(id) is Material m)e.Materials.Add(new IdsFact{Value=m.Name,Category=m.MaterialClass??""});e.MaterialsKnown=true; } catch { e.MaterialsKnown=false; }
-        var cs=Find(element,type,"IfcClassificationName","ClassificationSystem");var cv=Find(element,type,"IfcClassificationCode","ClassificationCode");
+        var classificationSystem=Find(element,type,"IfcClassificationName","ClassificationSystem");var classificationCode=Find(element,type,"IfcClassificationCode","ClassificationCode");
         // Classifications count as known only when both the system and the code parameter are
         // found.
-        if(cs!=null&&cv!=null){e.ClassificationsKnown=true;if(Text(cs)!=""&&Text(cv)!="")e.Classifications.Add(new IdsFact{Name=Text(cs),Value=Text(cv)});}
+        if(classificationSystem!=null&&classificationCode!=null){e.ClassificationsKnown=true;if(Text(classificationSystem)!=""&&Text(classificationCode)!="")e.Classifications.Add(new IdsFact{Name=Text(classificationSystem),Value=Text(classificationCode)});}
         e.RelationsKnown=false;return e;
     }
     private IdsProperty ReadProperty(Parameter p,string set,string name,string declaredType,string numericUnits="")
