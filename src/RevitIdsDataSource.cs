@@ -48,22 +48,22 @@ internal sealed class RevitIdsDataSource
     {
         string key=Id(element.Id).ToString(CultureInfo.InvariantCulture); Elements[key]=element;
         // Types have no type of their own, so every Find below searches only the element itself.
-        var e=new IdsElement{Key=key}; Element? type=element is ElementType?null:document.GetElement(element.GetTypeId());
-        e.Entity=EntityName(element,type); var predefined=Find(element,type,"IfcExportType","IFC Predefined Type","Tipo predefinito IFC");
-        e.PredefinedTypeKnown=predefined!=null&&!string.IsNullOrWhiteSpace(Text(predefined));e.PredefinedType=Text(predefined).Trim().ToUpperInvariant();
+        var row=new IdsElement{Key=key}; Element? type=element is ElementType?null:document.GetElement(element.GetTypeId());
+        row.Entity=EntityName(element,type); var predefined=Find(element,type,"IfcExportType","IFC Predefined Type","Tipo predefinito IFC");
+        row.PredefinedTypeKnown=predefined!=null&&!string.IsNullOrWhiteSpace(Text(predefined));row.PredefinedType=Text(predefined).Trim().ToUpperInvariant();
         // USERDEFINED is replaced by the object type text exactly as written, without
         // upper-casing. If that text is empty, the value stays USERDEFINED.
-        if(e.PredefinedType=="USERDEFINED") {
+        if(row.PredefinedType=="USERDEFINED") {
             string objectType=Text(Find(element,type,"IfcObjectType","IfcElementType","IFC Object Type"));
-            if (objectType!="") e.PredefinedType=objectType;
+            if (objectType!="") row.PredefinedType=objectType;
         }
-        SetAttribute(e,"PredefinedType",e.PredefinedTypeKnown,e.PredefinedType);
-        SetAttribute(e,"GlobalId",Find(element,type,"IfcGUID","IFC GUID","IfcGuid"));
-        SetAttribute(e,"Name",Find(element,type,"IfcName","IFC Name"));
-        SetAttribute(e,"Description",Find(element,type,"IfcDescription","IFC Description"));
-        SetAttribute(e,"ObjectType",Find(element,type,"IfcObjectType","IFC Object Type"));
-        SetAttribute(e,"Tag",Find(element,type,"IfcTag","IFC Tag"));
-        SetAttribute(e,"ElementType",Find(element,type,"IfcElementType"));
+        SetAttribute(row,"PredefinedType",row.PredefinedTypeKnown,row.PredefinedType);
+        SetAttribute(row,"GlobalId",Find(element,type,"IfcGUID","IFC GUID","IfcGuid"));
+        SetAttribute(row,"Name",Find(element,type,"IfcName","IFC Name"));
+        SetAttribute(row,"Description",Find(element,type,"IfcDescription","IFC Description"));
+        SetAttribute(row,"ObjectType",Find(element,type,"IfcObjectType","IFC Object Type"));
+        SetAttribute(row,"Tag",Find(element,type,"IfcTag","IFC Tag"));
+        SetAttribute(row,"ElementType",Find(element,type,"IfcElementType"));
         var instanceParameters=SharedParameters(element); var typeParameters=type==null?new List<Parameter>():SharedParameters(type);
         // An instance parameter wins over a type parameter with the same GUID.
         var all=instanceParameters.Concat(typeParameters).GroupBy(p=>p.GUID).Select(g=>g.First()).ToList();
@@ -71,7 +71,7 @@ internal sealed class RevitIdsDataSource
         {
             IdsParameterBinding.SplitQualified(p.Definition.Name,out string set,out string name);
             // Only a name that splits into a property set counts as a verified binding.
-            var record=ReadProperty(p,set,name,""); record.BindingVerified=set!="";e.Properties.Add(record);
+            var record=ReadProperty(p,set,name,""); record.BindingVerified=set!="";row.Properties.Add(record);
         }
         foreach(var binding in bindings)
         {
@@ -83,18 +83,18 @@ internal sealed class RevitIdsDataSource
             record.BindingVerified=true;
             // A binding replaces any earlier record with the same set and name (ordinal match), so
             // explicit bindings override the generic shared-parameter rows.
-            e.Properties.RemoveAll(x=>x.Set==record.Set&&x.Name==record.Name);e.Properties.Add(record);
+            row.Properties.RemoveAll(x=>x.Set==record.Set&&x.Name==record.Name);row.Properties.Add(record);
         }
         // Every automatic issue is added to every element as an absent property.
-        foreach (var issue in automaticIssues) e.Properties.Add(new IdsProperty{Set=issue.Set,Name=issue.Name,Present=false,Exists=false,MappingIssue=issue.Detail,MappingAmbiguous=issue.Ambiguous});
+        foreach (var issue in automaticIssues) row.Properties.Add(new IdsProperty{Set=issue.Set,Name=issue.Name,Present=false,Exists=false,MappingIssue=issue.Detail,MappingAmbiguous=issue.Ambiguous});
         // If reading materials throws, MaterialsKnown is false, and materials added before the
         // throw stay in the list.
-        try { foreach(var id in element.GetMaterialIds(false)) if(document.GetElement(id) is Material m)e.Materials.Add(new IdsFact{Value=m.Name,Category=m.MaterialClass??""});e.MaterialsKnown=true; } catch { e.MaterialsKnown=false; }
+        try { foreach(var id in element.GetMaterialIds(false)) if(document.GetElement(id) is Material m)row.Materials.Add(new IdsFact{Value=m.Name,Category=m.MaterialClass??""});row.MaterialsKnown=true; } catch { row.MaterialsKnown=false; }
         var classificationSystem=Find(element,type,"IfcClassificationName","ClassificationSystem");var classificationCode=Find(element,type,"IfcClassificationCode","ClassificationCode");
         // Classifications count as known only when both the system and the code parameter are
         // found.
-        if(classificationSystem!=null&&classificationCode!=null){e.ClassificationsKnown=true;if(Text(classificationSystem)!=""&&Text(classificationCode)!="")e.Classifications.Add(new IdsFact{Name=Text(classificationSystem),Value=Text(classificationCode)});}
-        e.RelationsKnown=false;return e;
+        if(classificationSystem!=null&&classificationCode!=null){row.ClassificationsKnown=true;if(Text(classificationSystem)!=""&&Text(classificationCode)!="")row.Classifications.Add(new IdsFact{Name=Text(classificationSystem),Value=Text(classificationCode)});}
+        row.RelationsKnown=false;return row;
     }
     private IdsProperty ReadProperty(Parameter p,string set,string name,string declaredType,string numericUnits="")
     {
@@ -138,9 +138,9 @@ internal sealed class RevitIdsDataSource
     {
         foreach(var owner in new[]{element,type}.Where(x=>x!=null))foreach(var name in names){var p=owner!.LookupParameter(name);if(p!=null&&p.HasValue&&!string.IsNullOrWhiteSpace(Text(p)))return p;}return null;
     }
-    private static void SetAttribute(IdsElement e,string name,Parameter? p){if(p!=null)SetAttribute(e,name,true,Text(p));}
-    private static void SetAttribute(IdsElement e,string name,bool known,string value)
-    {if(known){e.KnownAttributes.Add(name);e.Attributes[name]=value;}}
+    private static void SetAttribute(IdsElement row,string name,Parameter? p){if(p!=null)SetAttribute(row,name,true,Text(p));}
+    private static void SetAttribute(IdsElement row,string name,bool known,string value)
+    {if(known){row.KnownAttributes.Add(name);row.Attributes[name]=value;}}
     internal static string Text(Parameter? p)
     {
         // Strings are returned raw and integers in invariant culture. Other storage types use the
