@@ -203,7 +203,7 @@ internal static class RevitIdsPropertyReader
             }
             else result.Uncertainty = "Grandezza numerica Revit non riconosciuta.";
             // After any branch, NaN or infinity clears both the number and the verification.
-            if (result.Number is { } finitePropertyNumber && !WeightDensity.Finite(finitePropertyNumber))
+            if (result.Number is { } number && !WeightDensity.Finite(number))
             {
                 result.TypeVerified = false;
                 result.Number = null;
