@@ -96,7 +96,7 @@ internal static class RevitWeightCalculator
     private static void AddPart(ElementWeightResult result, string name, double internalVolume,
         IDictionary<string, double> densities)
     {
-        var density = WeightDensity.TryResolve(name, densities, out var resolved);
+        var hasDensity = WeightDensity.TryResolve(name, densities, out var density);
         // For example, 1 ft³ internal becomes 0.0283168 m³. At a density of 2400 kg/m³, that gives
         // about 67.96 kg.
         var volume = UnitUtils.ConvertFromInternalUnits(internalVolume, UnitTypeId.CubicMeters);
@@ -109,11 +109,11 @@ internal static class RevitWeightCalculator
         {
             MaterialName = name,
             VolumeM3 = volume,
-            DensityKgM3 = density ? resolved : 0,
-            HasDensity = density,
-            WeightKg = density ? volume * resolved : 0
+            DensityKgM3 = hasDensity ? density : 0,
+            HasDensity = hasDensity,
+            WeightKg = hasDensity ? volume * density : 0
         });
         // The part is still added, with zero weight, so its volume stays reported.
-        if (!density) result.Issues.Add("Densita mancante o ambigua: " + name);
+        if (!hasDensity) result.Issues.Add("Densita mancante o ambigua: " + name);
     }
 }
