@@ -40,7 +40,7 @@ internal static class RevitWeightCalculator
         var retrievedMaterials = new List<Material>();
         // Volume-read failures are kept apart so that a successful fallback can discard them.
         // Every other issue goes straight into the result.
-        var issues = new List<string>();
+        var volumeIssues = new List<string>();
         try
         {
             // Duplicate material ids are reduced to their first occurrence.
@@ -57,7 +57,7 @@ internal static class RevitWeightCalculator
                 try { internalVolume = element.GetMaterialVolume(id); }
                 catch
                 {
-                    issues.Add("Volume non disponibile: " + material.Name);
+                    volumeIssues.Add("Volume non disponibile: " + material.Name);
                     continue;
                 }
                 // A zero volume is skipped silently. A negative or non-finite volume is an issue.
@@ -75,10 +75,10 @@ internal static class RevitWeightCalculator
             {
                 AddPart(result, retrievedMaterials[0].Name, fallback, densities);
                 result.UsedFallback = true;
-                issues.Clear();
+                volumeIssues.Clear();
             }
 
-            result.Issues.AddRange(issues);
+            result.Issues.AddRange(volumeIssues);
             if (result.Parts.Count == 0)
                 result.Issues.Add(retrievedMaterials.Count > 1
                     ? "Volumi per materiale non disponibili; il volume totale non puo essere assegnato al primo materiale."
