@@ -98,12 +98,12 @@ internal static class IcpModelGeometry
     {
         // An unbound curve has no endpoints to tessellate, so only its type name is recorded.
         if (!curve.IsBound) return curve.GetType().Name;
-        var ascending = curve.Tessellate().Select(Point).ToArray();
-        var descending = string.Join(" ", ascending.Reverse());
-        var direct = string.Join(" ", ascending);
+        var points = curve.Tessellate().Select(Point).ToArray();
+        var reversed = string.Join(" ", points.Reverse());
+        var direct = string.Join(" ", points);
         // The ordinally smaller of the two directions wins: "0,0,0 1,0,0" beats its reversal
         // "1,0,0 0,0,0".
-        return string.CompareOrdinal(direct, descending) <= 0 ? direct : descending;
+        return string.CompareOrdinal(direct, reversed) <= 0 ? direct : reversed;
     }
 
     /// <summary>Ordina i vertici di ogni triangolo, così la diversa enumerazione nativa non conta.</summary>
