@@ -143,7 +143,7 @@ namespace VALVINO.Resolver {
       // Math.Max keeps the percentage division from dividing by zero on an empty model.
       int total = Math.Max(1, elements.GetElementCount());
       HashSet<string> guids = new HashSet<string>(components.Select(c => c.IfcGuid).Where(s => s != ""), StringComparer.Ordinal);
-      HashSet<string> applications = new HashSet<string>(components.Select(c => c.AuthoringToolId).Where(s => s != ""), StringComparer.Ordinal);
+      HashSet<string> authoringToolIds = new HashSet<string>(components.Select(c => c.AuthoringToolId).Where(s => s != ""), StringComparer.Ordinal);
       foreach (Element element in elements) {
         scanned++;
         try {
@@ -152,8 +152,8 @@ namespace VALVINO.Resolver {
           string guid = element.get_Parameter(BuiltInParameter.IFC_GUID)?.AsString() ?? "";
           // The authoring-tool id is compared with the element id in invariant culture, so digit
           // grouping or locale never affects matching, and with the element's UniqueId.
-          string application = element.Id.Value.ToString(CultureInfo.InvariantCulture);
-          if (guids.Contains(guid) || applications.Contains(application) || applications.Contains(element.UniqueId)) index.AddHost(element, type, guid, application);
+          string idText = element.Id.Value.ToString(CultureInfo.InvariantCulture);
+          if (guids.Contains(guid) || authoringToolIds.Contains(idText) || authoringToolIds.Contains(element.UniqueId)) index.AddHost(element, type, guid, idText);
           FamilyInstance instance = element as FamilyInstance;
           if (instance != null) {
             foreach (ElementId childId in instance.GetSubComponentIds()) {
@@ -161,8 +161,8 @@ namespace VALVINO.Resolver {
               // Sub-components with non-positive ids are skipped.
               if (child == null || child.Id.Value <= 0) continue;
               string childGuid = child.get_Parameter(BuiltInParameter.IFC_GUID)?.AsString() ?? "";
-              string childApplication = child.Id.Value.ToString(CultureInfo.InvariantCulture);
-              if (guids.Contains(childGuid) || applications.Contains(childApplication) || applications.Contains(child.UniqueId)) index.AddSub(element, child.Id, childGuid, childApplication);
+              string childIdText = child.Id.Value.ToString(CultureInfo.InvariantCulture);
+              if (guids.Contains(childGuid) || authoringToolIds.Contains(childIdText) || authoringToolIds.Contains(child.UniqueId)) index.AddSub(element, child.Id, childGuid, childIdText);
             }
           }
           // Elements without an IFC GUID go into the fallback index, so components can still match
