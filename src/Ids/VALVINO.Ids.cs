@@ -15,7 +15,7 @@ namespace VALVINO.Ids {
         internal static IdsDocument LoadSnapshot(string path, out string xml) {
             // The returned snapshot is the parsed tree re-serialised without formatting, not the
             // raw file bytes. The 16 MB limit is 16,777,216 bytes, checked before any parsing.
-            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) throw new FileNotFoundException("File IDS non trovato.", path); if (new FileInfo(path).Length > 0x1000000) throw new InvalidDataException("IDS oltre 16 MB."); using (var reader = XmlReader.Create(path, Secure())) { var tree = XDocument.Load(reader, LoadOptions.SetLineInfo); var document = Parse(tree, path); xml = tree.ToString(SaveOptions.DisableFormatting); return document; }
+            if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) throw new FileNotFoundException("File IDS non trovato.", path); if (new FileInfo(path).Length > IdsSessionContent.MaximumBytes) throw new InvalidDataException("IDS oltre 16 MB."); using (var reader = XmlReader.Create(path, Secure())) { var tree = XDocument.Load(reader, LoadOptions.SetLineInfo); var document = Parse(tree, path); xml = tree.ToString(SaveOptions.DisableFormatting); return document; }
         }
         /// <summary>
         /// Size here is bounded only by the reader's character cap.
